@@ -1,0 +1,11 @@
+using System;
+
+namespace miriDor.Controller.API.Annotations
+{
+    /// <summary>
+    /// Marker attribute with no data; its meaning comes from code that looks it up by type.
+    /// </summary>
+    class StaticHandlerListAttribute: Attribute
+    {
+    }
+}

@@ -1,0 +1,21 @@
+using miriDor.Primitives;
+using miriDor.Model.Entities;
+using miriDor.Model.EntityCore;
+using DirectOutlook;
+using Newtonsoft.Json;
+using miriDor.utilities;
+using miriDor.Controller.API.Entities;
+using miriDor.Exceptions;
+using miriDor.Utilities;
+
+namespace miriDor.Controller.API.Entities
+{
+    /// <summary>
+    /// Adds nothing to Folder; it exists only as its own type for the script API.
+    /// </summary>
+    class Calendar : miriDor.Model.Entities.Folder
+    {
+        public Calendar()
+        { }
+    }
+}

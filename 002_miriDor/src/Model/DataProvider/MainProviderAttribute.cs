@@ -1,0 +1,8 @@
+using System;
+
+namespace miriDor.Model.DataProvider
+{
+    internal class MainProviderAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace miriDor.View.WindowCore
+{
+    /// <summary>
+    /// Takes no arguments and returns nothing; it is raised at startup.
+    /// </summary>
+    public delegate void StartupHandler();
+}
