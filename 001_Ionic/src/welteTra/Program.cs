@@ -31,6 +31,7 @@ namespace welteTra
             // the process exits.
             if (currentArgs.Length <= 1)
             {
+                CheckAdmin();
                 Application.Run(new SupportForm());
                 return;
             }
@@ -99,7 +100,7 @@ namespace welteTra
                     // so it opens the support window.
                     Process.Start(startInfo);
                     
-                    return;
+                    Environment.Exit(0);
                 }
             }
         }
