@@ -11,6 +11,7 @@ namespace miriDor.Utilities
     /// </summary>
     class TaskPrio
     {
+        public const int Highest = 0;
         public const int High = 0;
         public const int CoreAndUI = 1;
         public const int App = 3;
