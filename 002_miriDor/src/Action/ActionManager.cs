@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using miriDor.Action.Actions;
 using miriDor.Action.ActionCore;
-using miriDor.Action.Handler;
-using miriDor.Action.Handler.Outlook;
 using miriDor.Utilities.Logging;
 using System;
 using System.Collections.Generic;
@@ -12,11 +10,6 @@ using miriDor.Action.Trigger;
 using miriDor.Utilities;
 using KellermanSoftware.CompareNetObjects;
 using Ninject;
-using miriDor.Action.TaskLib.SAP;
-using miriDor.Controller.API.Mail.Facades;
-using miriDor.Exceptions;
-using miriDor.Logging;
-using miriDor.Utilities.Convert;
 using Logger = miriDor.Utilities.Logging.Logger;
 
 namespace miriDor.Action

@@ -18,7 +18,6 @@ using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.API.StaticHandler;
 using miriDor.Controller.API.Mapper;
 using miriDor.Controller.API.Oauth;
-using miriDor.Controller.Helpers;
 using miriDor.Controller.Lifecycle;
 using miriDor.Controller.Outlook;
 using miriDor.Controller.Outlook.Events;
@@ -172,11 +171,11 @@ namespace miriDor.Modules
 
             // Migrations are chosen by the versions being upgraded between, compared on major and
             // minor parts only. Patch and build numbers do not affect which migration runs.
-            Bind<IUpgradeMigration>().To<Migration03To04>().WhenUpgrade(Version.Parse("0.3.0.0"), Version.Parse("0.4.0.0"), VersionPart.MajorMinor);
+            Bind<IUpgradeMigration>().To<Migration03To04>().WhenUpgrade(System.Version.Parse("0.3.0.0"), System.Version.Parse("0.4.0.0"), VersionPart.MajorMinor);
             // Same version on both ends, so this step is tied to 0.4 itself rather than to a move
             // between two versions.
-            Bind<IUpgradeMigration>().To<Migration04DeleteBugtracker>().WhenUpgrade(Version.Parse("0.4.0.0"), Version.Parse("0.4.0.0"), VersionPart.MajorMinor);
-            Bind<IUpgradeMigration>().To<MigrationFromBeta>().WhenUpgrade(Version.Parse("0.4.0.0"), Version.Parse("1.0.0.0"), VersionPart.MajorMinor);
+            Bind<IUpgradeMigration>().To<Migration04DeleteBugtracker>().WhenUpgrade(System.Version.Parse("0.4.0.0"), System.Version.Parse("0.4.0.0"), VersionPart.MajorMinor);
+            Bind<IUpgradeMigration>().To<MigrationFromBeta>().WhenUpgrade(System.Version.Parse("0.4.0.0"), System.Version.Parse("1.0.0.0"), VersionPart.MajorMinor);
 
             //Strategy
             Bind<IStateManager>().To<StateManager>().InSingletonScope();

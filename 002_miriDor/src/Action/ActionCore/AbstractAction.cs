@@ -7,13 +7,8 @@ using miriDor.Model.Entities;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
 using miriDor.Event;
-using miriDor.Exceptions;
-using miriDor.Logging;
-using miriDor.Action.Handler.Outlook;
-using miriDor.Model.Entities.Outlook;
 using miriDor.Model.DataProvider;
 using miriDor.Settings;
-using miriDor.Model.ApiModels;
 using Newtonsoft.Json;
 
 namespace miriDor.Action.ActionCore

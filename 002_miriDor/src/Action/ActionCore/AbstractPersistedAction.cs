@@ -7,8 +7,6 @@ using miriDor.Model.Entities;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
 using miriDor.Event;
-using miriDor.Exceptions;
-using miriDor.Logging;
 namespace miriDor.Action.ActionCore
 {
     /// <summary>

@@ -3,7 +3,6 @@ using miriDor.Utilities;
 
 namespace miriDor.Action.Trigger
 {
-    using Util = miriDor.Utilities.Utilities;
 
 
     /// <summary>

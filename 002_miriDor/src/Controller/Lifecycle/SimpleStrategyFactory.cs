@@ -1,7 +1,5 @@
 using miriDor.Action;
 using miriDor.Controller.ApplicationState;
-using miriDor.utilities;
-using miriDor.Model.Indexer;
 using miriDor.Action.Actions;
 using miriDor.Controller.Lifecycle;
 

@@ -279,6 +279,62 @@ namespace miriDor.Controller.Lifecycle
             }).Start(3);
         }
 
+        /// <summary>
+        /// Starts a send/receive of every sync group of the Outlook session and waits until each
+        /// one reported its end, at most two minutes in all, so the indexers that run next see the
+        /// synced mailbox. A failing sync is logged and the chain goes on.
+        /// </summary>
+        public void SyncOutlookAndWait()
+        {
+            Utilities.Logging.Logger.Log("Lifecycle Event: Syncing Outlook..");
+            var syncEnds = new List<ManualResetEvent>();
+            var syncHandlers = new List<KeyValuePair<Microsoft.Office.Interop.Outlook.SyncObject, Microsoft.Office.Interop.Outlook.SyncObjectEvents_SyncEndEventHandler>>();
+            Microsoft.Office.Interop.Outlook.SyncObjects syncObjects = null;
+            try
+            {
+                syncObjects = SessionProvider.OutlookSession.SyncObjects;
+                // Outlook collections are 1-based.
+                for (int i = 1; i <= syncObjects.Count; i++)
+                {
+                    Microsoft.Office.Interop.Outlook.SyncObject syncObject = syncObjects[i];
+                    var syncEnd = new ManualResetEvent(false);
+                    Microsoft.Office.Interop.Outlook.SyncObjectEvents_SyncEndEventHandler handler = () => syncEnd.Set();
+                    syncObject.SyncEnd += handler;
+                    syncEnds.Add(syncEnd);
+                    syncHandlers.Add(new KeyValuePair<Microsoft.Office.Interop.Outlook.SyncObject, Microsoft.Office.Interop.Outlook.SyncObjectEvents_SyncEndEventHandler>(syncObject, handler));
+                    syncObject.Start();
+                }
+
+                DateTime timeout = DateTime.Now.AddMinutes(2);
+                foreach (var syncEnd in syncEnds)
+                {
+                    TimeSpan remaining = timeout - DateTime.Now;
+                    if (remaining <= TimeSpan.Zero || !syncEnd.WaitOne(remaining))
+                    {
+                        Utilities.Logging.Logger.Log("Lifecycle Event: Outlook sync did not end in time, continuing..");
+                        break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Utilities.Logging.Logger.LogWithException("Lifecycle Event: Error while syncing Outlook", ex);
+            }
+            finally
+            {
+                foreach (var entry in syncHandlers)
+                {
+                    entry.Key.SyncEnd -= entry.Value;
+                    Utilities.ComUtil.ReleaseObjects(entry.Key);
+                }
+                Utilities.ComUtil.ReleaseObjects(syncObjects);
+                foreach (var syncEnd in syncEnds)
+                {
+                    syncEnd.Close();
+                }
+            }
+        }
+
         public void RunIndexerDelta()
         {
             Utilities.Logging.Logger.Log("Lifecycle Event: Running delta indexer..");

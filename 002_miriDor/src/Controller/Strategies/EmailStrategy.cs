@@ -41,8 +41,8 @@ namespace miriDor.Controller.Strategies
                     poco.ServerResult = reader.ReadToEnd();
                     reader.Close();
                     poco.OnAfterRegistration();
-                    ServerResult tmp = JsonConvert.DeserializeObject<ServerResult>(poco.ServerResult);
-                    return tmp.Success;
+                    RestServices.RestResult tmp = JsonConvert.DeserializeObject<RestServices.RestResult>(poco.ServerResult);
+                    return tmp.success;
                 }
             }
             catch (WebException)

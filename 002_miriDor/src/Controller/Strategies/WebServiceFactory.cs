@@ -6,10 +6,8 @@ using System.Net;
 using System.Net.Cache;
 using miriDor.Model.Entities;
 using miriDor.Model.Exceptions;
-using miriDor.Model.Server;
 using miriDor.Settings;
 using System.IO;
-using miriDor.Model.Exceptions.WebService;
 
 namespace miriDor.Controller.Strategies
 {

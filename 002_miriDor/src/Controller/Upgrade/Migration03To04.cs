@@ -40,8 +40,8 @@ namespace miriDor.Controller.Upgrade
                         string velvetoStore = StringUtil.ObjectArrayToString(outlookStore[MAPITags.PR_STORE_ENTRYID]);
 
                         rdoAccountType accountType = OutlookInbox.GetAccountTypeFromStore(session, velvetoStore);
-                        userParam[ParameterNames.VELVETO_STORE] = velvetoStore;
-                        userParam[ParameterNames.VELVETO_STORE_TYPE] = ((int)accountType).ToString();
+                        userParam[UserParameters.UserVelvetoStore] = velvetoStore;
+                        userParam[UserParameters.UserVelvetoStoreAccountType] = ((int)accountType).ToString();
 
                         List<Folder> folders = db.Fetch<Folder>();
 

@@ -6,7 +6,6 @@ using miriDor.Controller.API.Core;
 
 namespace miriDor.Event.Core
 {
-    delegate bool RemoveHandler(IEventHandler h);
     internal class EventPublisher : IEventPublisher
     {
         Dictionary<EventType, List<EventRegistration>> eventHandlers;

@@ -17,11 +17,8 @@ using miriDor.Controller.API.Oauth;
 using miriDor.Event.Core;
 using miriDor.Model.Entities;
 using miriDor.Settings;
-using velveto.Utilities;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
-using miriDor.View.ApplicationRibbon;
-using miriDor.View.ApplicationRibbon.OutlookRibbon;
 using miriDor.View.Chromium;
 using miriDor.View.WindowCore;
 

@@ -6,7 +6,6 @@ using CefGlue;
 using miriDor.Settings;
 using miriDor.Utilities.Logging;
 using miriDor.Utilities;
-using miriDor.Language;
 
 namespace miriDor.View.Chromium
 {

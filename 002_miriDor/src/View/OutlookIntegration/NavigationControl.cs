@@ -11,7 +11,6 @@ using OutlookTools = Microsoft.Office.Tools.Outlook;
 
 using miriDor.View.WindowCore;
 using miriDor.Utilities.Logging;
-using miriDor.Utilities.Helper;
 using System.Reactive.Linq;
 using System.Drawing;
 

@@ -12,7 +12,6 @@ using miriDor.Controller.Outlook.Mapper;
 using miriDor.Model.DataProvider;
 using miriDor.Model.Entities;
 using miriDor.Model.EntityCore;
-using miriDor.Model.Repositories;
 using miriDor.Settings;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;

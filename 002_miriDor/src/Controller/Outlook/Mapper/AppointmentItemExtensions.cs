@@ -105,7 +105,7 @@ namespace miriDor.Controller.Outlook.Mapper
         /// Same mapping as the Interop overload, but the body may be HTML and attendees come from
         /// the repository.
         /// </summary>
-        public static CalendarItem AsCalendarItemEntity(this Redemption.RDOAppointmentItem nativeAppointment, Repositories.IEmailAddressRepository repo, Redemption.IRDOSession session)
+        public static CalendarItem AsCalendarItemEntity(this Redemption.RDOAppointmentItem nativeAppointment, IEmailAddressRepository repo, Redemption.IRDOSession session)
         {
             CalendarItem yaCalendarItem = new CalendarItem();
             yaCalendarItem.subject = nativeAppointment.Subject;

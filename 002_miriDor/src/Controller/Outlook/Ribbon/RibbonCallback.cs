@@ -1,0 +1,11 @@
+namespace miriDor.Controller.Outlook.Ribbon
+{
+    /// <summary>
+    /// Kind of ribbon callback handed to a node.
+    /// </summary>
+    enum RibbonCallback
+    {
+        OnAction,
+        OnChange
+    }
+}
