@@ -20,42 +20,42 @@ namespace miriDor.Event.Core
         /// Members with NeedsAuthorization need a read permission on the named area, and
         /// permissionRequired is true for every one of them.
         /// </summary>
-        [NeedsAuthorization(Authorization.Mails, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Mails, AuthorizationMode.Read, supportsFilter: true)]
         NewMail = 4,
 
         /// <summary>
         /// Task and appointment events also carry RequiredSupported, which NewMail does not.
         /// </summary>
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, supportsFilter: true)]
         TaskCreated = 5,
         
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, supportsFilter: true)]
         TaskChanged = 6,
         
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, supportsFilter: true)]
         TaskDeleted = 7,
 
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Tasks, AuthorizationMode.Read, supportsFilter: true)]
         TaskCompleted = 8,
 
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, supportsFilter: true)]
         AppointmentCreated = 9,
         
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, supportsFilter: true)]
         AppointmentDeleted = 10,
         
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, supportsFilter: true)]
         AppointmentResponded = 11,
         
         [RequiredSupported]
-        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, permissionRequired: true)]
+        [NeedsAuthorization(Authorization.Calendar, AuthorizationMode.Read, supportsFilter: true)]
         AppointmentChanged = 12,
 
         /// <summary>
