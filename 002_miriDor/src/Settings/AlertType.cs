@@ -5,6 +5,7 @@ namespace miriDor.Settings
     /// </summary>
     public enum AlertType
     {
+        Alert_Unknown = 0,
         /// <summary>
         /// A lower number means more severe, the same order as Severity.
         /// </summary>

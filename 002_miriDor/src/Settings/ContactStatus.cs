@@ -2,6 +2,7 @@ namespace miriDor.Settings
 {
     public enum ContactStatus
     {
+        undefinded = 0,
         /// <summary>
         /// OwnUser marks the current user's own entry.
         /// </summary>

@@ -10,6 +10,8 @@ namespace miriDor.Settings
         /// </summary>
         NotSupported = 0,
 
+        Default = 0,
+
         /// <summary>
         /// Inspector of a Appointment, Contact, Mail, Meeting response, Task has been opened
         /// </summary>

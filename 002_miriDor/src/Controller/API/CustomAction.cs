@@ -7,20 +7,15 @@ using miriDor.Model.ApiEntities;
 using miriDor.Settings;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
-using miriDor.Model.WebService;
 using miriDor.Model.Entities;
-using miriDor.Model.WebService.Messages;
 using Ninject;
 using miriDor.Controller.API.Apps;
-using miriDor.Debug.WebApiClient;
 using miriDor.Model.DataProvider;
 using DotNetOpenAuth.Messaging;
 using miriDor.Controller.Outlook.Ribbon;
 using miriDor.Controller.API.Oauth;
 using miriDor.Controller.Events;
 using miriDor.Event.Core;
-using miriDor.Model.Operations;
-using miriDor.UI;
 
 namespace miriDor.Controller.API
 {

@@ -1,7 +1,6 @@
 using NPoco;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Authorizations;
-using miriDor.Controller.API.Core.Annotations;
 using miriDor.Model.Annotations;
 using miriDor.Model.EntityCore;
 using miriDor.Utilities.Logging;

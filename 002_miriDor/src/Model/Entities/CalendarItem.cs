@@ -1,7 +1,5 @@
 using NPoco;
 using Newtonsoft.Json;
-using miriDor.Controller.Task.CommandRunner.Mapping;
-using miriDor.Core.SQLite.ORM;
 using miriDor.Model.ApiEntities;
 using miriDor.Model.Annotations;
 using miriDor.Settings;

@@ -1,9 +1,7 @@
-using miriDor.Core.SQLite.ORM;
 using miriDor.Settings;
 using System;
 using miriDor.Controller.API.Annotations;
 using NPoco;
-using miriDor.Controller.Localization;
 using miriDor.Event.Core;
 using miriDor.Model.DataProvider;
 

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 namespace miriDor.Model.Entities
 {
     [CreationUrl(Method.Post, "xxx")]
-    [ValidationUrl(Annotations.Method.Get, "xxx")]
+    [ValidationUrl(Method.Get, "xxx")]
     [ExplicitColumns]
     [TableName("contact")]
     [PrimaryKey("appNamespace,contactId", AutoIncrement = false)]

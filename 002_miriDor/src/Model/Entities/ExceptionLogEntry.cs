@@ -1,6 +1,5 @@
 using NPoco;
 using miriDor.Model.EntityCore;
-using miriDor.Utilities.Exceptions;
 
 namespace miriDor.Model.Entities
 {

@@ -1,7 +1,6 @@
 using NPoco;
 using Newtonsoft.Json;
 using miriDor.Controller.API.Events;
-using miriDor.Controller.Localization;
 using miriDor.Event.Core;
 using miriDor.Model.DataProvider;
 using miriDor.Model.EntityCore;

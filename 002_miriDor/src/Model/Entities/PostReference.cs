@@ -23,7 +23,7 @@ namespace miriDor.Model.Entities
         public string postId { get; set; }
 
         [Column]
-        public ReferenceType targetType { get; set; }
+        public Settings.ReferenceType targetType { get; set; }
 
         [Column]
         public string targetId { get; set; }

@@ -39,6 +39,10 @@ namespace miriDor.Model.Exceptions
                     message += "Attribute " + attrType.Name + " contains property which does not exist in entity " + entityType.Name + "!";
                     break;
 
+                case MetadataExceptionType.AttributeIsNull:
+                    message += "Attribute " + attrType.Name + " is not present on entity " + entityType.Name + "!";
+                    break;
+
                 case MetadataExceptionType.NoDefaultConstructor:
                     message += "Entity " + entityType.Name + " is missing a default constructor!";
                     break;

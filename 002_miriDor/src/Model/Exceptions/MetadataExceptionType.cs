@@ -8,6 +8,7 @@ namespace miriDor.Model.Exceptions
         AttributeMissing, 
         AttributeIsNoArray, 
         WrongParameterInURL,
-        NoDefaultConstructor
+        NoDefaultConstructor,
+        AttributeIsNull
     }
 }

@@ -6,6 +6,8 @@ namespace miriDor.Utilities.Logging
     /// </summary>
     internal enum Severity
     {
+        none = 0,
+
         /// <summary>
         /// A lower number means more severe; for example, error is 1 and success is 4.
         /// </summary>

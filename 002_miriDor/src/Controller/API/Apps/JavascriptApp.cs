@@ -172,7 +172,7 @@ namespace miriDor.Controller.API.Apps
             }
 
             // Check if requirements are fullfilled
-            if (evt.Requirement != Requirement.NONE && !evt.RequirementFullfilled)
+            if (evt.Requirement != Requirement.none && !evt.RequirementFullfilled)
             { 
                 // Requirements not fulfilled
                 // Check if we can still fulfill requirements

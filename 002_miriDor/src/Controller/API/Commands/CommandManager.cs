@@ -5,11 +5,8 @@ using miriDor.Utilities;
 using miriDor.Model.Entities;
 using miriDor.Event.Core;
 using miriDor.Model.DataProvider;
-using miriDor.Model.Repositories;
 using miriDor.Utilities.Logging;
 using miriDor.Settings;
-using miriDor.Model.DataProvider.NPoco;
-using miriDor.Model.DataProvider.Entity;
 
 
 namespace miriDor.Controller.API.Commands

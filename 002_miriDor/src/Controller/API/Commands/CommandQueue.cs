@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using miriDor.Model.Entities;
 using System.Threading;
-using miriDor.Data;
-using miriDor.Logging;
 
 namespace miriDor.Controller.API.Commands
 {

@@ -6,8 +6,6 @@ using miriDor.Controller.API.Apps;
 using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.Outlook;
-using miriDor.Controller.Wrapper;
-using miriDor.Model.Api;
 using miriDor.Model.Entities;
 using miriDor.Model.EntityCore;
 using miriDor.Settings;

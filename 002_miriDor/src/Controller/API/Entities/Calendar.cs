@@ -1,11 +1,8 @@
-using miriDor.Primitives;
 using miriDor.Model.Entities;
 using miriDor.Model.EntityCore;
 using DirectOutlook;
 using Newtonsoft.Json;
-using miriDor.utilities;
 using miriDor.Controller.API.Entities;
-using miriDor.Exceptions;
 using miriDor.Utilities;
 
 namespace miriDor.Controller.API.Entities

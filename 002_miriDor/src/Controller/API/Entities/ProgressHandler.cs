@@ -13,7 +13,7 @@ namespace miriDor.Controller.API.Entities
     /// Tracked as a plain object that is neither weakly referenced nor kept alive, matching
     /// ProgressProvider.
     /// </summary>
-    [TrackedObject(isWeakReference: false, keepAlive: false)]
+    [TrackedObject(false, false)]
     internal class ProgressHandler : PlainObject
     {
         #region Constructors

@@ -12,7 +12,7 @@ namespace miriDor.Controller.API.Entities
     /// Tracked as a plain object that is neither weakly referenced nor kept alive. One provider
     /// contributes a single value to a ProgressHandler average.
     /// </summary>
-    [TrackedObject(isWeakReference: false, keepAlive: false)]
+    [TrackedObject(false, false)]
     internal class ProgressProvider : PlainObject, IDisposable
     {
         #region Public Events

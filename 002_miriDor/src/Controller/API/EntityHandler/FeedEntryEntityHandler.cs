@@ -1,8 +1,6 @@
 using miriDor.Controller.API.Core.Handler;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.API.StaticHandler;
-using miriDor.Controller.Core.Handler;
-using miriDor.Controller.Shared.API;
 using miriDor.Controller.API.Annotations;
 using miriDor.Model;
 using miriDor.Model.EntityCore;

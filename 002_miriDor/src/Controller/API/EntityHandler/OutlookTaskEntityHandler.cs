@@ -1,6 +1,5 @@
 using CefGlue;
 using miriDor.Controller.API.Core.Handler;
-using miriDor.Controller.Shared.API;
 using miriDor.Controller.API.Annotations;
 using miriDor.Model.Entities;
 using Ninject;

@@ -1,7 +1,6 @@
 using NPoco;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
-using miriDor.Controller.API.Validation;
 using miriDor.Model.DataProvider;
 using miriDor.Model.Entities;
 using miriDor.Settings;

@@ -1,5 +1,4 @@
 using System;
-using miriDor.Controller.Shared.API;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
 using miriDor.Controller.API.Entities;

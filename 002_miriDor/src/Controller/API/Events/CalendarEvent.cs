@@ -5,7 +5,6 @@ using DotNetOpenAuth.OAuth.ChannelElements;
 using miriDor.Controller.API.Authorizations;
 using miriDor.Model.Entities;
 using miriDor.Settings;
-using miriDor.Model.OutlookVersioning;
 
 namespace miriDor.Controller.API.Events
 {

@@ -3,11 +3,8 @@ using miriDor.Controller.API.Authorizations;
 using miriDor.Controller.API.Commands;
 using miriDor.Event.Annotations;
 using miriDor.Event.Core;
-using miriDor.Helper;
 using miriDor.Model.EntityCore;
-using miriDor.Model.DataAccessCore;
 using miriDor.Model.Entities;
-using miriDor.Model.Repositories;
 using miriDor.Settings;
 
 namespace miriDor.Controller.API.Events

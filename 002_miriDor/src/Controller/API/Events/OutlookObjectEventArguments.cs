@@ -7,12 +7,14 @@ namespace miriDor.Controller.API.Events
     /// <summary>
     /// The data carried with an Outlook object event. Namespace selects which app receives it.
     /// </summary>
-    class OutlookObjectEventArguments : IEventArguments
+    abstract class OutlookObjectEventArguments : IEventArguments
     {
         public OutlookEntity BeforeChange { get; set; }    
         public OutlookEntity ChangedObject { get; set; }
         public ChangeType ChangeType { get; set; }
         public string ExternalId { get; set; }
         public string Namespace { get; set; }
+
+        public abstract object[] GetArguments();
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using miriDor.Controller.API.Core.Annotations;
 
 namespace miriDor.Controller.API.Exceptions
 {

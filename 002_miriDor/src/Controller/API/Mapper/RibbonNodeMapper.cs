@@ -8,7 +8,6 @@ using miriDor.Controller.API.Core;
 using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.Outlook.Ribbon;
-using miriDor.Controller.Outlook.Ribbon.MsoMetadata;
 using miriDor.Model.DataProvider;
 
 namespace miriDor.Controller.API.Mapper

@@ -2,7 +2,6 @@ using Ninject;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.API.Events;
 using miriDor.Controller.API.OauthExtension;
-using miriDor.Controller.API.ServicePointService;
 using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.Network;
 using System.Net.Security;
@@ -25,7 +24,6 @@ using miriDor.Event.Core;
 using miriDor.Controller.API.StaticHandler;
 using miriDor.Utilities.Logging;
 using Newtonsoft.Json;
-using miriDor.Utilities.Logging.Trace;
 using miriDor.Model.DataProvider;
 
 namespace miriDor.Controller.API.Oauth

@@ -6,7 +6,6 @@ namespace miriDor.Controller.API.StaticHandler
     using miriDor.Controller.API.Entities;
     using miriDor.Event.Core;
 using miriDor.Controller.API.Events;
-    using miriDor.Controller.API.Core.Handler.JobHandler;
     using miriDor.Utilities.Logging;
 
     /// <summary>

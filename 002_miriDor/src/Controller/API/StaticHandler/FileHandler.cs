@@ -7,15 +7,13 @@ namespace miriDor.Controller.API.StaticHandler
     using CefGlue.Windows.Forms;
     using miriDor.Controller.API.Annotations;
     using miriDor.Controller.API.Authorizations;
+    using Authorization = miriDor.Controller.API.Authorizations.Authorization;
     using miriDor.Controller.API.Core.Handler;
     using miriDor.Controller.API.Core.Mapping;
     using miriDor.Controller.API.Entities;
     using miriDor.Controller.API.Exceptions;
     using miriDor.Event.Core;
-    using miriDor.Event.Eventing;
-    using miriDor.Event.Events;
     using miriDor.Model.DataProvider;
-    using miriDor.Model.DataProvider.Repository;
     using miriDor.Model.Entities;
     using miriDor.Settings;
     using miriDor.Utilities;

@@ -10,8 +10,6 @@ namespace miriDor.Controller.API.StaticHandler
     using miriDor.Controller.API.Exceptions;
     using miriDor.Controller.Outlook;
     using miriDor.Event.Core;
-    using miriDor.Event.Eventing;
-    using miriDor.Event.Events;
     using miriDor.Model.Entities;
     using miriDor.Settings;
     using miriDor.Utilities;

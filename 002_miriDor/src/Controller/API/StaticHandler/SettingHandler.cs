@@ -5,8 +5,6 @@ using miriDor.Controller.API.Apps;
 using miriDor.Controller.API.Authorizations;
 using miriDor.Controller.API.Core.Handler;
 using miriDor.Controller.API.Core.Mapping;
-using miriDor.Controller.UI;
-using miriDor.Controller.UI.Ribbons;
 using miriDor.Model;
 using miriDor.Model.Entities;
 using miriDor.Settings;

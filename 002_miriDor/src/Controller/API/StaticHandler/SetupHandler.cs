@@ -6,7 +6,6 @@ using miriDor.Controller.API.Core.Handler;
 using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.Outlook;
-using miriDor.EntityManager;
 using miriDor.Model;
 using miriDor.Model.Entities;
 using miriDor.Settings;

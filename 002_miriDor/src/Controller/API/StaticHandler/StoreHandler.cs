@@ -5,7 +5,6 @@ using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
 using miriDor.Controller.API.Core.Mapping;
 using miriDor.Controller.API.Entities;
-using miriDor.Factories;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
 

@@ -5,7 +5,6 @@ using System.Xml;
 using Newtonsoft.Json;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
-using miriDor.RealtimeData.Model.Entities;
 using System.Linq;
 using System;
 using miriDor.Settings;

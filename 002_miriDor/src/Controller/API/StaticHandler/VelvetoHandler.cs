@@ -7,7 +7,6 @@ using miriDor.Action;
 using miriDor.Action.Trigger;
 using miriDor.Action.ActionCore;
 using miriDor.Action.Actions;
-using miriDor.Apps;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Apps;
 using miriDor.Controller.API.Core.Handler;
@@ -16,7 +15,6 @@ using miriDor.Controller.API.Entities;
 using miriDor.Controller.API.Oauth;
 using miriDor.Controller.API.Core;
 using miriDor.Controller.API.Exceptions;
-using miriDor.Controller.Apps;
 using miriDor.Controller.ApplicationState;
 using miriDor.Controller.RestServices;
 using miriDor.Event;
@@ -24,12 +22,10 @@ using miriDor.Event.Core;
 using miriDor.Model.Entities;
 using miriDor.Settings;
 using miriDor.Utilities;
-using miriDor.Utilities.Javascript;
 using miriDor.Utilities.Logging;
 using miriDor.View.OutlookIntegration;
 using System.Net;
 using System.IO;
-using miriDor.Scheduler;
 using miriDor.View.Notification;
 
 namespace miriDor.Controller.API.StaticHandler

@@ -7,6 +7,7 @@ using System.Threading;
 using miriDor.Controller.Network;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Authorizations;
+using Authorization = miriDor.Controller.API.Authorizations.Authorization;
 using miriDor.Controller.API.Core;
 using miriDor.Controller.API.Core.Handler;
 using miriDor.View;

@@ -1,6 +1,4 @@
 using System;
-using miriDor.Controller.API.Mail;
-using miriDor.Model.Entities.Outlook;
 using miriDor.Model.Entities;
 using miriDor.Model.DataProvider;
 

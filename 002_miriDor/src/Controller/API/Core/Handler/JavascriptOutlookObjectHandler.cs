@@ -12,9 +12,7 @@ using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Apps;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.API.Exceptions;
-using miriDor.Controller.API.Extensions;
 using miriDor.Controller.Outlook;
-using miriDor.Controller.Wrapper;
 using miriDor.Model.Entities;
 using miriDor.Model.EntityCore;
 using miriDor.Settings;
@@ -59,7 +57,7 @@ namespace miriDor.Controller.API.Core.Handler
         }
 
         #region JavascriptMethods
-        [JavascriptMethod(Name = "attach", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("attach", MethodExecution.Synchronized)]
         public void Attach(String externalData)
         {
             // Assumes the calling object is an OutlookEntity; any other type makes item null and
@@ -124,7 +122,7 @@ namespace miriDor.Controller.API.Core.Handler
             }
         }
 
-        [JavascriptMethod(Name = "showMessageBox", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("showMessageBox", MethodExecution.Synchronized)]
         public void ShowMessageBox(String text)
         {
             OutlookEntity item = CallingObject as OutlookEntity;
@@ -145,7 +143,7 @@ namespace miriDor.Controller.API.Core.Handler
             System.Windows.Forms.MessageBox.Show(insp.GetWin32Window(), text);
         }
 
-        [JavascriptMethod(Name = "showLoader", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("showLoader", MethodExecution.Synchronized)]
         public ProgressHandler ShowLoader(ProgressProvider[] providers = null)
         {
             // providers = null if js loader will be used
@@ -284,7 +282,7 @@ namespace miriDor.Controller.API.Core.Handler
             return null;
         }
 
-        [JavascriptMethod(Name = "completeLoader", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("completeLoader", MethodExecution.Synchronized)]
         public void CompleteLoader()
         {
             OutlookEntity item = CallingObject as OutlookEntity;
@@ -309,7 +307,7 @@ namespace miriDor.Controller.API.Core.Handler
             insp.ProgressHandler.Complete();
         }
 
-        [JavascriptMethod(Name = "onClose", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("onClose", MethodExecution.Synchronized)]
         public void OnClose(CefV8Value handler)
         {
             OutlookEntity item = CallingObject as OutlookEntity;
@@ -332,7 +330,7 @@ namespace miriDor.Controller.API.Core.Handler
             insp.OnClose += this.inspector_OnDeactivate;
         }
 
-        [JavascriptMethod(Name = "send", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("send", MethodExecution.Synchronized)]
         public void SendMail()
         {
             T obj = GetCallerObject();
@@ -350,7 +348,7 @@ namespace miriDor.Controller.API.Core.Handler
             ComUtil.FinalReleaseObject(item);
         }
 
-        [JavascriptMethod(Name= "insertHtml", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("insertHtml", MethodExecution.Synchronized)]
         public void InsertHtml(String html)
         {
             var obj = GetCallerObject();
@@ -395,7 +393,7 @@ namespace miriDor.Controller.API.Core.Handler
             ComUtil.FinalReleaseObjects(m, session);
         }
 
-        [JavascriptMethod(Name = "removeAttachments", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("removeAttachments", MethodExecution.Synchronized)]
         public void RemoveAttachments()
         {
             var obj = GetCallerObject();
@@ -451,7 +449,7 @@ namespace miriDor.Controller.API.Core.Handler
             }
         }
 
-        [JavascriptMethod(Name = "getSelection", Execution = MethodExecution.Synchronized)]
+        [JavascriptMethod("getSelection", MethodExecution.Synchronized)]
         public String GetSelection(TextFormat format)
         {
             var obj = GetCallerObject();
