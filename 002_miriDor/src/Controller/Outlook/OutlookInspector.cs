@@ -48,6 +48,39 @@ namespace miriDor.Controller.Outlook
 
         private IEventPublisher eventPublisher;
 
+        public OutlookInspector(string id, Microsoft.Office.Interop.Outlook.Inspector inspector, IEventPublisher publisher)
+        {
+            InspectorId = id;
+            InspectorInstance = inspector;
+            eventPublisher = publisher;
+            ((InspectorEvents_10_Event)inspector).Close += Inspector_Close;
+        }
+
+        public OutlookInspector(string id, Microsoft.Office.Interop.Outlook.Explorer explorer, IEventPublisher publisher)
+        {
+            InspectorId = id;
+            ExplorerInstance = explorer;
+            eventPublisher = publisher;
+            ((ExplorerEvents_10_Event)explorer).InlineResponseClose += Inspector_Close;
+        }
+
+        /// <summary>
+        /// The window or inline response closed: unhooks from it, tells the owner (OnClose) and the
+        /// apps (InspectorClose event with the inspector id).
+        /// </summary>
+        private void Inspector_Close()
+        {
+            if (InspectorInstance != null)
+                ((InspectorEvents_10_Event)InspectorInstance).Close -= Inspector_Close;
+            else
+                ((ExplorerEvents_10_Event)ExplorerInstance).InlineResponseClose -= Inspector_Close;
+
+            if (OnClose != null)
+                OnClose(this, EventArgs.Empty);
+
+            eventPublisher.RaiseEvent(new InspectorCloseEvent() { EventArguments = new SimpleEventArguments() { Arguments = new object[] { InspectorId } } });
+        }
+
         /// <summary>
         /// Gets the Subject field handle.
         /// </summary>

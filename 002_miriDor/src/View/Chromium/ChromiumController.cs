@@ -593,7 +593,7 @@ namespace miriDor.View.Chromium
 
                 // Both searches share a single 10 second budget measured from startTicks, not 10
                 // seconds each.
-                while ((mainWindow = OutlookStartupHandler.FindOutlookMainWindow()) == IntPtr.Zero)
+                while ((mainWindow = OutlookIntegration.NavigationControl.FindOutlookMainWindow()) == IntPtr.Zero)
                 {
                     if (DateTime.Now.Ticks - startTicks >= MAX_PROCESSING)
                         break;

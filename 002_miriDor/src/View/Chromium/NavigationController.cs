@@ -9,7 +9,6 @@ using NameSpace = Microsoft.Office.Interop.Outlook.NameSpace;
 
 namespace miriDor.View.Chromium
 {
-    internal delegate void NavigationHandler(bool toggleView);
     /// <summary>
     /// Connects the Outlook explorer to the navigation control and tracks whether the add-in's view
     /// is the one showing.
@@ -94,8 +93,9 @@ namespace miriDor.View.Chromium
 
         public void Initialize(bool dbExists = true)
         {
-            // Assigns the read-only MainExplorer property, which has no setter.
-            MainExplorer = outlookApplication.ActiveExplorer();
+            // Backs the read-only MainExplorer property; its folder switches drive NavigationTriggered.
+            _mainExplorer = outlookApplication.ActiveExplorer();
+            _mainExplorer.BeforeFolderSwitch += _mainExplorer_BeforeFolderSwitch;
             Store store = outlookApplication.Session.DefaultStore;
             TargetFolder = OutlookInbox.FindVelvetoFolder(store);
 

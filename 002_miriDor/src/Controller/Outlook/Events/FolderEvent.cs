@@ -17,7 +17,7 @@ namespace miriDor.Controller.Outlook.Events
         {
             // One data context serves the whole event and is disposed even when a handler throws;
             // event types other than these three do nothing.
-            using (var dataCtx = Model.DataProvider.DataProvider.CreateDataContext(false, "velveto"))
+            using (var dataCtx = DataProvider.CreateDataContext(false, "velveto"))
             {
                 if (EventType == OutlookEventType.Create)
                 {
@@ -207,7 +207,7 @@ namespace miriDor.Controller.Outlook.Events
                 return;
             }
 
-            using (var dataCtx = Model.DataProvider.DataProvider.CreateDataContext(false, "velveto"))
+            using (var dataCtx = DataProvider.CreateDataContext(false, "velveto"))
             {
 				List<Folder> existingFolders = dataCtx.Fetch<Folder>(f => f.entryId == this.EntryId && f.storeId == this.StoreEntryId);
 

@@ -15,10 +15,11 @@ using miriDor.Model.EntityCore;
 using miriDor.Settings;
 using miriDor.Utilities;
 using miriDor.Utilities.Logging;
-using Entities = miriDor.Model.Entities;
 
 namespace miriDor.Controller.Outlook.Indexing
 {
+    using Entities = miriDor.Model.Entities;
+
     /// <summary>
     /// A worker action which (during idle phases) indexes task folders.
     /// </summary>
