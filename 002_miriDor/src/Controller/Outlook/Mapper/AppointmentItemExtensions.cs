@@ -47,7 +47,7 @@ namespace miriDor.Controller.Outlook.Mapper
             yaCalendarItem.inspectorId = inspectorKey;
             yaCalendarItem.location = outlookItem.Location;
             yaCalendarItem.categoriesList = outlookItem.Categories;
-            yaCalendarItem.attendees = outlookItem.GetRecipients();
+            yaCalendarItem.attendees = RDOMailItemExtensions.GetRecipients(outlookItem);
             yaCalendarItem.attachments = inspectorKey.GetAttachments(outlookItem);
             
             // The record's importance enum sits one above the Outlook value: Outlook 0, 1, 2

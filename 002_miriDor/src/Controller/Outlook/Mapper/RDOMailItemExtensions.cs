@@ -148,7 +148,7 @@ namespace miriDor.Controller.Outlook.Mapper
         /// The mail is dynamic so that this overload can be called with any Outlook item that
         /// exposes Attachments; each entry is still cast to the Outlook Attachment type.
         /// </summary>
-        public static EmailAttachment[] GetAttachments(string inspKey, dynamic mail)
+        public static EmailAttachment[] GetAttachments(this string inspKey, dynamic mail)
         {
             var outlookAttachments = mail.Attachments;
             // The array is sized from Count once, so the loop expects the collection not to change
@@ -179,7 +179,7 @@ namespace miriDor.Controller.Outlook.Mapper
         /// Every attachment is given the mail's own EntryID and store ID, so the store property is
         /// read again for each attachment in the loop.
         /// </summary>
-        public static EmailAttachment[] GetAttachments(IRDOMail mail)
+        public static EmailAttachment[] GetAttachments(this IRDOMail mail)
         {
             var outlookAttachments = mail.Attachments;
             var attachments = new EmailAttachment[outlookAttachments.Count];
