@@ -273,7 +273,7 @@ namespace miriDor.Model.DataProvider
         /// <summary>
         /// The returned Transaction is an NPoco type.
         /// </summary>
-        Transaction BeginTransaction();
+        ITransaction BeginTransaction();
 
         #endregion
     }

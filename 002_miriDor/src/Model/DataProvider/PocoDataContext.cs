@@ -61,9 +61,29 @@ namespace miriDor.Model.DataProvider
 
         public List<T> Fetch<T>(Expression<Func<T, bool>> propertyExpr) where T : Entity
         {
-            var entities = database.FetchWhere(propertyExpr);
+            var entities = database.Query<T>().Where(propertyExpr).ToList();
             FillContext<T>(entities);
             return entities;
+        }
+
+        public List<T> Fetch<T>(SearchParameter[] selectionParameters) where T : Entity
+        {
+            // Each parameter is one condition "column = value"; the key must name a column of T,
+            // the value is passed as SQL parameter.
+            var columns = typeof(T).GetProperties().Where(p => p.GetCustomAttributes(typeof(ColumnAttribute), true).Length > 0)
+                                                   .Select(p => Entity.GetColumnName(p)).ToList();
+            var sql = SelectAllClause;
+            var args = new List<object>();
+            foreach (var parameter in selectionParameters ?? new SearchParameter[0])
+            {
+                if (!columns.Contains(parameter.Key))
+                {
+                    throw new ArgumentException("Search key " + parameter.Key + " is no column of " + typeof(T).Name);
+                }
+                sql += " AND " + parameter.Key + " = @" + args.Count;
+                args.Add(parameter.Value);
+            }
+            return Fetch<T>(sql, args.ToArray());
         }
 
         public List<T> Fetch<T>() where T : Entity
@@ -420,7 +440,7 @@ namespace miriDor.Model.DataProvider
             database.Execute("DELETE FROM " + tableName);
         }
 
-        public Transaction BeginTransaction()
+        public ITransaction BeginTransaction()
         {
             return database.GetTransaction();
         }
@@ -539,7 +559,7 @@ namespace miriDor.Model.DataProvider
             {
                 return EntityPrimaryKeyTypes[type];
             }
-            var pocoData = PocoData.ForType(type, database.PocoDataFactory);
+            var pocoData = database.PocoDataFactory.ForType(type);
             // The key is the comma-separated PrimaryKey attribute text;
             // "appNamespace,serviceName,scope" yields three properties.
             var primaryKeyFields = pocoData.TableInfo.PrimaryKey.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);

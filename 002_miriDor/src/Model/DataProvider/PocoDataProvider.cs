@@ -23,7 +23,7 @@ namespace miriDor.Model.DataProvider
 
         public IDataContext CreateDataContext(bool noEvents = false, string appNamespace = "velveto")
         {
-            Database db = new Database(connectionProvider.GetConnectionName(), connectionProvider.GetProviderName());
+            Database db = new Database(connectionProvider.GetConnectionName(), DatabaseType.SQLite, System.Data.Common.DbProviderFactories.GetFactory(connectionProvider.GetProviderName()));
             dbFactory.Build(db);
             return new PocoDataContext(db, EventPublisher) { SkipApiEventHandler = noEvents, AppNamespace = appNamespace };
         }

@@ -7,7 +7,7 @@ using CefGlue;
 
 namespace miriDor.Controller.API.EntityHandler
 {
-    class RequireContainerEntityHandler : JavascriptObjectHandler<RequireContainer>
+    class RequireContainerEntityHandler : JavascriptObjectHandler<RequireContainer>, INativeHandler
     {
         #region Public Methods
 

@@ -54,7 +54,7 @@ namespace miriDor.Controller.API.EntityHandler
             // earlier keys are already applied when a later key throws.
             foreach(string attributeKey in updatedNode.Attributes.Keys)
             {
-                if (!node.NodeMetadata.SupportsAttribute(attributeKey))
+                if (!node.NodeMetadata.SupportsAttribute(attributeKey, ""))
                     throw new Exception("Updated ribbon "+ribbonItemId+" does not support attribute "+attributeKey);
                 if (!node.NodeMetadata.SupportsAttributeUpdate(attributeKey))
                     throw new Exception("Updated ribbon "+ribbonItemId+" does not support updates for attribute "+attributeKey);

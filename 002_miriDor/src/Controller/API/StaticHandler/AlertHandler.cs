@@ -22,6 +22,7 @@ using miriDor.Controller.API.Events;
         /// an instance.
         /// </summary>
         private static IEventPublisher eventPublisher { get; set; }
+        [Ninject.Inject]
         public void SetEventPublisher(IEventPublisher publisher)
         {
             eventPublisher = publisher;

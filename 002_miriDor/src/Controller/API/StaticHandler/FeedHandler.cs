@@ -192,7 +192,7 @@ namespace miriDor.Controller.API.StaticHandler
                             {
                                 // Custom actions are tagged with the entry's app so they are
                                 // dispatched back to that app.
-                                foreach (Model.Core.CustomAction act in feed.properties.customActions)
+                                foreach (CustomAction act in feed.properties.customActions)
                                 {
                                     act.appNamespace = feed.appNamespace;
                                 }

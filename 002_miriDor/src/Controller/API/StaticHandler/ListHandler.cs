@@ -37,7 +37,7 @@ namespace miriDor.Controller.API.StaticHandler
             contactList.listName = listName;
 
             // Insert returns the new key as an object; it is parsed back to an int for the fetch.
-            int primaryKey = int.Parse(DataContext.Insert(contactList).ToString());
+            int primaryKey = ((ContactList)DataContext.Insert(contactList)).listId;
 
             var result = DataContext.Fetch<ContactList>(l => l.listId == primaryKey).ToArray();
 

@@ -66,7 +66,7 @@ namespace miriDor.Controller.API.StaticHandler
             }
 
             post.parentPostId = parentPostId;
-            string primaryKey = this.DataContext.Insert(post).ToString();
+            string primaryKey = ((Post)this.DataContext.Insert(post)).postId;
 
             Post[] inserted = this.DataContext.Fetch<Post>(p => p.postId == primaryKey).ToArray();
             if (inserted.Length <= 0)

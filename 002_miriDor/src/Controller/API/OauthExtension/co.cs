@@ -1,0 +1,16 @@
+namespace miriDor.Controller.API.OauthExtension
+{
+    /// <summary>
+    /// Container of a single value sent as JSON body to the velveto server, e.g. the refresh
+    /// token: {"value": "..."}.
+    /// </summary>
+    internal class co<T>
+    {
+        public T value { get; set; }
+
+        public co(T value)
+        {
+            this.value = value;
+        }
+    }
+}
