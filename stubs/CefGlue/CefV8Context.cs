@@ -4,7 +4,6 @@
 // the current context.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Jint;
 using Jint.Native;
 using Jint.Native.Object;

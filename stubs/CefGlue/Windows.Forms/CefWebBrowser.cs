@@ -10,7 +10,6 @@ namespace CefGlue.Windows.Forms
 {
     public class CefWebBrowser : Control
     {
-        private readonly CefBrowserSettings settings;
         private string startUrl;
         private CefBrowser browser;
 
@@ -19,7 +18,6 @@ namespace CefGlue.Windows.Forms
 
         public CefWebBrowser(CefBrowserSettings settings, string startUrl)
         {
-            this.settings = settings;
             this.startUrl = startUrl;
         }
 
