@@ -9,12 +9,12 @@ namespace miriDor.Utilities
     /// Static helpers that read email addresses from Outlook and Redemption objects, and dump an
     /// object's stored fields to the log for debugging.
     /// </summary>
-    class MapiUtil
+    static class MapiUtil
     {
         /// <summary>
         /// Determines wheter the access to an outlook object was not possible due to missing MAPI
         /// </summary>
-        public static bool IsMapiNotFound(object o)
+        public static bool IsMapiNotFound(this object o)
         {
             // A null result counts as "not found", so callers can pass the raw value of a property
             // read straight in.

@@ -64,7 +64,7 @@ namespace miriDor.Utilities
         /// Turns a binary MAPI value (byte[] or a COM array of bytes) into its upper-case hex
         /// string, the form entry ids have. A string is returned as it is, null stays null.
         /// </summary>
-        public static string ObjectArrayToString(object value)
+        public static string ObjectArrayToString(this object value)
         {
             if (value == null)
                 return null;

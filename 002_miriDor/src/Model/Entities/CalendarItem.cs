@@ -110,16 +110,17 @@ namespace miriDor.Model.Entities
             if (!(obj is CalendarItem))
                 throw new ArgumentException("obj must be of type Appointment");
 
-            CompareObjects objectComparer = new CompareObjects();
+            CompareLogic objectComparer = new CompareLogic();
             // Body and dates are marked NoCompare and are checked separately below, because each
             // needs its own normalisation.
-            objectComparer.AttributesToIgnore.Add(typeof(IgnoreAttribute));
-            objectComparer.AttributesToIgnore.Add(typeof(EntityCore.NoCompareAttribute));
-            bool isEqual = objectComparer.Compare(this, obj);
+            objectComparer.Config.AttributesToIgnore.Add(typeof(IgnoreAttribute));
+            objectComparer.Config.AttributesToIgnore.Add(typeof(EntityCore.NoCompareAttribute));
+            ComparisonResult comparison = objectComparer.Compare(this, obj);
+            bool isEqual = comparison.AreEqual;
             string diff = null;
             if (!isEqual)
             {
-                diff = objectComparer.DifferencesString;
+                diff = comparison.DifferencesString;
             }
             if (isEqual)
             {
@@ -192,10 +193,11 @@ namespace miriDor.Model.Entities
             if (!(obj is CalendarItem))
                 throw new ArgumentException("obj must be of type Appointment");
 
-            CompareObjects objectComparer = new CompareObjects();
-            objectComparer.AttributesToIgnore.Add(typeof(IgnoreAttribute));
-            objectComparer.AttributesToIgnore.Add(typeof(EntityCore.NoCompareAttribute));
-            bool isEqual = objectComparer.Compare(this, obj);
+            CompareLogic objectComparer = new CompareLogic();
+            objectComparer.Config.AttributesToIgnore.Add(typeof(IgnoreAttribute));
+            objectComparer.Config.AttributesToIgnore.Add(typeof(EntityCore.NoCompareAttribute));
+            ComparisonResult comparison = objectComparer.Compare(this, obj);
+            bool isEqual = comparison.AreEqual;
             if (isEqual)
             {
                 if ((obj as CalendarItem).body == null && this.body == null)

@@ -71,11 +71,12 @@ namespace miriDor.Model.Entities
             if (!(obj is Folder))
                 throw new ArgumentException("obj must be of type Folder");
             // A new comparer on each call, so the ignore lists do not build up across calls.
-            CompareObjects comp = new CompareObjects();
-            comp.AttributesToIgnore.Add(typeof(IgnoreAttribute));
-            comp.AttributesToIgnore.Add(typeof(NoCompareAttribute));
+            CompareLogic comp = new CompareLogic();
+            comp.Config.AttributesToIgnore.Add(typeof(IgnoreAttribute));
+            comp.Config.AttributesToIgnore.Add(typeof(NoCompareAttribute));
             
-            bool result = comp.Compare(this, obj);
+            ComparisonResult comparison = comp.Compare(this, obj);
+            bool result = comparison.AreEqual;
             return result;
         }
     }

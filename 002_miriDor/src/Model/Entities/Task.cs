@@ -113,16 +113,17 @@ namespace miriDor.Model.Entities
                 throw new ArgumentException("obj must be of type Task");
             }
 
-            CompareObjects compareObj = new CompareObjects();
-            compareObj.AttributesToIgnore.Add(typeof(IgnoreAttribute));
-            compareObj.AttributesToIgnore.Add(typeof(NoCompareAttribute));
+            CompareLogic compareObj = new CompareLogic();
+            compareObj.Config.AttributesToIgnore.Add(typeof(IgnoreAttribute));
+            compareObj.Config.AttributesToIgnore.Add(typeof(NoCompareAttribute));
 
-            bool retVal = compareObj.Compare(this, obj);
+            ComparisonResult comparison = compareObj.Compare(this, obj);
+            bool retVal = comparison.AreEqual;
             string diffs = null;
 
             if (retVal == false)
             {
-                diffs = compareObj.DifferencesString;
+                diffs = comparison.DifferencesString;
             }
 
             if (retVal == true) 
@@ -165,11 +166,12 @@ namespace miriDor.Model.Entities
             }
             Task c = (Task)obj;
 
-            CompareObjects compareObj = new CompareObjects();
-            compareObj.AttributesToIgnore.Add(typeof(IgnoreAttribute));
-            compareObj.AttributesToIgnore.Add(typeof(NoCompareAttribute));
+            CompareLogic compareObj = new CompareLogic();
+            compareObj.Config.AttributesToIgnore.Add(typeof(IgnoreAttribute));
+            compareObj.Config.AttributesToIgnore.Add(typeof(NoCompareAttribute));
 
-            bool retVal = compareObj.Compare(this, obj);
+            ComparisonResult comparison = compareObj.Compare(this, obj);
+            bool retVal = comparison.AreEqual;
 
             if (retVal == true)
             {

@@ -68,7 +68,7 @@ namespace miriDor.Controller.API.StaticHandler
             string title = notification.title;
             string text = notification.text;
 
-            GetDispatcher().BeginInvoke(new Action(() =>
+            GetDispatcher().BeginInvoke(new System.Action(() =>
             {
                 try
                 {
