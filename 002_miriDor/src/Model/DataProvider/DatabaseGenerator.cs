@@ -265,7 +265,17 @@ namespace miriDor.Model.DataProvider
         {
             Dictionary<string, List<Type>> dict = new Dictionary<string, List<Type>>();
 
-            var query = Assembly.GetExecutingAssembly().GetTypes().Where(t => (t.IsClass) && (t.Namespace == ns));
+            Type[] types;
+            try
+            {
+                types = Assembly.GetExecutingAssembly().GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                // Types built on WPF cannot be loaded where WPF is missing; the entities still can.
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            var query = types.Where(t => (t.IsClass) && (t.Namespace == ns));
 
             foreach (Type type in query)
             {

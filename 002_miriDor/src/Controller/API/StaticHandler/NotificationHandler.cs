@@ -30,8 +30,6 @@ namespace miriDor.Controller.API.StaticHandler
         /// </summary>
         private static Dispatcher notificationDispatcher;
 
-        private NotificationManager notificationManager = new NotificationManager();
-
         /// <summary>
         /// Shows a notification. The image is a file of the calling app (imagePath), else the round
         /// avatar of the app's contact (contactId), else the velveto logo.
@@ -72,13 +70,7 @@ namespace miriDor.Controller.API.StaticHandler
             {
                 try
                 {
-                    var window = new NotificationWindow(title, text, imagePath, imagePath == null);
-                    window.Caller = eventParam;
-                    if (click != null)
-                    {
-                        window.OnNotificationClick += (sender, caller) => click.Execute(caller);
-                    }
-                    notificationManager.Add(window);
+                    Popups.Show(title, text, imagePath, eventParam, click);
                 }
                 catch (Exception ex)
                 {
@@ -109,6 +101,26 @@ namespace miriDor.Controller.API.StaticHandler
                     }
                 }
                 return notificationDispatcher;
+            }
+        }
+
+        /// <summary>
+        /// The WPF part, kept apart so the handler itself loads where WPF is missing (the error
+        /// then only reaches the log). Runs on the notification thread only.
+        /// </summary>
+        private static class Popups
+        {
+            private static NotificationManager notificationManager = new NotificationManager();
+
+            public static void Show(string title, string text, string imagePath, object eventParam, IJavascriptExecutable click)
+            {
+                var window = new NotificationWindow(title, text, imagePath, imagePath == null);
+                window.Caller = eventParam;
+                if (click != null)
+                {
+                    window.OnNotificationClick += (sender, caller) => click.Execute(caller);
+                }
+                notificationManager.Add(window);
             }
         }
     }
