@@ -433,7 +433,7 @@ namespace miriDor.View.OutlookIntegration
             // Later calls, such as from ShowInternal, only refresh the stored handles.
             if (subclassedScrollPanel == null)
             {
-                IObservable<System.Reactive.EventPattern<EventArgs>> throttledChanged = Observable.FromEventPattern(
+                IObservable<System.Reactive.EventPattern<EventArgs>> throttledChanged = Observable.FromEventPattern<EventHandler, EventArgs>(
                 ev => this.AdjustNavigationControl += ev,
                 ev => this.AdjustNavigationControl -= ev);
 
