@@ -38,6 +38,7 @@ namespace OutlookHost
             if (line == null)
                 addin.Execute("quit");
 
+            int code = 0;
             try
             {
                 AppDomain.Unload(domain);
@@ -45,9 +46,11 @@ namespace OutlookHost
             catch (Exception ex)
             {
                 Console.WriteLine("The add-in's AppDomain did not unload: " + ex.Message);
-                return 1;
+                code = 1;
             }
-            return 0;
+            // like Outlook's process, this one ends with its window, whatever threads the add-in left
+            Environment.Exit(code);
+            return code;
         }
     }
 }

@@ -605,13 +605,21 @@ namespace Redemption
             set { SetLocal(dueTag, value); }
         }
 
+        /// <summary>As in Outlook, completing a task makes it 100 % done and completed today (unless a date is set).</summary>
         public rdoTaskStatus Status
         {
             get { return (rdoTaskStatus)Int(statusTag); }
             set
             {
+                bool complete = value == rdoTaskStatus.olTaskComplete;
                 SetProp(statusTag, (int)value);
-                SetProp(completeTag, value == rdoTaskStatus.olTaskComplete);
+                SetProp(completeTag, complete);
+                if (complete)
+                {
+                    PercentComplete = 100;
+                    if (GetProp(completedTag) == null)
+                        DateCompleted = DateTime.Now.Date;
+                }
             }
         }
 
@@ -621,7 +629,7 @@ namespace Redemption
             set { SetProp(percentTag, value); }
         }
 
-        /// <summary>Setting it marks the task complete (100 %, completed now) or not started.</summary>
+        /// <summary>Setting it marks the task complete (see Status) or not started (0 %, no completion date).</summary>
         public bool Complete
         {
             get { return Bool(completeTag); }
@@ -630,8 +638,11 @@ namespace Redemption
                 if (value == Complete)
                     return;
                 Status = value ? rdoTaskStatus.olTaskComplete : rdoTaskStatus.olTaskNotStarted;
-                PercentComplete = value ? 100 : 0;
-                DateCompleted = value ? DateTime.Now.Date : None;
+                if (!value)
+                {
+                    PercentComplete = 0;
+                    DateCompleted = None;
+                }
             }
         }
 
