@@ -42,15 +42,18 @@ namespace OutlookHost
                 try
                 {
                     Window = new MainWindow(this);
-                    Window.HandleCreated += (s, e) => ready.Set();
-                    System.Windows.Forms.Application.Run(Window);
-                    return;
                 }
                 catch (Exception ex)
                 {
                     // no display: Outlook runs without its window, the commands still work
                     Console.WriteLine("No window (" + ex.GetBaseException().Message + "); run under xvfb-run to get one.");
                     Window = null;
+                }
+                if (Window != null)
+                {
+                    Window.HandleCreated += (s, e) => ready.Set();
+                    System.Windows.Forms.Application.Run(Window);
+                    return;
                 }
                 ready.Set();
                 foreach (var action in queue.GetConsumingEnumerable())
@@ -86,7 +89,7 @@ namespace OutlookHost
                 {
                     action();
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     ex = Unwrap(ex);
                     // a wrong command or an item / folder not found: the message says it all
