@@ -60,7 +60,7 @@ namespace miriDor.Modules
             Bind<Condition>().To<ConditionExchangeConnected>().InSingletonScope();
             Bind<Condition>().To<ConditionInternetConnected>().InSingletonScope();
             Bind<TriggerManager>().ToSelf().InSingletonScope();
-            Bind<IActionManager>().To<ActionManager>().InSingletonScope();
+            Bind<IActionManager, ActionManager>().To<ActionManager>().InSingletonScope();
             Bind<UserParameters>().ToSelf().InSingletonScope();
             Bind<IEventPublisher>().To<EventPublisher>().InSingletonScope();
 
@@ -134,6 +134,7 @@ namespace miriDor.Modules
             Bind<OutlookStoreEventProvider>().ToSelf().InSingletonScope();
             Bind<OutlookEventFactory>().ToSelf();
             Bind<OutlookEventQueueFactory>().ToSelf();
+            Bind<OutlookIndexerJobQueue>().ToSelf().InSingletonScope();
             // Both types map to one binding, so IOutlookEventScheduler and OutlookEventScheduler
             // resolve to the same singleton.
             Bind<IOutlookEventScheduler, OutlookEventScheduler>().To<OutlookEventScheduler>().InSingletonScope(); ;

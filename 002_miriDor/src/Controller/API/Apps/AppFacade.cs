@@ -306,7 +306,9 @@ namespace miriDor.Controller.API.Apps
                 {
                     try
                     {
-                        InstallApp(xml);
+                        App app = InstallApp(xml);
+                        AuthorizeApp(app.appNamespace);
+                        ActivateApp(app.appNamespace);
                     }
                     catch (Exception e)
                     {
