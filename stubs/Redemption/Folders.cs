@@ -57,11 +57,6 @@ namespace Redemption
             }
         }
 
-        public object MAPIOBJECT
-        {
-            get { return F; }
-        }
-
         public string EntryID
         {
             get { return F.EntryId; }
@@ -75,7 +70,6 @@ namespace Redemption
         public string Name
         {
             get { return Str(Tags.PR_DISPLAY_NAME); }
-            set { SetProp(Tags.PR_DISPLAY_NAME, value); }
         }
 
         /// <summary>An rdoItemType value.</summary>
@@ -103,11 +97,6 @@ namespace Redemption
         public RDOStore Store
         {
             get { return new RDOStore(S, F.Store); }
-        }
-
-        public RDOFolder Parent
-        {
-            get { return F.Parent == null ? null : new RDOFolder(S, F.Parent); }
         }
 
         /// <summary>Folder properties are written at once; Save reports the change (OnFolderModified).</summary>
@@ -177,13 +166,12 @@ namespace Redemption
 
     public delegate void IRDOItemsEvents_ItemAddEventHandler(RDOMail Item);
     public delegate void IRDOItemsEvents_ItemChangeEventHandler(RDOMail Item);
-    public delegate void IRDOItemsEvents_ItemRemoveEventHandler();
     public delegate void IRDOItemsEvents_CollectionModifiedEventHandler();
 
     /// <summary>
     /// 1-based messages (or hidden messages) of a folder. Events: ItemAdd (saved into or moved into the
-    /// folder), ItemChange (saved again), ItemRemove and CollectionModified (deleted or moved out: the
-    /// removed item can no longer be handed over, the collection has to be read again).
+    /// folder), ItemChange (saved again), CollectionModified (an item deleted or moved out: it can no
+    /// longer be handed over, the collection has to be read again).
     /// </summary>
     public class RDOItems : IEnumerable
     {
@@ -308,7 +296,6 @@ namespace Redemption
 
         IRDOItemsEvents_ItemAddEventHandler itemAdd;
         IRDOItemsEvents_ItemChangeEventHandler itemChange;
-        IRDOItemsEvents_ItemRemoveEventHandler itemRemove;
         IRDOItemsEvents_CollectionModifiedEventHandler collectionModified;
         bool hooked;
 
@@ -323,7 +310,6 @@ namespace Redemption
 
         public event IRDOItemsEvents_ItemAddEventHandler ItemAdd { add { itemAdd += value; Hook(); } remove { itemAdd -= value; } }
         public event IRDOItemsEvents_ItemChangeEventHandler ItemChange { add { itemChange += value; Hook(); } remove { itemChange -= value; } }
-        public event IRDOItemsEvents_ItemRemoveEventHandler ItemRemove { add { itemRemove += value; Hook(); } remove { itemRemove -= value; } }
         public event IRDOItemsEvents_CollectionModifiedEventHandler CollectionModified { add { collectionModified += value; Hook(); } remove { collectionModified -= value; } }
 
         void OnChange(Change c)
@@ -351,10 +337,7 @@ namespace Redemption
                     break;
             }
             if (left)
-            {
-                itemRemove?.Invoke();
                 collectionModified?.Invoke();
-            }
         }
     }
 }

@@ -85,7 +85,7 @@ namespace Redemption
     }
 
     /// <summary>1-based list of property tags.</summary>
-    public class PropList : IEnumerable
+    public class PropList
     {
         readonly List<int> tags;
 
@@ -102,11 +102,6 @@ namespace Redemption
         public int this[int Index]
         {
             get { return tags[Index - 1]; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return tags.GetEnumerator();
         }
     }
 
@@ -286,16 +281,6 @@ namespace Redemption
             set { SetLocal(Tags.PR_CLIENT_SUBMIT_TIME, value); }
         }
 
-        public DateTime CreationTime
-        {
-            get { return Local(Tags.PR_CREATION_TIME); }
-        }
-
-        public DateTime LastModificationTime
-        {
-            get { return Local(Tags.PR_LAST_MODIFICATION_TIME); }
-        }
-
         static readonly int reminderSetTag = Tags.Named(Tags.PSETID_Common, 0x8503, Tags.PT_BOOLEAN);
         static readonly int reminderTimeTag = Tags.Named(Tags.PSETID_Common, 0x8502, Tags.PT_SYSTIME);
         static readonly int keywordsTag = Tags.Named(Tags.PS_PUBLIC_STRINGS, "Keywords", Tags.PT_UNICODE);
@@ -340,7 +325,6 @@ namespace Redemption
         public string ConversationTopic
         {
             get { return Str(Tags.PR_CONVERSATION_TOPIC) ?? Subject; }
-            set { SetProp(Tags.PR_CONVERSATION_TOPIC, value); }
         }
 
         public string SenderName
@@ -352,7 +336,6 @@ namespace Redemption
         public string SenderEmailType
         {
             get { return Str(Tags.PR_SENDER_ADDRTYPE); }
-            set { SetProp(Tags.PR_SENDER_ADDRTYPE, value); }
         }
 
         /// <summary>Setting it also sets the sender's entry id, address type and SMTP address.</summary>
@@ -386,7 +369,6 @@ namespace Redemption
         public int FlagStatus
         {
             get { return Int(Tags.PR_FLAG_STATUS); }
-            set { SetProp(Tags.PR_FLAG_STATUS, value); }
         }
 
         public RDOSession Session
@@ -397,11 +379,6 @@ namespace Redemption
         public RDOStore Store
         {
             get { return H.Folder == null ? null : new RDOStore(S, H.Folder.Store); }
-        }
-
-        public RDOFolder Parent
-        {
-            get { return H.Folder == null ? null : new RDOFolder(S, H.Folder); }
         }
 
         public RDOUserProperties UserProperties
@@ -539,7 +516,6 @@ namespace Redemption
         public int ResponseStatus
         {
             get { return Int(responseStatusTag); }
-            set { SetProp(responseStatusTag, value); }
         }
 
         public bool ResponseRequested
@@ -779,7 +755,6 @@ namespace Redemption
 
     public interface IRDOUserProperties
     {
-        int Count { get; }
         RDOUserProperty Find(string Name, object Custom = null);
         RDOUserProperty Add(string Name, rdoUserPropertyType Type, object AddToFolderFields = null, object DisplayFormat = null);
     }
@@ -788,7 +763,7 @@ namespace Redemption
     /// Outlook user properties of a message: each a named string property (PS_PUBLIC_STRINGS), listed in
     /// the message's property definition stream (PidLidPropertyDefinitionStream).
     /// </summary>
-    public class RDOUserProperties : IRDOUserProperties, IEnumerable
+    public class RDOUserProperties : IRDOUserProperties
     {
         internal static readonly int DefinitionTag = Tags.Named(Tags.PSETID_Common, 0x8540, Tags.PT_BINARY);
         readonly RDOMail mail;
@@ -816,20 +791,6 @@ namespace Redemption
             }
         }
 
-        public int Count
-        {
-            get { return Definitions.Count; }
-        }
-
-        public RDOUserProperty Item(object Index)
-        {
-            var defs = Definitions;
-            if (Index is string)
-                return Find((string)Index);
-            int i = Convert.ToInt32(Index);
-            return i >= 1 && i <= defs.Count ? new RDOUserProperty(mail, defs[i - 1].Key, defs[i - 1].Value) : null;
-        }
-
         public RDOUserProperty Find(string Name, object Custom = null)
         {
             foreach (var d in Definitions)
@@ -851,11 +812,6 @@ namespace Redemption
             Definitions = defs;
             return new RDOUserProperty(mail, Name, Type);
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return Definitions.Select(d => new RDOUserProperty(mail, d.Key, d.Value)).GetEnumerator();
-        }
     }
 
     public class RDOUserProperty
@@ -866,14 +822,11 @@ namespace Redemption
         internal RDOUserProperty(RDOMail mail, string name, rdoUserPropertyType type)
         {
             this.mail = mail;
-            Name = name;
             Type = type;
             tag = Tags.Named(Tags.PS_PUBLIC_STRINGS, name, Tags.PT_UNSPECIFIED);
         }
 
-        public string Name { get; private set; }
-
-        public rdoUserPropertyType Type { get; private set; }
+        rdoUserPropertyType Type { get; set; }
 
         public dynamic Value
         {
@@ -921,7 +874,7 @@ namespace Redemption
     }
 
     /// <summary>1-based attachments of a message.</summary>
-    public class RDOAttachments : IEnumerable
+    public class RDOAttachments
     {
         readonly RDOMail mail;
 
@@ -967,11 +920,6 @@ namespace Redemption
         {
             this[Index].Delete();
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return mail.H.Content.Attachments.ToList().Select(a => new RDOAttachment(mail, a)).GetEnumerator();
-        }
     }
 
     public class RDOAttachment : _MAPIProp
@@ -1003,27 +951,9 @@ namespace Redemption
             get { return props.PropTags.Concat(new[] { Tags.PR_ATTACH_SIZE }); }
         }
 
-        /// <summary>The message the attachment belongs to.</summary>
-        public RDOMail Parent
-        {
-            get { return mail; }
-        }
-
-        public int Index
-        {
-            get { return mail.H.Content.Attachments.IndexOf(props) + 1; }
-        }
-
         public string FileName
         {
             get { return Str(Tags.PR_ATTACH_LONG_FILENAME) ?? Str(Tags.PR_ATTACH_FILENAME); }
-            set { SetProp(Tags.PR_ATTACH_LONG_FILENAME, value); }
-        }
-
-        public string DisplayName
-        {
-            get { return Str(Tags.PR_DISPLAY_NAME) ?? FileName; }
-            set { SetProp(Tags.PR_DISPLAY_NAME, value); }
         }
 
         public int FileSize
@@ -1038,7 +968,6 @@ namespace Redemption
         public bool Hidden
         {
             get { return Bool(Tags.PR_ATTACHMENT_HIDDEN); }
-            set { SetProp(Tags.PR_ATTACHMENT_HIDDEN, value); }
         }
 
         public rdoAttachmentType Type
@@ -1049,7 +978,6 @@ namespace Redemption
         public string MimeTag
         {
             get { return Str(Tags.PR_ATTACH_MIME_TAG); }
-            set { SetProp(Tags.PR_ATTACH_MIME_TAG, value); }
         }
 
         public void SaveAsFile(string Path)
@@ -1181,11 +1109,6 @@ namespace Redemption
         {
             get { return Int(Tags.PR_RECIPIENT_TYPE, 1); }
             set { SetProp(Tags.PR_RECIPIENT_TYPE, value); }
-        }
-
-        public string EntryID
-        {
-            get { return Variant.Hex(Props.Get(Tags.PR_ENTRYID) as byte[]); }
         }
 
         public RDOAddressEntry AddressEntry

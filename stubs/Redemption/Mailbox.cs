@@ -340,7 +340,7 @@ namespace Redemption
     internal enum ChangeKind
     {
         MessageCreated, MessageModified, MessageDeleted, MessageMoved,
-        FolderCreated, FolderModified, FolderDeleted, FolderMoved
+        FolderCreated, FolderModified, FolderDeleted
     }
 
     /// <summary>One store notification.</summary>

@@ -48,16 +48,6 @@ namespace Redemption
             loggedOn = true;
         }
 
-        public void Logoff()
-        {
-            loggedOn = false;
-        }
-
-        public bool LoggedOn
-        {
-            get { return loggedOn; }
-        }
-
         /// <summary>The MAPI session (IMAPISession); setting Outlook's NameSpace.MAPIOBJECT shares its logon.</summary>
         public object MAPIOBJECT
         {
@@ -138,7 +128,7 @@ namespace Redemption
             return new RDOAddressEntry(name, type, address);
         }
 
-        /// <summary>The RDO object over the same MAPI object as an Outlook item, folder or store (through its MAPIOBJECT).</summary>
+        /// <summary>The RDO message over the same MAPI object as an Outlook item (through its MAPIOBJECT).</summary>
         public dynamic GetRDOObjectFromOutlookObject(object OutlookObject)
         {
             Check();
@@ -146,16 +136,12 @@ namespace Redemption
             object mapiObject = property == null ? null : property.GetValue(OutlookObject, null);
             if (mapiObject is MessageHandle)
                 return RDOMail.Create(this, (MessageHandle)mapiObject);
-            if (mapiObject is FolderData)
-                return new RDOFolder(this, (FolderData)mapiObject);
-            if (mapiObject is StoreData)
-                return new RDOStore(this, (StoreData)mapiObject);
-            throw new ArgumentException("Not an Outlook object with a MAPIOBJECT of this mailbox");
+            throw new ArgumentException("Not an Outlook item of this mailbox");
         }
     }
 
     /// <summary>1-based stores of the profile.</summary>
-    public class RDOStores : IEnumerable
+    public class RDOStores
     {
         readonly RDOSession session;
 
@@ -187,11 +173,6 @@ namespace Redemption
         public RDOStore AddPSTStore(string Path, object Format = null, object DisplayName = null)
         {
             return new RDOStore(session, Mailbox.AddPstStore(Path, DisplayName as string ?? System.IO.Path.GetFileNameWithoutExtension(Path)));
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return Mailbox.Stores.Select(s => new RDOStore(session, s)).GetEnumerator();
         }
     }
 
@@ -262,11 +243,6 @@ namespace Redemption
             }
         }
 
-        public object MAPIOBJECT
-        {
-            get { return D; }
-        }
-
         public string EntryID
         {
             get { return D.EntryId; }
@@ -275,16 +251,6 @@ namespace Redemption
         public string Name
         {
             get { return Str(Tags.PR_DISPLAY_NAME); }
-        }
-
-        public bool Default
-        {
-            get { return D == Mailbox.DefaultStore; }
-        }
-
-        public RDOFolder RootFolder
-        {
-            get { return new RDOFolder(session, D.Root); }
         }
 
         public RDOFolder IPMRootFolder
@@ -323,8 +289,6 @@ namespace Redemption
         IRDOStoreEvents_OnFolderCreatedEventHandler onFolderCreated;
         IRDOStoreEvents_OnFolderModifiedEventHandler onFolderModified;
         IRDOStoreEvents_OnFolderDeletedEventHandler onFolderDeleted;
-        IRDOStoreEvents_OnFolderMovedExEventHandler onFolderMovedEx;
-        IRDOStoreEvents_OnFolderMoved3EventHandler onFolderMoved3;
         bool hooked;
 
         void Hook()
@@ -348,8 +312,9 @@ namespace Redemption
         public event IRDOStoreEvents_OnFolderCreatedEventHandler OnFolderCreated { add { onFolderCreated += value; Hook(); } remove { onFolderCreated -= value; } }
         public event IRDOStoreEvents_OnFolderModifiedEventHandler OnFolderModified { add { onFolderModified += value; Hook(); } remove { onFolderModified -= value; } }
         public event IRDOStoreEvents_OnFolderDeletedEventHandler OnFolderDeleted { add { onFolderDeleted += value; Hook(); } remove { onFolderDeleted -= value; } }
-        public event IRDOStoreEvents_OnFolderMovedExEventHandler OnFolderMovedEx { add { onFolderMovedEx += value; Hook(); } remove { onFolderMovedEx -= value; } }
-        public event IRDOStoreEvents_OnFolderMoved3EventHandler OnFolderMoved3 { add { onFolderMoved3 += value; Hook(); } remove { onFolderMoved3 -= value; } }
+        /// <summary>Folders are never moved here (nothing moves them), so the two folder-move events are not raised.</summary>
+        public event IRDOStoreEvents_OnFolderMovedExEventHandler OnFolderMovedEx { add { } remove { } }
+        public event IRDOStoreEvents_OnFolderMoved3EventHandler OnFolderMoved3 { add { } remove { } }
 
         void OnChange(Change c)
         {
@@ -382,10 +347,6 @@ namespace Redemption
                     break;
                 case ChangeKind.FolderDeleted:
                     onFolderDeleted?.Invoke(c.EntryId);
-                    break;
-                case ChangeKind.FolderMoved:
-                    onFolderMovedEx?.Invoke(c.EntryId, c.OldParentId, c.ParentId);
-                    onFolderMoved3?.Invoke(c.EntryId, c.OldParentId, c.ParentId, c.OldEntryId);
                     break;
             }
         }
@@ -574,11 +535,6 @@ namespace Redemption
             get { return props.PropTags; }
         }
 
-        public string Name
-        {
-            get { return Str(Tags.PR_DISPLAY_NAME); }
-        }
-
         public string Type
         {
             get { return Str(Tags.PR_ADDRTYPE); }
@@ -598,11 +554,6 @@ namespace Redemption
         public int DisplayType
         {
             get { return Int(Tags.PR_DISPLAY_TYPE); }
-        }
-
-        public string EntryID
-        {
-            get { return Variant.Hex(props.Get(Tags.PR_ENTRYID) as byte[]); }
         }
     }
 }

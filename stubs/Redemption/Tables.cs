@@ -114,11 +114,6 @@ namespace Redemption
             cursor = 0;
         }
 
-        public void GoToLast()
-        {
-            cursor = Math.Max(0, Rows.Count - 1);
-        }
-
         internal object[] Row(int index)
         {
             var r = Rows[index];
@@ -246,11 +241,6 @@ namespace Redemption
 
         internal RestrictionAnd()
         {
-        }
-
-        public int Count
-        {
-            get { return items.Count; }
         }
 
         /// <summary>Adds a sub-restriction of the given kind and returns it to be filled in.</summary>

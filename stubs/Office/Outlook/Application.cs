@@ -15,7 +15,6 @@ using Redemption;
 namespace Microsoft.Office.Interop.Outlook
 {
     public delegate void ApplicationEvents_11_NewMailExEventHandler(string EntryIDCollection);
-    public delegate void ApplicationEvents_11_ItemSendEventHandler(object Item, ref bool Cancel);
 
     public class Application
     {
@@ -34,11 +33,6 @@ namespace Microsoft.Office.Interop.Outlook
             explorer = new Explorer(this, session.GetDefaultFolder(OlDefaultFolders.olFolderInbox));
         }
 
-        public string Name
-        {
-            get { return "Outlook"; }
-        }
-
         public string Version
         {
             get { return "16.0.0.0"; }
@@ -49,19 +43,9 @@ namespace Microsoft.Office.Interop.Outlook
             get { return session; }
         }
 
-        public NameSpace GetNamespace(string Type)
-        {
-            return session;
-        }
-
         public Explorer ActiveExplorer()
         {
             return explorer;
-        }
-
-        public Inspector ActiveInspector()
-        {
-            return inspectors.Active;
         }
 
         public Inspectors Inspectors
@@ -87,22 +71,12 @@ namespace Microsoft.Office.Interop.Outlook
             return OutlookItem.Wrap(this, rdo.GetDefaultFolder(folder).Items.Add(cls));
         }
 
-        /// <summary>New mail arrived (the ids of the new items, comma-separated).</summary>
+        /// <summary>New mail arrived (the ids of the new items, comma-separated); the host raises it when it delivers.</summary>
         public event ApplicationEvents_11_NewMailExEventHandler NewMailEx;
-
-        /// <summary>An item is about to be sent; setting Cancel keeps it.</summary>
-        public event ApplicationEvents_11_ItemSendEventHandler ItemSend;
 
         internal void OnNewMailEx(string entryIds)
         {
             NewMailEx?.Invoke(entryIds);
-        }
-
-        internal bool OnItemSend(object item)
-        {
-            bool cancel = false;
-            ItemSend?.Invoke(item, ref cancel);
-            return !cancel;
         }
     }
 
@@ -120,11 +94,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Application Application
         {
             get { return app; }
-        }
-
-        public string Type
-        {
-            get { return "MAPI"; }
         }
 
         /// <summary>The MAPI session (IMAPISession); an RDOSession given it shares Outlook's logon.</summary>
@@ -174,9 +143,9 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>1-based Send/Receive groups; the profile has the one group "All Accounts".</summary>
-    public class SyncObjects : IEnumerable
+    public class SyncObjects
     {
-        readonly List<SyncObject> groups = new List<SyncObject> { new SyncObject("All Accounts") };
+        readonly List<SyncObject> groups = new List<SyncObject> { new SyncObject() };
 
         internal SyncObjects()
         {
@@ -189,77 +158,52 @@ namespace Microsoft.Office.Interop.Outlook
 
         public SyncObject this[object Index]
         {
-            get { return Index is string ? groups.FirstOrDefault(g => g.Name == (string)Index) : groups[Convert.ToInt32(Index) - 1]; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return groups.GetEnumerator();
+            get { return groups[Convert.ToInt32(Index) - 1]; }
         }
     }
 
-    public delegate void SyncObjectEvents_SyncStartEventHandler();
     public delegate void SyncObjectEvents_SyncEndEventHandler();
 
     /// <summary>
     /// A Send/Receive group. The mailbox is local and no server is there to send to or receive from,
-    /// so a send/receive has nothing to transfer: Start raises SyncStart and SyncEnd straight away.
+    /// so a send/receive has nothing to transfer: Start raises SyncEnd straight away.
     /// </summary>
     public class SyncObject
     {
-        internal SyncObject(string name)
+        internal SyncObject()
         {
-            Name = name;
         }
 
-        public string Name { get; private set; }
-
-        public event SyncObjectEvents_SyncStartEventHandler SyncStart;
         public event SyncObjectEvents_SyncEndEventHandler SyncEnd;
 
         public void Start()
         {
-            SyncStart?.Invoke();
             SyncEnd?.Invoke();
-        }
-
-        public void Stop()
-        {
         }
     }
 
     public delegate void ExplorerEvents_10_BeforeFolderSwitchEventHandler(object NewFolder, ref bool Cancel);
     public delegate void ExplorerEvents_10_FolderSwitchEventHandler();
-    public delegate void ExplorerEvents_10_SelectionChangeEventHandler();
     public delegate void ExplorerEvents_10_InlineResponseCloseEventHandler();
 
     public interface ExplorerEvents_10_Event
     {
         event ExplorerEvents_10_BeforeFolderSwitchEventHandler BeforeFolderSwitch;
         event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
-        event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
         event ExplorerEvents_10_InlineResponseCloseEventHandler InlineResponseClose;
     }
 
     /// <summary>Outlook's main window: the folder shown, the items selected in it, the navigation pane.</summary>
     public class Explorer : ExplorerEvents_10_Event
     {
-        readonly Application app;
         readonly List<object> selection = new List<object>();
         readonly NavigationPane navigationPane;
-        readonly HashSet<OlPane> hiddenPanes = new HashSet<OlPane>();
         MAPIFolder currentFolder;
 
         internal Explorer(Application app, MAPIFolder folder)
         {
-            this.app = app;
             currentFolder = folder;
             navigationPane = new NavigationPane(app);
-        }
-
-        public Application Application
-        {
-            get { return app; }
         }
 
         public string Caption
@@ -269,12 +213,11 @@ namespace Microsoft.Office.Interop.Outlook
 
         public event ExplorerEvents_10_BeforeFolderSwitchEventHandler BeforeFolderSwitch;
         public event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
-        public event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
 
         /// <summary>An inline response was closed (there is no inline response editor here: never raised).</summary>
         public event ExplorerEvents_10_InlineResponseCloseEventHandler InlineResponseClose;
 
-        /// <summary>Switching raises BeforeFolderSwitch (which may cancel), then FolderSwitch and SelectionChange.</summary>
+        /// <summary>Switching raises BeforeFolderSwitch (which may cancel), then FolderSwitch.</summary>
         public MAPIFolder CurrentFolder
         {
             get { return currentFolder; }
@@ -287,7 +230,6 @@ namespace Microsoft.Office.Interop.Outlook
                 currentFolder = value;
                 selection.Clear();
                 FolderSwitch?.Invoke();
-                SelectionChange?.Invoke();
             }
         }
 
@@ -299,13 +241,11 @@ namespace Microsoft.Office.Interop.Outlook
         public void AddToSelection(object Item)
         {
             selection.Add(Item);
-            SelectionChange?.Invoke();
         }
 
         public void ClearSelection()
         {
             selection.Clear();
-            SelectionChange?.Invoke();
         }
 
         /// <summary>The reply being written in the reading pane: there is no such editor here, so none.</summary>
@@ -324,22 +264,15 @@ namespace Microsoft.Office.Interop.Outlook
             get { return navigationPane; }
         }
 
+        /// <summary>The host's window shows every pane (its folder tree is the navigation pane).</summary>
         public bool IsPaneVisible(OlPane Pane)
         {
-            return !hiddenPanes.Contains(Pane);
-        }
-
-        public void ShowPane(OlPane Pane, bool Visible)
-        {
-            if (Visible)
-                hiddenPanes.Remove(Pane);
-            else
-                hiddenPanes.Add(Pane);
+            return true;
         }
     }
 
     /// <summary>1-based selected items.</summary>
-    public class Selection : IEnumerable
+    public class Selection
     {
         internal readonly List<object> List;
 
@@ -361,11 +294,6 @@ namespace Microsoft.Office.Interop.Outlook
         public virtual OlObjectClass Class
         {
             get { return OlObjectClass.olSelection; }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return List.GetEnumerator();
         }
     }
 
@@ -409,7 +337,7 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>The modules of the navigation pane (Mail, Calendar, Contacts, Tasks, Notes, Journal).</summary>
-    public class NavigationModules : IEnumerable
+    public class NavigationModules
     {
         readonly List<NavigationModule> modules;
 
@@ -426,54 +354,33 @@ namespace Microsoft.Office.Interop.Outlook
             };
             modules = defaults.Select(d =>
             {
-                var module = new NavigationModule(d.Item1, d.Item2);
+                var module = new NavigationModule(d.Item1);
                 module.NavigationGroups.Create(d.Item3).NavigationFolders.Add(app.Session.GetDefaultFolder(d.Item4));
                 return module;
             }).ToList();
-        }
-
-        public int Count
-        {
-            get { return modules.Count; }
-        }
-
-        public NavigationModule this[object Index]
-        {
-            get { return Index is string ? modules.FirstOrDefault(m => m.Name == (string)Index) : modules[Convert.ToInt32(Index) - 1]; }
         }
 
         public NavigationModule GetNavigationModule(OlNavigationModuleType ModuleType)
         {
             return modules.First(m => m.NavigationModuleType == ModuleType);
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return modules.GetEnumerator();
-        }
     }
 
     public class NavigationModule
     {
-        internal NavigationModule(OlNavigationModuleType type, string name)
+        internal NavigationModule(OlNavigationModuleType type)
         {
             NavigationModuleType = type;
-            Name = name;
             NavigationGroups = new NavigationGroups();
-            Visible = true;
         }
 
         public OlNavigationModuleType NavigationModuleType { get; private set; }
-
-        public string Name { get; private set; }
-
-        public bool Visible { get; set; }
 
         public NavigationGroups NavigationGroups { get; private set; }
     }
 
     /// <summary>1-based groups of a navigation module.</summary>
-    public class NavigationGroups : IEnumerable
+    public class NavigationGroups
     {
         readonly List<NavigationGroup> groups = new List<NavigationGroup>();
 
@@ -488,7 +395,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public NavigationGroup Item(object Index)
         {
-            return Index is string ? groups.FirstOrDefault(g => g.Name == (string)Index) : groups[Convert.ToInt32(Index) - 1];
+            return groups[Convert.ToInt32(Index) - 1];
         }
 
         public NavigationGroup Create(string GroupDisplayName)
@@ -496,11 +403,6 @@ namespace Microsoft.Office.Interop.Outlook
             var g = new NavigationGroup(GroupDisplayName);
             groups.Add(g);
             return g;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return groups.GetEnumerator();
         }
     }
 
@@ -518,22 +420,12 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>1-based folders shown in a navigation group.</summary>
-    public class NavigationFolders : IEnumerable
+    public class NavigationFolders
     {
         readonly List<NavigationFolder> folders = new List<NavigationFolder>();
 
         internal NavigationFolders()
         {
-        }
-
-        public int Count
-        {
-            get { return folders.Count; }
-        }
-
-        public NavigationFolder this[object Index]
-        {
-            get { return folders[Convert.ToInt32(Index) - 1]; }
         }
 
         public NavigationFolder Add(MAPIFolder Folder)
@@ -542,11 +434,6 @@ namespace Microsoft.Office.Interop.Outlook
             folders.Add(f);
             return f;
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return folders.GetEnumerator();
-        }
     }
 
     public class NavigationFolder
@@ -554,12 +441,9 @@ namespace Microsoft.Office.Interop.Outlook
         internal NavigationFolder(MAPIFolder folder)
         {
             Folder = folder;
-            DisplayName = folder.Name;
         }
 
         public MAPIFolder Folder { get; private set; }
-
-        public string DisplayName { get; set; }
     }
 
     public delegate void InspectorsEvents_NewInspectorEventHandler(Inspector Inspector);
@@ -576,40 +460,8 @@ namespace Microsoft.Office.Interop.Outlook
             this.app = app;
         }
 
-        public int Count
-        {
-            get
-            {
-                lock (open)
-                    return open.Count;
-            }
-        }
-
-        public Inspector this[object Index]
-        {
-            get
-            {
-                lock (open)
-                    return open[Convert.ToInt32(Index) - 1];
-            }
-        }
-
         /// <summary>A window was opened for an item.</summary>
         public event InspectorsEvents_NewInspectorEventHandler NewInspector;
-
-        public Inspector Add(object Item)
-        {
-            return For((OutlookItem)Item, true);
-        }
-
-        internal Inspector Active
-        {
-            get
-            {
-                lock (open)
-                    return open.LastOrDefault();
-            }
-        }
 
         /// <summary>The item's inspector (one per message); display opens it and raises NewInspector once.</summary>
         internal Inspector For(OutlookItem item, bool display)
@@ -672,11 +524,6 @@ namespace Microsoft.Office.Interop.Outlook
             Item = item;
         }
 
-        public Application Application
-        {
-            get { return app; }
-        }
-
         public string Caption
         {
             get { return Item.Subject; }
@@ -691,11 +538,6 @@ namespace Microsoft.Office.Interop.Outlook
         public object WordEditor
         {
             get { return wordEditor ?? (wordEditor = new Word.Document(() => Item.Body)); }
-        }
-
-        public void Display(object Modal = null)
-        {
-            app.Inspectors.For(Item, true);
         }
 
         /// <summary>Closes the window (saving the item first with olSave) and raises Close.</summary>

@@ -19,35 +19,14 @@ namespace Microsoft.Office.Interop.Outlook
             Rdo = rdo;
         }
 
-        /// <summary>The folder (IMAPIFolder) behind it; Redemption's GetRDOObjectFromOutlookObject uses it.</summary>
-        public object MAPIOBJECT
-        {
-            get { return Rdo.MAPIOBJECT; }
-        }
-
         public string Name
         {
             get { return Rdo.Name; }
-            set
-            {
-                Rdo.Name = value;
-                Rdo.Save();
-            }
         }
 
         public string EntryID
         {
             get { return Rdo.EntryID; }
-        }
-
-        public string StoreID
-        {
-            get { return Rdo.StoreID; }
-        }
-
-        public OlItemType DefaultItemType
-        {
-            get { return (OlItemType)Rdo.DefaultItemType; }
         }
 
         static readonly string syncTag = "http://schemas.microsoft.com/mapi/string/{00062008-0000-0000-C000-000000000046}/InAppFolderSyncObject";
@@ -67,11 +46,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Folders Folders
         {
             get { return new Folders(App, Rdo.Folders); }
-        }
-
-        public Store Store
-        {
-            get { return new Store(App, Rdo.Store); }
         }
 
         public void Delete()
@@ -144,17 +118,6 @@ namespace Microsoft.Office.Interop.Outlook
             get { return rdo.Count; }
         }
 
-        public object this[object Index]
-        {
-            get { return OutlookItem.Wrap(app, rdo[Convert.ToInt32(Index)]); }
-        }
-
-        /// <summary>A new, unsaved item of the folder's kind.</summary>
-        public object Add(object Type = null)
-        {
-            return OutlookItem.Wrap(app, rdo.Add(Type as string));
-        }
-
         /// <summary>Deletes the item at the index.</summary>
         public void Remove(int Index)
         {
@@ -176,21 +139,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
             this.app = app;
             this.rdo = rdo;
-        }
-
-        public object MAPIOBJECT
-        {
-            get { return rdo.MAPIOBJECT; }
-        }
-
-        public string StoreID
-        {
-            get { return rdo.EntryID; }
-        }
-
-        public string DisplayName
-        {
-            get { return rdo.Name; }
         }
 
         /// <summary>The top of the store's folder tree (its IPM subtree).</summary>

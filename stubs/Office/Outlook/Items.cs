@@ -38,16 +38,6 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             return new MailItem(app, rdo);
         }
 
-        public Application Application
-        {
-            get { return App; }
-        }
-
-        public NameSpace Session
-        {
-            get { return App.Session; }
-        }
-
         public abstract OlObjectClass Class { get; }
 
         /// <summary>The message (IMessage) behind the item; Redemption's GetRDOObjectFromOutlookObject uses it.</summary>
@@ -97,30 +87,10 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             set { Rdo.Sensitivity = (int)value; }
         }
 
-        public DateTime CreationTime
-        {
-            get { return Rdo.CreationTime; }
-        }
-
-        public DateTime LastModificationTime
-        {
-            get { return Rdo.LastModificationTime; }
-        }
-
         /// <summary>False while the item holds changes not saved yet (and for a new item).</summary>
         public bool Saved
         {
             get { return Rdo.Saved; }
-        }
-
-        /// <summary>The folder holding the item.</summary>
-        public dynamic Parent
-        {
-            get
-            {
-                var folder = Rdo.Parent;
-                return folder == null ? null : new Folder(App, folder);
-            }
         }
 
         public UserProperties UserProperties
@@ -147,12 +117,6 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         public void Save()
         {
             Rdo.Save();
-        }
-
-        /// <summary>Moves the item to Deleted Items (deletes it when it is there already).</summary>
-        public void Delete()
-        {
-            Rdo.Delete(redDeleteFlags.dfMoveToDeletedItems);
         }
 
         /// <summary>Opens the item in an inspector. A modal inspector does not block here (nobody could close it).</summary>
@@ -244,26 +208,9 @@ namespace Microsoft.Office.Interop.Outlook
             get { return Rdo.SenderEmailAddress; }
         }
 
-        public string SenderEmailType
-        {
-            get { return Rdo.SenderEmailType; }
-        }
-
         public Recipients Recipients
         {
             get { return recipients ?? (recipients = new Recipients(Rdo.Recipients)); }
-        }
-
-        public string To
-        {
-            get { return Recipients.Names(1); }
-            set { Recipients.Replace(1, value); }
-        }
-
-        public string CC
-        {
-            get { return Recipients.Names(2); }
-            set { Recipients.Replace(2, value); }
         }
 
         public string BCC
@@ -272,11 +219,10 @@ namespace Microsoft.Office.Interop.Outlook
             set { Recipients.Replace(3, value); }
         }
 
-        /// <summary>Raises Application.ItemSend; unless cancelled the mail is sent (kept in Sent Items: there is no transport).</summary>
+        /// <summary>Sends the mail: it is kept in Sent Items (there is no transport here).</summary>
         public void Send()
         {
-            if (App.OnItemSend(this))
-                Rdo.Send();
+            Rdo.Send();
         }
     }
 
@@ -385,12 +331,6 @@ namespace Microsoft.Office.Interop.Outlook
             get { return OlObjectClass.olTask; }
         }
 
-        public DateTime StartDate
-        {
-            get { return task.StartDate; }
-            set { task.StartDate = value; }
-        }
-
         public DateTime DueDate
         {
             get { return task.DueDate; }
@@ -403,29 +343,6 @@ namespace Microsoft.Office.Interop.Outlook
             set { task.Status = (rdoTaskStatus)value; }
         }
 
-        public int PercentComplete
-        {
-            get { return task.PercentComplete; }
-            set { task.PercentComplete = value; }
-        }
-
-        public bool Complete
-        {
-            get { return task.Complete; }
-            set { task.Complete = value; }
-        }
-
-        public bool ReminderSet
-        {
-            get { return task.ReminderSet; }
-            set { task.ReminderSet = value; }
-        }
-
-        public DateTime ReminderTime
-        {
-            get { return task.ReminderTime; }
-            set { task.ReminderTime = value; }
-        }
     }
 
     public class ContactItem : OutlookItem
@@ -442,42 +359,16 @@ namespace Microsoft.Office.Interop.Outlook
             get { return OlObjectClass.olContact; }
         }
 
-        public string FirstName
-        {
-            get { return contact.FirstName; }
-            set { contact.FirstName = value; }
-        }
-
-        public string LastName
-        {
-            get { return contact.LastName; }
-            set { contact.LastName = value; }
-        }
-
-        public string CompanyName
-        {
-            get { return contact.CompanyName; }
-            set { contact.CompanyName = value; }
-        }
-
         public string Email1Address
         {
             get { return contact.Email1Address; }
             set { contact.Email1Address = value; }
-        }
-
-        public string FileAs
-        {
-            get { return contact.FileAs; }
-            set { contact.FileAs = value; }
         }
     }
 
     /// <summary>A meeting request or response (message class IPM.Schedule.Meeting.*).</summary>
     public class MeetingItem : OutlookItem
     {
-        Recipients recipients;
-
         internal MeetingItem(Application app, RDOMail rdo) : base(app, rdo)
         {
         }
@@ -503,39 +394,15 @@ namespace Microsoft.Office.Interop.Outlook
         {
             get { return Rdo.Sent; }
         }
-
-        public DateTime ReceivedTime
-        {
-            get { return Rdo.ReceivedTime; }
-        }
-
-        public Recipients Recipients
-        {
-            get { return recipients ?? (recipients = new Recipients(Rdo.Recipients)); }
-        }
     }
 
-    public class UserProperties : IEnumerable
+    public class UserProperties
     {
         readonly RDOUserProperties rdo;
 
         internal UserProperties(RDOUserProperties rdo)
         {
             this.rdo = rdo;
-        }
-
-        public int Count
-        {
-            get { return rdo.Count; }
-        }
-
-        public UserProperty this[object Index]
-        {
-            get
-            {
-                var p = rdo.Item(Index);
-                return p == null ? null : new UserProperty(p);
-            }
         }
 
         public UserProperty Find(string Name, object Custom = null)
@@ -549,11 +416,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
             return new UserProperty(rdo.Add(Name, (rdoUserPropertyType)Type, AddToFolderFields, DisplayFormat));
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return rdo.Cast<RDOUserProperty>().Select(p => new UserProperty(p)).GetEnumerator();
-        }
     }
 
     public class UserProperty
@@ -563,16 +425,6 @@ namespace Microsoft.Office.Interop.Outlook
         internal UserProperty(RDOUserProperty rdo)
         {
             this.rdo = rdo;
-        }
-
-        public string Name
-        {
-            get { return rdo.Name; }
-        }
-
-        public OlUserPropertyType Type
-        {
-            get { return (OlUserPropertyType)rdo.Type; }
         }
 
         public dynamic Value
@@ -605,15 +457,10 @@ namespace Microsoft.Office.Interop.Outlook
                 return arr.Cast<byte>().ToArray();
             return value;
         }
-
-        public void SetProperty(string SchemaName, object Value)
-        {
-            rdo[SchemaName] = Value;
-        }
     }
 
     /// <summary>1-based attachments of an item.</summary>
-    public class Attachments : IEnumerable
+    public class Attachments
     {
         readonly OutlookItem item;
 
@@ -638,16 +485,6 @@ namespace Microsoft.Office.Interop.Outlook
             object type = Type is OlAttachmentType ? (object)(int)(OlAttachmentType)Type : null;
             return new Attachment(item, item.Rdo.Attachments.Add(Source, type, Position, DisplayName));
         }
-
-        public void Remove(int Index)
-        {
-            item.Rdo.Attachments.Remove(Index);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return item.Rdo.Attachments.Cast<RDOAttachment>().Select(a => new Attachment(item, a)).GetEnumerator();
-        }
     }
 
     public class Attachment
@@ -667,20 +504,9 @@ namespace Microsoft.Office.Interop.Outlook
             get { return item; }
         }
 
-        public int Index
-        {
-            get { return rdo.Index; }
-        }
-
         public string FileName
         {
             get { return rdo.FileName; }
-        }
-
-        public string DisplayName
-        {
-            get { return rdo.DisplayName; }
-            set { rdo.DisplayName = value; }
         }
 
         public int Size
@@ -710,7 +536,7 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>1-based recipients of an item.</summary>
-    public class Recipients : IEnumerable
+    public class Recipients
     {
         readonly RDORecipients rdo;
 
@@ -727,21 +553,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Recipient this[object Index]
         {
             get { return new Recipient(rdo[Convert.ToInt32(Index)]); }
-        }
-
-        public Recipient Add(string Name)
-        {
-            return new Recipient(rdo.Add(Name));
-        }
-
-        public void Remove(int Index)
-        {
-            rdo.Remove(Index);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return rdo.Cast<RDORecipient>().Select(r => new Recipient(r)).GetEnumerator();
         }
 
         internal string Names(int type)
@@ -771,23 +582,6 @@ namespace Microsoft.Office.Interop.Outlook
             this.rdo = rdo;
         }
 
-        public string Name
-        {
-            get { return rdo.Name; }
-        }
-
-        public string Address
-        {
-            get { return rdo.Address; }
-        }
-
-        /// <summary>olTo 1, olCC 2, olBCC 3.</summary>
-        public int Type
-        {
-            get { return rdo.Type; }
-            set { rdo.Type = value; }
-        }
-
         public AddressEntry AddressEntry
         {
             get { return new AddressEntry(rdo.AddressEntry); }
@@ -801,11 +595,6 @@ namespace Microsoft.Office.Interop.Outlook
         internal AddressEntry(RDOAddressEntry rdo)
         {
             this.rdo = rdo;
-        }
-
-        public string Name
-        {
-            get { return rdo.Name; }
         }
 
         public string Address
