@@ -371,7 +371,8 @@ namespace Redemption
         static readonly Dictionary<string, StoreData> storeIds = new Dictionary<string, StoreData>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, FolderData> folderIds = new Dictionary<string, FolderData>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, MessageRecord> messageIds = new Dictionary<string, MessageRecord>(StringComparer.OrdinalIgnoreCase);
-        static readonly string provider = Guid.NewGuid().ToString("N").ToUpperInvariant();
+        // One fixed provider, so the profile's ids stay the same from one start to the next, as Outlook's do.
+        static readonly string provider = "5E1F0A7C3B9D4E21A6C88D0F2B47E913";
         static int counter;
         static long changeNumber;
         static DateTime lastStamp;
