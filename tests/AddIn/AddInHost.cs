@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace velveto.Tests.AddIn
@@ -46,6 +47,16 @@ namespace velveto.Tests.AddIn
             return "<Module><ModulePrefs namespace=\"" + appNamespace + "\" title=\"" + appNamespace + "\" title_url=\"http://127.0.0.1/\" description=\"test app\" version=\"" + version + "\" id=\"7\" versionId=\"1\" />"
                 + "<Link rel=\"logo\" href=\"logo.png\" /><Link rel=\"notification-logo\" href=\"logo.png\" /><Link rel=\"script\" href=\"main.js\" />"
                 + "<Require feature=\"security-policy\">" + string.Concat(authorizations.Select(a => "<Authorization name=\"" + a + "\" />")) + "</Require></Module>";
+        }
+
+        /// <summary>Points the add-in's velvetoHostUrl setting (miriDor.dll.config) at a server, e.g. http://127.0.0.1:port/api.</summary>
+        public void UseServer(string baseUrl)
+        {
+            string config = Path.Combine(Folder, "miriDor.dll.config");
+            XDocument document = XDocument.Load(config);
+            document.Root.Element("applicationSettings").Element("miriDor.Properties.Settings").Elements("setting")
+                .Single(e => (string)e.Attribute("name") == "velvetoHostUrl").Element("value").Value = baseUrl;
+            document.Save(config);
         }
 
         public void Start()

@@ -25,19 +25,26 @@ namespace velveto.Tests.Ionic
 
         public LocalServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = Program.Create(port, new Dictionary<string, string>());
-            server.Start();
-            url = "http://127.0.0.1:" + port + "/";
+            server = Start(new Dictionary<string, string>());
+            url = "http://127.0.0.1:" + server.Port + "/";
 
             string config = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".config");
             File.WriteAllText(config, "<configuration><appSettings><add key=\"LifecycleUrl\" value=\"" + url + "\"/></appSettings></configuration>");
             var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
             domain = AppDomain.CreateDomain("LifecycleUrl", null, setup);
             Post = (Poster)domain.CreateInstanceAndUnwrap(typeof(Poster).Assembly.FullName, typeof(Poster).FullName);
+        }
+
+        /// <summary>stubs/Server with the given command-line options, started on a free port of 127.0.0.1.</summary>
+        public static WebServer Start(IDictionary<string, string> options)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            WebServer started = Program.Create(port, options);
+            started.Start();
+            return started;
         }
 
         /// <summary>Runs the project's posting code in the configured AppDomain.</summary>

@@ -63,5 +63,16 @@ namespace miriDor.Properties
                 this["logLevel"] = value;
             }
         }
+
+        [ApplicationScopedSetting()]
+        [DebuggerNonUserCode()]
+        [DefaultSettingValue("https://store.example/api")]
+        public string velvetoHostUrl
+        {
+            get
+            {
+                return ((string)(this["velvetoHostUrl"]));
+            }
+        }
     }
 }

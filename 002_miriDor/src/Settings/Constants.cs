@@ -193,8 +193,8 @@ namespace miriDor.Settings
 
         #region URLs
 
-        public static string VelvetoHost { get { return "store.example"; } }
-        public static string VelvetoHostUrl { get { return "https://" + VelvetoHost + "/api"; } }
+        public static string VelvetoHost { get { return new Uri(VelvetoHostUrl).Host; } }
+        public static string VelvetoHostUrl { get { return Properties.Settings.Default.velvetoHostUrl; } }
 
         public static string UrlUserCreate { get { return VelvetoHostUrl + "/user/register"; } }
         /// <summary>
