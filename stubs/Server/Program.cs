@@ -47,6 +47,7 @@ namespace Server
         {
             var server = new WebServer(port, options);
             new LogEndpoints().Register(server);
+            new OAuthEndpoints().Register(server);
             return server;
         }
     }
