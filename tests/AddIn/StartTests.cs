@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using miriDor.Controller.Outlook;
-using miriDor.Model.DataProvider;
 using miriDor.Settings;
 using Xunit;
 
@@ -33,14 +32,17 @@ namespace velveto.Tests.AddIn
                 Assert.Contains("start: shutdown", host.Log);
                 Assert.Contains("Add-in shut down", host.Log);
 
-                // The setup's result, as VelvetoConfiguration stores it for a POP3 account.
-                var parameters = new UserParameters(new PocoDataProvider(new SQLiteFileConnectionProvider(Path.Combine(host.Folder, "data", "velvetoData.db3"))));
-                parameters[UserParameters.UserId] = "7";
-                parameters[UserParameters.UserPassword] = "secret";
+                // The setup's result, as VelvetoConfiguration stores it for the POP3 account.
                 var profile = Redemption.RedemptionLoader.new_RDOSession();
                 profile.Logon();
-                parameters[UserParameters.UserVelvetoStore] = profile.Stores.DefaultStore.EntryID;
-                parameters[UserParameters.UserAccountStoreType] = ((int)YclAccountType.POP3).ToString();
+                string mainDatabase = Path.Combine(host.Folder, "data", "velvetoData.db3");
+                AddInData.Run(data => data.SetParameters(mainDatabase, new Dictionary<string, string>
+                {
+                    { UserParameters.UserId, "7" },
+                    { UserParameters.UserPassword, "secret" },
+                    { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
+                    { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
+                }));
 
                 host.Start();
                 host.WaitForLog("Lifecycle Event: Triggered by Boot");
