@@ -655,9 +655,7 @@ namespace miriDor.Model.DataProvider
         private PropertyInfo NeedsUuid(object poco)
         {
             var pocoType = poco.GetType();
-            // With only BindingFlags.Public and neither Instance nor Static, reflection matches no
-            // properties.
-            var propertyInfos = pocoType.GetProperties(BindingFlags.Public);
+            var propertyInfos = pocoType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (var propertyInfo in propertyInfos)
             {
                 // Stops at the first property carrying Uuid; later ones are never checked.

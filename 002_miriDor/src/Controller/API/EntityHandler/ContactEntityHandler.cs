@@ -1,3 +1,4 @@
+using System.Linq;
 using NPoco;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
@@ -39,6 +40,7 @@ namespace miriDor.Controller.API.EntityHandler
         public ContactList[] GetLists()
         {
             Contact caller = GetCallerEntity();
+            caller.Lists = DataContext.Fetch<ContactList>("WHERE listId IN (SELECT listId FROM listMember WHERE contactId = @0)", caller.contactId).ToArray();
 
             return caller.Lists;
         }
@@ -61,7 +63,7 @@ namespace miriDor.Controller.API.EntityHandler
 
             Contact caller = GetCallerEntity();
 
-            if (!data.Exists<Contact>(caller.contactId))
+            if (!data.Exists<Contact>(caller))
             {
                 return false;
             }

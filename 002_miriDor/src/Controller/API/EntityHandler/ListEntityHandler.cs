@@ -1,3 +1,4 @@
+using System.Linq;
 using NPoco;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
@@ -42,6 +43,7 @@ namespace miriDor.Controller.API.EntityHandler
         public Contact[] GetListMembers()
         {
             ContactList caller = GetCallerEntity();
+            caller.members = DataContext.Fetch<Contact>("WHERE contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", caller.listId).ToArray();
 
             return caller.members;
         }
@@ -49,7 +51,7 @@ namespace miriDor.Controller.API.EntityHandler
         [JavascriptMethod("addContactToList", MethodExecution.Synchronized)]
         public bool GetListMembers(Contact contact)
         {
-            if (!DataContext.Exists<Contact>(contact.contactId))
+            if (!DataContext.Exists<Contact>(contact))
             {
                 return false;
             }

@@ -198,6 +198,7 @@ namespace miriDor.Controller.API.StaticHandler
             {
                 return null;
             }
+            contactList.members = DataContext.Fetch<Contact>("WHERE contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", listId).ToArray();
 
             return contactList.members;
         }

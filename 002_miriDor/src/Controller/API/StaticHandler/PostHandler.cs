@@ -26,6 +26,7 @@ namespace miriDor.Controller.API.StaticHandler
                 return null;
 
             post.contactId = owns[0].contactId;
+            post.appNamespace = Controller.CurrentAppNamespace;
 
             post.content = text;
             post.createdAt = DateTime.Now;
