@@ -1,9 +1,9 @@
 // Stand-in for what Chromium does for a page of a CefGlue browser (CefGlue.dll): fetch the document
-// (a local file, or a response of a registered scheme handler), create its V8 context, run every
-// registered extension, then the page's inline and src scripts in document order, and fire
-// DOMContentLoaded and load. Pages get the plain browser globals scripts rely on: window, console,
-// timers and a small document whose script elements load and run when inserted. No layout, no CSS,
-// no network.
+// (a local file, a response of a registered scheme handler, or a web page over HTTP), create its V8
+// context, run every registered extension, then the page's inline and src scripts in document order,
+// and fire DOMContentLoaded and load. Pages get the plain browser globals scripts rely on: window,
+// console, timers, window.open (a popup browser) and a small document whose script elements load and
+// run when inserted. No layout, no CSS, no network beyond the document of a navigation.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,6 +71,7 @@ namespace CefGlue
         return host.setTimer(function () { fn.apply(window, args); }, +ms || 0, true);
     };
     window.clearTimeout = window.clearInterval = function (id) { host.clearTimer(id); };
+    window.open = function (url) { host.open(String(url)); return null; };
     window.addEventListener = addEventListener;
     window.removeEventListener = removeEventListener;
 
@@ -183,8 +184,11 @@ namespace CefGlue
             return Path.DirectorySeparatorChar == '/' ? path.Replace('\\', '/') : path;
         }
 
-        /// <summary>The text of a file or a scheme handler's response; null when nothing could be fetched.</summary>
-        internal static string Fetch(CefBrowser browser, string url)
+        /// <summary>
+        /// The text of a file or a scheme handler's response (for a navigation also of a web page over
+        /// HTTP, its redirects followed like a scheme handler's); null when nothing could be fetched.
+        /// </summary>
+        internal static string Fetch(CefBrowser browser, string url, bool navigation = false)
         {
             for (int redirects = 0; redirects < 10; redirects++)
             {
@@ -196,6 +200,29 @@ namespace CefGlue
                 }
 
                 var factory = Cef.FindSchemeHandlerFactory(uri.Scheme, uri.Host);
+                if (factory == null && navigation && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                {
+                    var web = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
+                    web.AllowAutoRedirect = false;
+                    try
+                    {
+                        using (var response = (System.Net.HttpWebResponse)web.GetResponse())
+                        {
+                            var location = response.Headers["Location"];
+                            if ((int)response.StatusCode / 100 == 3 && location != null)
+                            {
+                                url = new Uri(uri, location).AbsoluteUri;
+                                continue;
+                            }
+                            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                                return reader.ReadToEnd();
+                        }
+                    }
+                    catch (System.Net.WebException)
+                    {
+                        return null;
+                    }
+                }
                 if (factory == null)
                     return null;
                 var request = new CefRequest(uri.AbsoluteUri);
@@ -239,10 +266,11 @@ namespace CefGlue
         /// <summary>Loads the page at url into a new context of browser; false when the document could not be fetched.</summary>
         internal static bool Load(CefBrowser browser, string url)
         {
-            var html = Fetch(browser, url);
+            var html = Fetch(browser, url, true);
             if (html == null || browser.IsClosed)
             {
-                Cef.WriteConsole("ERROR", "Failed to load " + url, url, 0);
+                if (!browser.IsClosed)
+                    Cef.WriteConsole("ERROR", "Failed to load " + url, url, 0);
                 return false;
             }
 
@@ -273,6 +301,7 @@ namespace CefGlue
             host.Set("console", Native("console", args => { Cef.WriteConsole(Arg(args, 0), Arg(args, 1), browser.Url, 0); return JsValue.Undefined; }));
             host.Set("insertScript", Native("insertScript", args => { InsertScript(args[0], args[1], Arg(args, 2)); return JsValue.Undefined; }));
             host.Set("setTimer", Native("setTimer", args => SetTimer(args[0], Jint.Runtime.TypeConverter.ToNumber(args[1]), Jint.Runtime.TypeConverter.ToBoolean(args[2]))));
+            host.Set("open", Native("open", args => { Open(Arg(args, 0)); return JsValue.Undefined; }));
             host.Set("clearTimer", Native("clearTimer", args => { ClearTimer(Jint.Runtime.TypeConverter.ToInt32(args[0])); return JsValue.Undefined; }));
             dom = engine.Call(engine.Evaluate(Prelude, "cefglue:prelude"), context.Global, new JsValue[] { host });
 
@@ -341,6 +370,16 @@ namespace CefGlue
                     context.RunScript(code, url, 0);
                 context.CallFunction(dom.AsObject().Get("fire"), JsValue.Undefined, element, new JsString(code == null ? "error" : "load"));
             });
+        }
+
+        /// <summary>window.open: a popup browser of its own (no window here) loads the URL.</summary>
+        private void Open(string target)
+        {
+            var url = Resolve(target);
+            if (url == null)
+                return;
+            var popup = new CefBrowser(null);
+            JsThread.Post(() => popup.Load(url));
         }
 
         /// <summary>src relative to the page; backslashes count as slashes, as in a browser.</summary>

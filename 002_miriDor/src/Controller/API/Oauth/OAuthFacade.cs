@@ -34,6 +34,8 @@ namespace miriDor.Controller.API.Oauth
         [MainProvider]
         [Inject]
         public IDataProvider DataProvider { get; set; }
+        [Inject]
+        public miriDor.Controller.API.Apps.AppFacade AppFacade { get; set; }
         List<OauthUrlRequest> openRequests { get; set; }
         UserParameters userParameters { get; set; }
         IEventPublisher eventPublisher { get; set; }
@@ -295,7 +297,8 @@ namespace miriDor.Controller.API.Oauth
                 var serviceList = context.Fetch<AppOauthService>(s => s.appNamespace == appNamespace && s.serviceName == serviceName);
                 if (serviceList.Count == 1)
                 {
-                    var service = serviceList.First();
+                    // The app's own service object, which the next request reads.
+                    var service = AppFacade.GetApp(appNamespace).oauthServices[serviceName];
                     // An empty token and a default date (year 1) make the next PrepareOAuthRequest
                     // see the token as expired and refresh it.
                     service.accessToken = "";
