@@ -48,6 +48,7 @@ namespace Server
             var server = new WebServer(port, options);
             new LogEndpoints().Register(server);
             new OAuthEndpoints().Register(server);
+            new StoreEndpoints().Register(server);
             return server;
         }
     }

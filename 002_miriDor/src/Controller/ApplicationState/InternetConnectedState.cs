@@ -40,10 +40,10 @@ namespace miriDor.Controller.ApplicationState
                 if (ipAddress == null)
                     ipAddress = Dns.GetHostAddresses(Constants.VelvetoHost)[0];
 
-                // Probes reachability by opening TCP port 443 with a 5-second wait. Each call can
-                // block its caller for up to 5 s.
+                // Probes reachability by opening the service's TCP port (443 for its https URL) with
+                // a 5-second wait. Each call can block its caller for up to 5 s.
                 Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                var sar = s.BeginConnect(ipAddress, 443,null,null);
+                var sar = s.BeginConnect(ipAddress, new Uri(Constants.VelvetoHostUrl).Port,null,null);
                 sar.AsyncWaitHandle.WaitOne(5000, true);
                 bool isConnected = s.Connected;
                 s.Close();

@@ -35,13 +35,13 @@ namespace miriDor.Controller.API.StaticHandler
                 try
                 {
                     var categories = StoreFacade.GetCategories();
-                    success.Execute(categories);
+                    success.Execute(new object[] { categories });
                     return;
                 }
                 catch (Exception ex)
                 {
                     Logger.LogWithException("Error in StoreHandler", ex, LogLevel.enduser, Severity.error);
-                    success.Execute(new Entities.Category[0]);
+                    success.Execute(new object[] { new Entities.Category[0] });
                 }
 
             }));
@@ -62,7 +62,7 @@ namespace miriDor.Controller.API.StaticHandler
                     try
                     {
                         StoreApp[] apps = StoreFacade.GetApps();
-                        success.Execute(apps);
+                        success.Execute(new object[] { apps });
                         return;
                     }
                     catch (Exception ex)
@@ -90,7 +90,7 @@ namespace miriDor.Controller.API.StaticHandler
                 try
                 {
                     StoreAppReview[] reviews = StoreFacade.GetReviews(appId);
-                    success.Execute(reviews);
+                    success.Execute(new object[] { reviews });
                     
                     return; 
                 }
@@ -285,7 +285,7 @@ namespace miriDor.Controller.API.StaticHandler
                 try
                 {
                     var invoices = StoreFacade.LoadPayments();
-                    success.Execute(invoices);
+                    success.Execute(new object[] { invoices });
                     return;
                 }
                 catch (Exception ex)
@@ -310,7 +310,7 @@ namespace miriDor.Controller.API.StaticHandler
                 try
                 {
                     var versions = StoreFacade.GetLatestAppVersion();
-                    success.Execute(versions);                    
+                    success.Execute(new object[] { versions });                    
                     
                     return; 
                 }
@@ -386,7 +386,7 @@ namespace miriDor.Controller.API.StaticHandler
                 try
                 {
                     var products = StoreFacade.GetProducts();
-                    success.Execute(products);
+                    success.Execute(new object[] { products });
                     return;
                 }
                 catch (Exception ex)
