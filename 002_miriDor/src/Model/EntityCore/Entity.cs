@@ -18,6 +18,7 @@ namespace miriDor.Model.EntityCore
         /// Excluded from database mapping and hidden from JSON export.
         /// </summary>
         [Ignore]
+        [JsonIgnore]
         [Annotations.Visibility(Annotations.Visibility.Hidden)]
         public IDataContext DataContext { get; set; }
         

@@ -1,3 +1,4 @@
+using System.Linq;
 using miriDor.Controller.API.Annotations;
 using miriDor.Controller.API.Core.Handler;
 using miriDor.Model.Entities;
@@ -15,7 +16,7 @@ namespace miriDor.Controller.API.StaticHandler
         [JavascriptMethod("all", MethodExecution.Synchronized)]
         public Command[] All()
         {
-            return null;
+            return DataContext.Fetch<OutlookAPICommand>(c => c.appNamespace == Controller.CurrentAppNamespace).ToArray();
         }
     }
 }
