@@ -75,6 +75,7 @@ namespace miriDor.Modules
             //javascript handler
             Bind<JavascriptHandler>().To<ContactEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
             Bind<JavascriptHandler>().To<ListEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
+            Bind<JavascriptHandler>().To<PostEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
             Bind<JavascriptHandler>().To<AppEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
             Bind<JavascriptHandler>().To<FeedEntryEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
             Bind<JavascriptHandler>().To<OutlookTaskEntityHandler>().WhenTargetHas<EntityHandlerListAttribute>().InSingletonScope();
