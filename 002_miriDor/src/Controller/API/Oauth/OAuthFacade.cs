@@ -170,11 +170,11 @@ namespace miriDor.Controller.API.Oauth
 
         void RefreshTokenAuthState(AppOauthService service, AuthorizationState authState, IJavascriptExecutable alert)
         {
-            // Refreshes are coalesced per app namespace, not per service: all concurrent callers
-            // for the same namespace share one RefreshRequest, one worker thread and one
-            // AuthorizationState. A new RefreshRequest and thread object are built on every call,
+            // Refreshes are coalesced per service: all concurrent callers for the same service
+            // share one RefreshRequest, one worker thread and one AuthorizationState. A new
+            // RefreshRequest and thread object are built on every call,
             // but GetOrAdd keeps only the first, so the losers' threads are never started.
-            var request = lockDict.GetOrAdd(service.appNamespace, new RefreshRequest
+            var request = lockDict.GetOrAdd(service.appNamespace + "/" + service.serviceName, new RefreshRequest
             {
                 State = authState,
                 Thread = new System.Threading.Thread(() =>
@@ -278,16 +278,16 @@ namespace miriDor.Controller.API.Oauth
 
             if (requestCount == 0)
             {
-                lockDict.TryRemove(service.appNamespace, out request);
+                lockDict.TryRemove(service.appNamespace + "/" + service.serviceName, out request);
             }
         }
 
         public bool InvalidateOAuthToken(string appNamespace, string serviceName)
         {
             // Returns true without clearing the stored token while a refresh is running for this
-            // namespace or within one minute of the last one, so a burst of failing requests right
-            // after a refresh does not wipe the fresh token.
-            if (lockDict.ContainsKey(appNamespace) || (lastRefreshDict.ContainsKey(appNamespace) && DateTime.Now - lastRefreshDict[appNamespace] < TimeSpan.FromMinutes(1)))
+            // service or within one minute of the namespace's last one, so a burst of failing
+            // requests right after a refresh does not wipe the fresh token.
+            if (lockDict.ContainsKey(appNamespace + "/" + serviceName) || (lastRefreshDict.ContainsKey(appNamespace) && DateTime.Now - lastRefreshDict[appNamespace] < TimeSpan.FromMinutes(1)))
             {
                 return true;
             }
