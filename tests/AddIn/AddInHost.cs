@@ -59,6 +59,9 @@ namespace velveto.Tests.AddIn
             document.Save(config);
         }
 
+        /// <summary>Variables set for the host process, e.g. HOME (the pickers' "Personal" folder).</summary>
+        public IDictionary<string, string> Environment { get; } = new Dictionary<string, string>();
+
         public void Start()
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "OutlookHost", "bin", "Debug", "OutlookHost.exe") + "\" \"" + Folder + "\"")
@@ -69,6 +72,8 @@ namespace velveto.Tests.AddIn
                 RedirectStandardError = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var variable in Environment)
+                info.EnvironmentVariables[variable.Key] = variable.Value;
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { };
