@@ -201,8 +201,7 @@ namespace miriDor.Model.DataProvider
             where T : Entity
         {                        
             // Only pages produced by the Page overload that stores its query carry a usable key;
-            // pages returned here or by NextPage/PreviousPage have no key set and so cannot be
-            // paged again from.
+            // pages returned here keep the key of the page they were paged from.
             if (currentPage.PageBufferKey == 0 
                 || !PageQueryBuffer.ContainsKey(currentPage.PageBufferKey))
             {
@@ -218,6 +217,7 @@ namespace miriDor.Model.DataProvider
             var query =  PageQueryBuffer[currentPage.PageBufferKey];
             var resultPage = database.Page<T>(page, currentPage.ItemsPerPage, query);            
             var resultEntity = ConvertTypedPageToEntity(resultPage);
+            resultEntity.PageBufferKey = currentPage.PageBufferKey;
             foreach (var entity in resultEntity.Items)
             {
                 FillContext<T>(entity);
