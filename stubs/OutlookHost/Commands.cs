@@ -19,6 +19,7 @@ namespace OutlookHost
   add appointment|task|contact Property=value ...   e.g. add appointment Subject=Review Start=""2030-05-01 10:00"" End=""2030-05-01 11:00""
   change #n|<entry id> Property=value ...           changes and saves an item
   open #n|<entry id>                                 opens the item in an inspector
+  close [#n|<entry id>]                              closes the item's inspector (the last opened one)
   click <control id> [#n|<entry id>]                 clicks a ribbon button (with that item selected)
   folder <name>                                      switches the main window to a folder (Inbox, Calendar, Tasks/Sub, ...)
   list [folder]                                      lists the items of the current (or given) folder
@@ -64,6 +65,9 @@ namespace OutlookHost
                     object item = Item(Arg(args, 1));
                     ((dynamic)item).Display(false);
                     Console.WriteLine("Opened " + Describe(item));
+                    break;
+                case "close":
+                    CloseInspector(args.Count > 1 ? Item(args[1]) : null);
                     break;
                 case "click":
                     Click(Arg(args, 1), args.Count > 2 ? Item(args[2]) : null);
@@ -312,6 +316,17 @@ namespace OutlookHost
             if (mail != null)
                 return "Mail \"" + mail.Subject + "\" from " + mail.SenderEmailAddress + (mail.Sent ? " " + mail.ReceivedTime.ToString("yyyy-MM-dd HH:mm") : " (unsent)");
             return ((dynamic)item).Class + " \"" + ((dynamic)item).Subject + "\"";
+        }
+
+        /// <summary>The user closes an item's window: the item's, else the one opened last.</summary>
+        void CloseInspector(object item)
+        {
+            var open = App.Inspectors.Cast<Outlook.Inspector>().ToList();
+            var inspector = item == null ? open.LastOrDefault() : open.LastOrDefault(i => (string)((dynamic)i.CurrentItem).EntryID == (string)((dynamic)item).EntryID);
+            if (inspector == null)
+                throw new ArgumentException(item == null ? "No item is open" : "The item is not open");
+            inspector.Close(Outlook.OlInspectorClose.olDiscard);
+            Console.WriteLine("Closed " + Describe(inspector.CurrentItem));
         }
 
         /// <summary>Selects the item (if given) in the main window, then clicks the ribbon control.</summary>

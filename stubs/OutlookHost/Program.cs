@@ -4,6 +4,7 @@
 // forwards the console's lines, the Outlook user's actions, to that domain as strings.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace OutlookHost
 {
@@ -12,6 +13,7 @@ namespace OutlookHost
         /// <summary>Argument: the add-in's folder (default: the built 002_miriDor output). Commands come from stdin.</summary>
         static int Main(string[] args)
         {
+            QuietWin32Stubs();
             string hostDir = AppDomain.CurrentDomain.BaseDirectory;
             string addinDir = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(hostDir, "..", "..", "..", "..", "002_miriDor", "src", "bin", "Debug"));
             var setup = new AppDomainSetup
@@ -51,6 +53,32 @@ namespace OutlookHost
             // like Outlook's process, this one ends with its window, whatever threads the add-in left
             Environment.Exit(code);
             return code;
+        }
+
+        delegate void LogHandler(IntPtr domain, int level, IntPtr message, IntPtr data);
+
+        static readonly LogHandler dropLog = (domain, level, message, data) => { };
+
+        [DllImport("libMonoSupportW.so", EntryPoint = "monoeg_log_set_default_handler")]
+        static extern void SetSupportWLogHandler(LogHandler handler, IntPtr data);
+
+        /// <summary>
+        /// Mono answers the add-in's user32 window calls (FindWindowEx, SetWindowPos, ...) with the
+        /// stubs of libMonoSupportW, which find no window and print an assertion line on every call
+        /// (their Windows Forms hook is never registered). Outlook's console has no such lines:
+        /// that library's log goes nowhere. The handler lives in this domain, which outlives the
+        /// add-in's.
+        /// </summary>
+        static void QuietWin32Stubs()
+        {
+            try
+            {
+                SetSupportWLogHandler(dropLog, IntPtr.Zero);
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
+                // no such library (not Mono on Linux): nothing prints those lines
+            }
         }
     }
 }

@@ -65,8 +65,10 @@ namespace miriDor.Action
 
                     condManager.UpdateAll();
                     // The trigger list is copied so the loop works on a snapshot taken at the
-                    // start of each pass.
-                    var triggerList = activeTrigger.Values.ToList();
+                    // start of each pass; triggers are added from other threads meanwhile.
+                    List<AbstractTrigger> triggerList;
+                    lock (activeTrigger)
+                        triggerList = activeTrigger.Values.ToList();
                     foreach (var trigger in triggerList)
                     {
                         try
@@ -108,7 +110,8 @@ namespace miriDor.Action
             if (newTrigger.TriggerId == 0)
             {
                 newTrigger.TriggerId = calcUniqueTriggerId();
-                activeTrigger.Add(newTrigger.TriggerId, newTrigger);
+                lock (activeTrigger)
+                    activeTrigger.Add(newTrigger.TriggerId, newTrigger);
             }
             return newTrigger;
         }
@@ -120,7 +123,9 @@ namespace miriDor.Action
         public void RemoveTrigger(int triggerId)
         {
             // The result records whether the id existed; removing an unknown id is only logged.
-            bool debug = activeTrigger.Remove(triggerId); 
+            bool debug;
+            lock (activeTrigger)
+                debug = activeTrigger.Remove(triggerId); 
             if(!debug)
             {
                 Logger.Log("TriggerManager.cs - removeTrigger(): Trigger Id " + triggerId + " should be removed, but didn't exist", LogLevel.enduser, true, Severity.error);

@@ -898,7 +898,7 @@ namespace miriDor.Controller
         {
             using (var dataCtx = MainDataProvider.CreateDataContext())
             {
-                App app = dataCtx.SingleOrDefault<App>(appNamespace);
+                App app = dataCtx.SingleOrDefault<App>((object)appNamespace);
 
                 Microsoft.Office.Interop.Outlook.Application oApp = MapiProvider.OutlookSession.Application;
                 Microsoft.Office.Interop.Outlook.Explorer explorer = oApp.ActiveExplorer();

@@ -97,8 +97,8 @@ namespace miriDor.Controller.Outlook.Ribbon
             ribbonCallbacks["getItemID"] = new ItemStringMethod(Ribbon_getItemID);
             ribbonCallbacks["getItemImage"] = new ItemImageMethod(Ribbon_getItemImage);
             ribbonCallbacks["getItemLabel"] = new ItemStringMethod(Ribbon_getItemLabel);
-            ribbonCallbacks["getItemScreenTip"] = new ItemStringMethod(Ribbon_getItemScreenTip);
-            ribbonCallbacks["getItemSuperTip"] = new ItemStringMethod(Ribbon_getItemSuperTip);
+            ribbonCallbacks["getItemScreentip"] = new ItemStringMethod(Ribbon_getItemScreenTip);
+            ribbonCallbacks["getItemSupertip"] = new ItemStringMethod(Ribbon_getItemSuperTip);
 
             ribbonCallbacks["getText"] = new StringMethod(Ribbon_getText);
             ribbonCallbacks["getSelectedItemID"] = new StringMethod(Ribbon_getSelectedItemID);
