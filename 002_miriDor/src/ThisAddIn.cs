@@ -15,6 +15,7 @@ using miriDor.Controller.Outlook.Events;
 using miriDor.Controller.Outlook.Ribbon;
 using miriDor.Controller.Upgrade;
 using miriDor.Action;
+using miriDor.Action.Trigger;
 using miriDor.Event.Core;
 using miriDor.Model.DataProvider;
 using miriDor.Modules;
@@ -37,6 +38,8 @@ namespace miriDor
         /// How long the apps may take to complete the shutdown event before Outlook closes.
         /// </summary>
         private static readonly TimeSpan ShutdownTimeout = TimeSpan.FromSeconds(10);
+
+        private static readonly TimeSpan UpdateCheckPeriod = TimeSpan.FromDays(1);
 
         private IKernel kernel;
         private RibbonController ribbonController;
@@ -166,12 +169,25 @@ namespace miriDor
                     kernel.Get<OutlookStoreEventProvider>().InitializeEventing();
                     var lifecycle = kernel.Get<LifecycleController>(new ConstructorArgument("accountType", GetAccountType(userParameters)));
                     lifecycle.HandleLifecycleEvent(lifecycleEvent);
+                    ScheduleUpdater();
                 }
                 catch (Exception ex)
                 {
                     Logger.LogWithException("Lifecycle " + lifecycleEvent + " could not be run", ex, LogLevel.enduser, Severity.error);
                 }
             }) { IsBackground = true, Name = "Lifecycle" }.Start();
+        }
+
+        /// <summary>
+        /// The self-update checks the server once the lifecycle has started the triggers; a check
+        /// that fails is tried again a period later.
+        /// </summary>
+        private void ScheduleUpdater()
+        {
+            IActionManager actionManager = kernel.Get<IActionManager>();
+            UpdaterAction updater = kernel.Get<UpdaterAction>();
+            updater.Trigger = actionManager.BuildActionTrigger(new PeriodicalTrigger.Builder((int)UpdateCheckPeriod.TotalSeconds));
+            actionManager.AddAction(updater);
         }
 
         /// <summary>

@@ -64,11 +64,13 @@ namespace miriDor.Controller
             {
                 if (CefV8Context.InContext() == false)
                 {
-                    return null;
+                    // Outside V8 (app events raised on other threads, e.g. by the lifecycle's
+                    // app state copy) the apps of the main page are meant: the context that
+                    // holds the core app, or null before the page has loaded it.
+                    return jsContexts.Values.FirstOrDefault(c => c.Apps.ContainsKey("velveto"));
                 }
                 // The context is keyed by the identifier of the browser that owns the V8 context
-                // currently entered. It is reached only from code running inside V8; outside it
-                // the property returns null.
+                // currently entered.
                 int browser_id = CefV8Context.GetCurrentContext().GetBrowser().Identifier;
                 if (jsContexts.ContainsKey(browser_id) == false)
                 {
@@ -83,8 +85,8 @@ namespace miriDor.Controller
         {
             get
             {
-                // Throws NullReferenceException when called outside a V8 context, because
-                // CurrentContext is null there.
+                // Throws NullReferenceException when called outside a V8 context before the
+                // main page has loaded the core app, because CurrentContext is null then.
                 return CurrentContext.CurrentAppNamespace;
             }
         }

@@ -87,13 +87,23 @@ namespace miriDor.Controller.Upgrade
         {
             try
             {
-                NotificationWindow nw = new NotificationWindow("velveto was updated!", "An update has been installed. Please restart Outlook!", null, true);
-                nw.ShowDialog();
+                ShowNotificationWindow();
             }
             catch (Exception e)
             {
                 Logger.LogWithException("Error while notification window(update)", e, LogLevel.enduser, Severity.error);
             }
+        }
+
+        /// <summary>
+        /// The WPF part, kept apart so that where WPF is missing the error reaches the catch above
+        /// instead of ending the process.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowNotificationWindow()
+        {
+            NotificationWindow nw = new NotificationWindow("velveto was updated!", "An update has been installed. Please restart Outlook!", null, true);
+            nw.ShowDialog();
         }
 
         /// <summary>
