@@ -581,7 +581,11 @@ namespace Redemption
             set { SetLocal(dueTag, value); }
         }
 
-        /// <summary>As in Outlook, completing a task makes it 100 % done and completed today (unless a date is set).</summary>
+        /// <summary>
+        /// As in Outlook, completing a task makes it 100 % done and completed today (unless a date
+        /// is set). Another status leaves the complete flag and date alone: they are properties of
+        /// their own, which Complete = false clears.
+        /// </summary>
         public rdoTaskStatus Status
         {
             get { return (rdoTaskStatus)Int(statusTag); }
@@ -589,9 +593,9 @@ namespace Redemption
             {
                 bool complete = value == rdoTaskStatus.olTaskComplete;
                 SetProp(statusTag, (int)value);
-                SetProp(completeTag, complete);
                 if (complete)
                 {
+                    SetProp(completeTag, true);
                     PercentComplete = 100;
                     if (GetProp(completedTag) == null)
                         DateCompleted = DateTime.Now.Date;
@@ -616,6 +620,7 @@ namespace Redemption
                 Status = value ? rdoTaskStatus.olTaskComplete : rdoTaskStatus.olTaskNotStarted;
                 if (!value)
                 {
+                    SetProp(completeTag, false);
                     PercentComplete = 0;
                     DateCompleted = None;
                 }
