@@ -85,6 +85,7 @@ namespace velveto.Tests.Store
             Assert.Equal(run.Parameter(UserParameters.UserDefaultStoreId), run.Parameter(UserParameters.UserVelvetoStore));
             Assert.True((bool)user["Confirmed"]);
             Assert.Equal("Ute", (string)user["FirstName"]);
+            Assert.Contains(run.Service.Notices(0), n => (string)n["action"] == "firstLaunch");
             Assert.Contains(run.Service.Notices(0), n => (string)n["action"] == "openWizard");
             Assert.Contains(run.Service.Notices(1), n => ((string)n["data"]).Contains("Setup status 100"));   // the remote logger, switched on by the setup
         }
