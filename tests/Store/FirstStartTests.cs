@@ -74,7 +74,9 @@ namespace velveto.Tests.Store
             Logged("setup: store choice false Mailbox - user@example.org");
             Logged("setup: token before registering -1 There is no registration to confirm with this token");
             Logged("setup: unknown address -1 No Outlook account uses the address nobody@example.org");
+            Logged("setup: categories before registering 0");   // the store signs its requests with the registration
             Logged("setup: status 70 Waiting for the registration mail..");
+            Logged("setup: typed token -2 The token is not valid");
             Logged("setup: done, wizard required false");
             Assert.True(run.Log.IndexOf("Lifecycle Event: Triggered by PostInstall") > run.Log.IndexOf("Setup status 100"));
 

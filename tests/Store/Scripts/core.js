@@ -18,6 +18,7 @@
         log('setup: store choice ' + info.userChoiceRequired + ' ' + list(info.stores, 'name'));
         log('setup: proxy required ' + velveto.setup.isProxyRequired());
         velveto.setup.notifyWizardLaunch();
+        velveto.store.categories(function (categories) { log('setup: categories before registering ' + categories.length); });
         velveto.setup.continueWithToken('12345678', function (status, message) {
             log('setup: token before registering ' + status + ' ' + message);
             velveto.setup.execute({ contactEmail: 'nobody@example.org', contactFirstName: 'No', contactLastName: 'Body' }, { store: '', loggingEnabled: true, subscribe: false }, function (status, message) {
@@ -25,6 +26,9 @@
                 log('setup: unknown address ' + status + ' ' + message);
                 velveto.setup.execute({ contactEmail: email, contactFirstName: 'Ute', contactLastName: 'User', aboutMe: 'tester' }, { store: '', loggingEnabled: true, subscribe: true }, function (status, message) {
                     log('setup: status ' + status + ' ' + message);
+                    if (status === 70) {
+                        velveto.setup.continueWithToken('wrong', function (status, message) { log('setup: typed token ' + status + ' ' + message); });
+                    }
                     if (status === 100) {
                         log('setup: done, wizard required ' + velveto.setup.isWizardRequired());
                         velveto.app.on('appInit', function (app) {
