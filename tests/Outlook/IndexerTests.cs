@@ -120,10 +120,15 @@ namespace velveto.Tests.Outlook
         [Fact]
         public void AFullRunWritesAppAppointmentsItselfWhileADeltaRunQueuesTheirEvents()
         {
-            var appointment = (RDOAppointmentItem)session.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Items.Add();
             var start = new DateTime(2030, 7, 1, 9, 0, 0, DateTimeKind.Utc);
-            new CalendarItem { externalId = "i1", subject = "Indexed", startDate = start, endDate = start.AddHours(1), attendees = new string[0] }.CopyCalendarItemAttributes(appointment, Ns);
-            appointment.Save();
+            RDOAppointmentItem appointment = null;
+            // two, as the indexer scans only folders that hold items
+            foreach (string externalId in new[] { "i0", "i1" })
+            {
+                appointment = (RDOAppointmentItem)session.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Items.Add();
+                new CalendarItem { externalId = externalId, subject = "Indexed", startDate = start, endDate = start.AddHours(1), attendees = new string[0] }.CopyCalendarItemAttributes(appointment, Ns);
+                appointment.Save();
+            }
             string id = appointment.EntryID;
 
             OutlookEventScheduler scheduler;
@@ -137,7 +142,7 @@ namespace velveto.Tests.Outlook
             Indexer<CalendarIndexerAction>(out scheduler, jobs).Execute();
             Assert.Empty(Queued(scheduler, id));
             using (IDataContext db = messages.CreateDataContext())
-                Assert.Equal("Indexed", Assert.Single(db.Fetch<CalendarItem>(c => c.appNamespace == Ns)).subject);
+                Assert.Equal("Indexed", Assert.Single(db.Fetch<CalendarItem>(c => c.appNamespace == Ns && c.entryId == id)).subject);
             Assert.Equal("1", (string)parameters[UserParameters.IndexerScanDoneCalendar]);
 
             // changed, then gone from the mailbox: delta runs queue an update, then a delete

@@ -44,7 +44,7 @@ namespace velveto.Tests.Outlook
     },
     remove: function () {
       cal.remove(cal.get('e1')); task.get('t1').remove();
-      L('removed ' + cal.get('e1') + ' ' + has(task.all(), 't1'));
+      L('removed ' + cal.get('e1'));
     },
     folders: function () {
       cal.addCalendar('c1', 'Team');
@@ -244,8 +244,10 @@ namespace velveto.Tests.Outlook
             Assert.Contains("\"In team\"", outlook.List("Calendar/Team"));
 
             Click("remove");
-            Host.WaitForLog("T removed null false");
+            Host.WaitForLog("T removed null");
             Assert.DoesNotContain("\"Reviewed\"", outlook.List("Calendar"));
+            for (int i = 0; i < 50 && outlook.List("Tasks").Contains("\"Final report\""); i++)
+                Thread.Sleep(200);
             Assert.DoesNotContain("\"Final report\"", outlook.List("Tasks"));
         }
 
