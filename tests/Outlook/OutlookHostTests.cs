@@ -49,7 +49,8 @@ namespace velveto.Tests.Outlook
     folders: function () {
       cal.addCalendar('c1', 'Team');
       L('calendar ' + cal.getCalendar('c1').folderName + ' ' + cal.add({ externalId: 'e3', subject: 'In team', startDate: at(2030, 6, 1, 9), endDate: at(2030, 6, 1, 10) }, 'c1').subject);
-      L('feature ' + velveto.outlook.supportsFeature('customFolders'));
+      L('feature ' + velveto.outlook.supportsFeature('customFolders') + ' ' + velveto.outlook.getVersion());
+      L('send ' + velveto.outlook.mail.send('ann@example.net', 'Hello'));
     },
     watch: function () {
       cal.add({ externalId: 'w1', subject: 'Planning', startDate: at(2030, 7, 1, 9), endDate: at(2030, 7, 1, 10) });
@@ -94,7 +95,7 @@ namespace velveto.Tests.Outlook
             Host.AddApp(Ns, "<Module><ModulePrefs namespace=\"" + Ns + "\" title=\"Example\" title_url=\"http://127.0.0.1/\" description=\"test app\" version=\"1.0\" id=\"7\" versionId=\"1\" />"
                 + "<Link rel=\"logo\" href=\"logo.png\" /><Link rel=\"notification-logo\" href=\"logo.png\" /><Link rel=\"script\" href=\"main.js\" />"
                 + "<Require feature=\"security-policy\"><Authorization name=\"Calendar\" mode=\"full\" /><Authorization name=\"Tasks\" mode=\"full\" />"
-                + "<Authorization name=\"Mails\" mode=\"read\">*</Authorization></Require></Module>", new Dictionary<string, string> { { "main.js", Script } });
+                + "<Authorization name=\"Mails\" mode=\"full\">*</Authorization></Require></Module>", new Dictionary<string, string> { { "main.js", Script } });
             // the service is down when Outlook starts; the mail test brings it up
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -239,7 +240,9 @@ namespace velveto.Tests.Outlook
             Assert.Contains("\"Final report\"", outlook.List("Tasks"));
 
             Click("folders");
-            Host.WaitForLog("T feature true");
+            Host.WaitForLog("T send null");
+            Assert.Contains("T feature true 16", Host.Log);
+            Assert.Contains("To-Mail-Address is not allowed by permissions", Host.Log);
             Assert.Contains("T calendar Team In team", Host.Log);
             Assert.Contains("\"In team\"", outlook.List("Calendar/Team"));
 
