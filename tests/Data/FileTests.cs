@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using miriDor.Model.Entities;
+using velveto.Tests.AddIn;
+using Xunit;
+
+namespace velveto.Tests.Data
+{
+    public class FileTests
+    {
+        private const string Ns = "com.example.files";
+
+        [Fact]
+        public void AnAppWithFilesAuthorizationReadsAndWritesItsCacheAndThePickedFolders()
+        {
+            string script = DataApp.Script(Ns, "",
+                @"velveto.io.save('notes/today.txt', 'aGVsbG8=', false);
+                  L('exists ' + velveto.io.exists('notes/today.txt') + ' ' + velveto.io.exists('notes/other.txt'));
+                  L('again ' + velveto.io.save('notes/today.txt', 'eA==', false) + ' ' + velveto.io.get('notes/today.txt'));
+                  L('outside ' + velveto.io.save('../escape.txt', 'eA==', true) + ' missing ' + velveto.io.get('none.txt'));
+                  L('link ' + velveto.io.getLinkPath('notes/today.txt'));
+                  velveto.io.showFolderPicker('Where to?', function (folder) {
+                      var inbox = folder.createSubfolder('inbox');
+                      L('picked ' + folder.path + ' sub ' + inbox.path + ' found ' + folder.getSubfolder('inbox').folderId.length + ' again ' + velveto.io.getFolder(folder.folderId).path);
+                      velveto.io.showFilePicker('Which file?', null, function (files) {
+                          L('file ' + files.length + ' ' + files[0].getFileName() + ' ' + files[0].getFileSize());
+                          files[0].saveTo(inbox, function (name) {
+                              L('saved ' + name);
+                              files[0].saveTo(inbox, function (name) { L('saved again ' + name); });
+                          });
+                      });
+                  });");
+            string home = Path.Combine(Path.GetTempPath(), "velveto-home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "docs"));
+            string report = Path.Combine(home, "docs", "report.txt");
+            File.WriteAllText(report, "quarterly report");
+            try
+            {
+                using (var host = new AddInHost())
+                {
+                    host.Environment["HOME"] = home;   // the pickers' "Personal" folder
+                    host.AddApp(Ns, AddInHost.Manifest(Ns, "1.0", "Files"), new Dictionary<string, string> { { "main.js", script } });
+                    host.AddApp("com.example.nofiles", AddInHost.Manifest("com.example.nofiles", "1.0", "Contacts"), new Dictionary<string, string>
+                        { { "main.js", DataApp.Script("com.example.nofiles", "", "L('save ' + velveto.io.save('a.txt', 'eA==', true));") } });
+                    host.Start();
+                    host.WaitForLog("Log for " + Ns + ": T done");
+
+                    // The user picks "Personal" in the folder browser, then goes there in the file dialog and types the file's path.
+                    string browser = Xdotool("search --sync --name \"Browse For Folder\"").Split('\n')[0];
+                    Xdotool("sleep 1 windowraise " + browser + " mousemove --window " + browser + " 85 86 mousedown 1 sleep 0.2 mouseup 1 sleep 0.3 mousemove --window " + browser + " 175 296 mousedown 1 sleep 0.2 mouseup 1");
+                    string picker = Xdotool("search --sync --name \"Which file\\?\"").Split('\n')[0];
+                    Xdotool("sleep 1 windowraise " + picker + " mousemove --window " + picker + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 1 type --delay 50 docs/report.txt");
+                    Xdotool("key Return");
+                    host.WaitForLog("T saved again");
+
+                    var lines = DataApp.Lines(host, Ns);
+                    Assert.Contains("exists true false", lines);
+                    Assert.Contains("again null aGVsbG8=", lines);
+                    Assert.Contains("The file notes/today.txt already exists.", host.Log);
+                    Assert.Contains("outside null missing null", lines);
+                    Assert.Contains("link ..\\..\\apps\\" + Ns + "/notes/today.txt", lines);
+                    Assert.Contains("picked " + home + " sub " + Path.Combine(home, "inbox") + " found 13 again " + home, lines);
+                    Assert.Contains("file 1 report.txt 16", lines);
+                    Assert.Contains("saved report.txt", lines);
+                    Assert.Contains("saved again report(1).txt", lines);
+                    Assert.Contains("Log for com.example.nofiles: T EXC Error: velveto.io.save requires more authorization than the current app has assigned!", host.Log);
+
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(host.Folder, "apps", Ns, "notes", "today.txt")));
+                    Assert.False(File.Exists(Path.Combine(host.Folder, "apps", "escape.txt")));
+                    Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report.txt")));
+                    Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report(1).txt")));
+                    using (var db = DataApp.Database(host))
+                    {
+                        var folders = db.Fetch<FilePermission>().Where(p => p.appNamespace == Ns).ToList();
+                        Assert.Equal(new[] { home, Path.Combine(home, "inbox") }, folders.Select(p => p.filePath).OrderBy(p => p));
+                        Assert.All(folders, p => Assert.Equal(FilePermission.PermissionType.ReadWrite, p.permissionType));
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        private static string Xdotool(string arguments)
+        {
+            var info = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var xdotool = Process.Start(info))
+            {
+                var output = xdotool.StandardOutput.ReadToEndAsync();
+                if (!xdotool.WaitForExit(60000))
+                {
+                    xdotool.Kill();
+                    Assert.Fail("No answer from xdotool " + arguments);
+                }
+                return output.Result.Trim();
+            }
+        }
+    }
+}

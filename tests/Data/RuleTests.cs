@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using miriDor.Controller.API.Authorizations;
+using miriDor.Controller.API.Core.Mapping;
+using miriDor.Controller.API.Entities;
+using miriDor.Controller.API.Events;
+using miriDor.Controller.API.Exceptions;
+using miriDor.Event.Core;
+using miriDor.Model.DataProvider;
+using miriDor.Model.Entities;
+using miriDor.Model.EntityCore;
+using miriDor.Model.Exceptions;
+using miriDor.Settings;
+using miriDor.Utilities;
+using Xunit;
+
+namespace velveto.Tests.Data
+{
+    /// <summary>The rules the data and UI APIs rest on, without the host.</summary>
+    public class RuleTests
+    {
+        [Fact]
+        public void PagesAreNumberedFromOneAndPagingGoesOnFromAPageReachedByPaging()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "velveto-paging-" + Guid.NewGuid().ToString("N") + ".db3");
+            try
+            {
+                new DatabaseGenerator().CreateDatabase(Constants.MainDatabaseName, path);
+                using (var db = new PocoDataProvider(new SQLiteFileConnectionProvider(path)).CreateDataContext(true))
+                {
+                    foreach (string name in new[] { "a", "b", "c", "d", "e" })
+                        db.Insert(new ContactList { listName = name });
+
+                    PageEntity first = db.Page<ContactList>(1, 2);
+                    Assert.Equal(new long[] { 1, 3, 5 }, new[] { first.CurrentPage, first.TotalPages, first.TotalItems });
+                    PageEntity second = db.NextPage<ContactList>(first);
+                    PageEntity third = db.NextPage<ContactList>(second);
+                    Assert.Equal(3, third.CurrentPage);
+                    Assert.Equal("e", ((ContactList)third.Items.Single()).listName);
+                    Assert.Equal(2, db.PreviousPage<ContactList>(third).CurrentPage);
+                    Assert.Throws<ArgumentException>(() => db.NextPage<ContactList>(third));
+                    Assert.Throws<ArgumentException>(() => db.PreviousPage<ContactList>(first));
+                    Assert.Throws<ArgumentException>(() => db.Page<ContactList>(first, 4));
+                    Assert.Throws<ArgumentException>(() => db.Page<ContactList>(0, 2));
+                    Assert.Equal(1, db.Page<ContactList>(l => l.listName == "b" || l.listName == "z", 1, 30).TotalItems);
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ExpressionsBecomeWhereClausesWithParameters()
+        {
+            var roots = Where<FeedEntry>(f => f.parentId == null || f.parentId == "0");
+            Assert.Equal("WHERE ((parentId IS NULL) OR (parentId = @0))", roots.SQLWhereStatement);
+            Assert.Equal(new object[] { "0" }, roots.ParameterList);
+
+            string ns = "com.example.a";
+            var own = Where<Contact>(c => c.appNamespace == ns && c.status != ContactStatus.OwnUser);
+            Assert.Equal("WHERE ((appNamespace = @0) AND (status != @1))", own.SQLWhereStatement);
+            Assert.Equal(new object[] { ns, 1 }, own.ParameterList);
+
+            string missing = null;
+            Assert.Throws<LinqException>(() => Where<Contact>(c => c.contactId == missing));
+        }
+
+        private static SQLExpressionVisitor Where<T>(Expression<Func<T, object>> expression)
+        {
+            var visitor = new SQLExpressionVisitor(expression.Parameters[0].Name);
+            visitor.Visit(expression.Body);
+            return visitor;
+        }
+
+        [Fact]
+        public void AnEventNeedingAnAuthorizationReachesOnlyAppsHoldingItInTheirNamespace()
+        {
+            var publisher = new EventPublisher();
+            var full = new Listener("com.example.a", Authorization.Tasks, AuthorizationMode.Full);
+            var read = new Listener("com.example.a", Authorization.Tasks, AuthorizationMode.Read);
+            var write = new Listener("com.example.a", Authorization.Tasks, AuthorizationMode.Write);
+            var contacts = new Listener("com.example.a", Authorization.Contacts, AuthorizationMode.Full);
+            var other = new Listener("com.example.b", Authorization.Tasks, AuthorizationMode.Full);
+            foreach (var listener in new[] { full, read, write, contacts, other })
+            {
+                publisher.RegisterEvent(EventType.TaskCreated, listener);
+                publisher.RegisterEvent(EventType.EntityCreated, listener);
+            }
+
+            publisher.RaiseEvent(new TaskEvent(new TaskEventArguments(new Task { appNamespace = "com.example.a", externalId = "t1" }, ChangeType.New)));
+            publisher.RaiseEvent(new EntityEvent(new EntityEventArguments(new ContactList(), ChangeType.New)));
+
+            Assert.Equal(new[] { EventType.TaskCreated, EventType.EntityCreated }, full.Received.ToArray());
+            Assert.Equal(new[] { EventType.TaskCreated, EventType.EntityCreated }, read.Received.ToArray());
+            foreach (var listener in new[] { write, contacts, other })
+                Assert.Equal(new[] { EventType.EntityCreated }, listener.Received.ToArray());
+        }
+
+        private class Listener : Authorizable, IEventHandler
+        {
+            private readonly string ns;
+            public readonly List<EventType> Received = new List<EventType>();
+
+            public Listener(string ns, Authorization authorization, AuthorizationMode mode)
+            {
+                this.ns = ns;
+                GrantAuthorization(JavascriptAuthorization.FromEntity(new AppAuthorization { appNamespace = ns, authorization = authorization, authorizationMode = mode }));
+            }
+
+            public override string GetNamespace() { return ns; }
+
+            public void HandleEvent(AbstractEvent evt) { Received.Add(evt.EventType); }
+        }
+
+        [Fact]
+        public void TrackedObjectsComeBackAsTheSameInstanceUntilReleased()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                var registry = new TrackedObjectRegistry();
+                var handle = new FileSystemFileHandle(file);
+                string key = registry.RegisterObject(handle);
+                Assert.Equal(key, registry.RegisterObject(handle));
+                Assert.Same(handle, registry.GetObject(key));
+                handle.Dispose();
+                Assert.Throws<Exception>(() => registry.GetObject(key));
+
+                var plain = new FolderHandle { folderId = "f1" };
+                string plainKey = registry.RegisterObject(plain);
+                Assert.NotEqual(key, plainKey);
+                Assert.Same(plain, registry.GetObject(plainKey));
+                GC.KeepAlive(plain);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void AppPathsStayInsideTheAppsFolder()
+        {
+            FileUtil.CheckAppPathForTraversal("com.example.a", "notes/today.txt");
+            FileUtil.CheckAppPathForTraversal("com.example.a", "notes/../today.txt");
+            Assert.Throws<APIException>(() => FileUtil.CheckAppPathForTraversal("com.example.a", "../com.example.b/secret.txt"));
+            Assert.Throws<APIException>(() => FileUtil.CheckAppPathForTraversal("com.example.a", "..\\..\\data\\velvetoData.db3"));
+            Assert.Throws<APIException>(() => FileUtil.CheckAppPathForTraversal("..", "velvetoData.db3"));
+        }
+    }
+}
