@@ -1,5 +1,4 @@
 using System.Linq;
-using miriDor.Model.Entities;
 using Xunit;
 
 namespace velveto.Tests.Data
@@ -48,15 +47,12 @@ namespace velveto.Tests.Data
                 Assert.Contains("new bob", lines);
                 Assert.Contains("change Robert was Bob", lines);
 
-                using (var db = DataApp.Database(host))
-                {
-                    var contacts = db.Fetch<Contact>().Where(c => c.appNamespace == Ns).OrderBy(c => c.contactId).ToList();
-                    Assert.Equal(new[] { "ann", "bob" }, contacts.Select(c => c.contactId));
-                    Assert.Equal("Lee-Smith", contacts[0].contactLastName);
-                    Assert.Equal("ann@example.com", contacts[0].contactEmail);
-                    Assert.Equal("Robert", contacts[1].contactFirstName);
-                    Assert.Equal("ann", db.Fetch<ListMember>().Single().contactId);
-                }
+                var contacts = DataApp.Rows(host, "SELECT * FROM contact WHERE appNamespace = '" + Ns + "' ORDER BY contactId");
+                Assert.Equal(new[] { "ann", "bob" }, contacts.Select(c => c["contactId"]));
+                Assert.Equal("Lee-Smith", contacts[0]["contactLastName"]);
+                Assert.Equal("ann@example.com", contacts[0]["contactEmail"]);
+                Assert.Equal("Robert", contacts[1]["contactFirstName"]);
+                Assert.Equal("ann", DataApp.Rows(host, "SELECT contactId FROM listMember").Single()["contactId"]);
             }
         }
     }

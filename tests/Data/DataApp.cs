@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using miriDor.Model.DataProvider;
 using velveto.Tests.AddIn;
 
 namespace velveto.Tests.Data
@@ -38,10 +37,11 @@ namespace velveto.Tests.Data
             return host.Log.Split('\n').Where(l => l.Contains(prefix)).Select(l => l.Substring(l.IndexOf(prefix) + prefix.Length).TrimEnd('\r')).ToList();
         }
 
-        public static IDataContext Database(AddInHost host)
+        /// <summary>Rows of the add-in's main database, read in a domain that has the SQLite provider.</summary>
+        public static List<Dictionary<string, string>> Rows(AddInHost host, string sql)
         {
-            var provider = new PocoDataProvider(new SQLiteFileConnectionProvider(Path.Combine(host.Folder, "data", "velvetoData.db3")));
-            return provider.CreateDataContext(true);
+            string database = Path.Combine(host.Folder, "data", "velvetoData.db3");
+            return AddInData.Run(data => data.Query(database, sql));
         }
     }
 }

@@ -4,12 +4,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using miriDor.Model.Entities;
 using velveto.Tests.AddIn;
 using Xunit;
 
 namespace velveto.Tests.Data
 {
+    /// <summary>Tests that answer the add-in's dialogs with mouse and keys, alone on the display.</summary>
+    [CollectionDefinition("Desktop", DisableParallelization = true)]
+    public class DesktopCollection
+    {
+    }
+
+    [Collection("Desktop")]
     public class FileTests
     {
         private const string Ns = "com.example.files";
@@ -73,12 +79,9 @@ namespace velveto.Tests.Data
                     Assert.False(File.Exists(Path.Combine(host.Folder, "apps", "escape.txt")));
                     Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report.txt")));
                     Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report(1).txt")));
-                    using (var db = DataApp.Database(host))
-                    {
-                        var folders = db.Fetch<FilePermission>().Where(p => p.appNamespace == Ns).ToList();
-                        Assert.Equal(new[] { home, Path.Combine(home, "inbox") }, folders.Select(p => p.filePath).OrderBy(p => p));
-                        Assert.All(folders, p => Assert.Equal(FilePermission.PermissionType.ReadWrite, p.permissionType));
-                    }
+                    var folders = DataApp.Rows(host, "SELECT filePath, permissionType FROM filePermission WHERE appNamespace = '" + Ns + "' ORDER BY filePath");
+                    Assert.Equal(new[] { home, Path.Combine(home, "inbox") }, folders.Select(p => p["filePath"]));
+                    Assert.All(folders, p => Assert.Equal("2", p["permissionType"]));   // ReadWrite
                 }
             }
             finally

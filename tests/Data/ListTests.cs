@@ -1,5 +1,4 @@
 using System.Linq;
-using miriDor.Model.Entities;
 using Xunit;
 
 namespace velveto.Tests.Data
@@ -37,14 +36,11 @@ namespace velveto.Tests.Data
                 Assert.Contains("page 0 null", lines);
                 Assert.Contains("remove true 32", lines);
 
-                using (var db = DataApp.Database(host))
-                {
-                    var lists = db.Fetch<ContactList>();
-                    Assert.Equal(32, lists.Count);
-                    Assert.DoesNotContain(lists, l => l.listName == "office");
-                    int family = lists.Single(l => l.listName == "family").listId;
-                    Assert.Equal(new[] { "ann", "bob" }, db.Fetch<ListMember>().Where(m => m.listId == family).Select(m => m.contactId).OrderBy(c => c));
-                }
+                var lists = DataApp.Rows(host, "SELECT listId, listName FROM list");
+                Assert.Equal(32, lists.Count);
+                Assert.DoesNotContain(lists, l => l["listName"] == "office");
+                string family = lists.Single(l => l["listName"] == "family")["listId"];
+                Assert.Equal(new[] { "ann", "bob" }, DataApp.Rows(host, "SELECT contactId FROM listMember WHERE listId = " + family + " ORDER BY contactId").Select(m => m["contactId"]));
             }
         }
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using miriDor.Model.Entities;
 using velveto.Tests.AddIn;
 using Xunit;
 
@@ -38,9 +37,7 @@ namespace velveto.Tests.Data
                 host.WaitForLog("T own user true");
                 host.Quit();
                 // The post ids, as the velveto backend hands them out.
-                using (var db = DataApp.Database(host))
-                    foreach (string id in new[] { "7001", "7002", "7003" })
-                        db.Insert(new UniqueId { uniqueId = id });
+                DataApp.Rows(host, "INSERT INTO idStore (uniqueId) VALUES ('7001'), ('7002'), ('7003')");
 
                 host.Start();
                 host.WaitForLog("T remove");
@@ -52,13 +49,10 @@ namespace velveto.Tests.Data
                 Assert.Contains("save true Hello again", lines);
                 Assert.Contains("remove true 1 unread 0", lines);
 
-                using (var db = DataApp.Database(host))
-                {
-                    var post = db.Fetch<Post>().Single();
-                    Assert.Equal("Hello again", post.content);
-                    Assert.Equal("me", post.contactId);
-                    Assert.Equal("7003", db.Fetch<UniqueId>().Single().uniqueId);
-                }
+                var post = DataApp.Rows(host, "SELECT * FROM post").Single();
+                Assert.Equal("Hello again", post["content"]);
+                Assert.Equal("me", post["contactId"]);
+                Assert.Equal("7003", DataApp.Rows(host, "SELECT uniqueId FROM idStore").Single()["uniqueId"]);
             }
         }
     }

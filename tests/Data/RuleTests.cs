@@ -26,31 +26,57 @@ namespace velveto.Tests.Data
         public void PagesAreNumberedFromOneAndPagingGoesOnFromAPageReachedByPaging()
         {
             string path = Path.Combine(Path.GetTempPath(), "velveto-paging-" + Guid.NewGuid().ToString("N") + ".db3");
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain domain = AppDomain.CreateDomain("Paging", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "Tests.dll.config") });
             try
+            {
+                var paging = (Paging)domain.CreateInstanceAndUnwrap(typeof(Paging).Assembly.FullName, typeof(Paging).FullName);
+                Assert.Equal(new[] { "1 of 3, 5 items", "3: e", "back to 2", "next from last: ArgumentException", "previous from first: ArgumentException",
+                                     "page 4 of 3: ArgumentException", "page 0: ArgumentException", "b or z: 1" }, paging.Run(path));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>Pages of a new main database, in a domain that has the SQLite provider.</summary>
+        public class Paging : MarshalByRefObject
+        {
+            public string[] Run(string path)
             {
                 new DatabaseGenerator().CreateDatabase(Constants.MainDatabaseName, path);
                 using (var db = new PocoDataProvider(new SQLiteFileConnectionProvider(path)).CreateDataContext(true))
                 {
                     foreach (string name in new[] { "a", "b", "c", "d", "e" })
                         db.Insert(new ContactList { listName = name });
-
                     PageEntity first = db.Page<ContactList>(1, 2);
-                    Assert.Equal(new long[] { 1, 3, 5 }, new[] { first.CurrentPage, first.TotalPages, first.TotalItems });
-                    PageEntity second = db.NextPage<ContactList>(first);
-                    PageEntity third = db.NextPage<ContactList>(second);
-                    Assert.Equal(3, third.CurrentPage);
-                    Assert.Equal("e", ((ContactList)third.Items.Single()).listName);
-                    Assert.Equal(2, db.PreviousPage<ContactList>(third).CurrentPage);
-                    Assert.Throws<ArgumentException>(() => db.NextPage<ContactList>(third));
-                    Assert.Throws<ArgumentException>(() => db.PreviousPage<ContactList>(first));
-                    Assert.Throws<ArgumentException>(() => db.Page<ContactList>(first, 4));
-                    Assert.Throws<ArgumentException>(() => db.Page<ContactList>(0, 2));
-                    Assert.Equal(1, db.Page<ContactList>(l => l.listName == "b" || l.listName == "z", 1, 30).TotalItems);
+                    PageEntity third = db.NextPage<ContactList>(db.NextPage<ContactList>(first));
+                    return new[]
+                    {
+                        first.CurrentPage + " of " + first.TotalPages + ", " + first.TotalItems + " items",
+                        third.CurrentPage + ": " + string.Join(",", third.Items.Select(i => ((ContactList)i).listName)),
+                        "back to " + db.PreviousPage<ContactList>(third).CurrentPage,
+                        "next from last: " + Error(() => db.NextPage<ContactList>(third)),
+                        "previous from first: " + Error(() => db.PreviousPage<ContactList>(first)),
+                        "page 4 of 3: " + Error(() => db.Page<ContactList>(first, 4)),
+                        "page 0: " + Error(() => db.Page<ContactList>(0, 2)),
+                        "b or z: " + db.Page<ContactList>(l => l.listName == "b" || l.listName == "z", 1, 30).TotalItems
+                    };
                 }
             }
-            finally
+
+            private static string Error(Func<PageEntity> page)
             {
-                File.Delete(path);
+                try
+                {
+                    return "page " + page().CurrentPage;
+                }
+                catch (Exception ex)
+                {
+                    return ex.GetType().Name;
+                }
             }
         }
 
