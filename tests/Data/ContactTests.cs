@@ -17,7 +17,7 @@ namespace velveto.Tests.Data
                 @"var ann = velveto.contact.add({ contactId: 'ann', contactFirstName: 'Ann', contactLastName: 'Lee', contactEmail: 'ann@example.com' });
                   velveto.contact.add({ contactId: 'bob', contactFirstName: 'Bob', contactLastName: 'Ray', contactEmail: 'bob@example.com' });
                   velveto.contact.add({ contactId: 'cid', contactFirstName: 'Cid', contactLastName: 'Moe' });
-                  L('no last name ' + velveto.contact.add({ contactId: 'dan', contactFirstName: 'Dan', contactLastName: '' }));
+                  L('no last name ' + velveto.contact.add({ contactId: 'eve', contactFirstName: 'Eve', contactLastName: '' }));
                   L('twice ' + velveto.contact.add({ contactId: 'ann', contactLastName: 'Lee' }));
                   velveto.contact.save({ contactId: 'bob', contactFirstName: 'Robert', contactLastName: 'Ray', contactEmail: 'bob@example.com' });
                   velveto.contact.remove({ contactId: 'cid' });
@@ -26,6 +26,9 @@ namespace velveto.Tests.Data
                   L('entity save ' + ann.save());
                   ann.contactEmail = 'no address';
                   L('bad email ' + ann.save());
+                  var dan = velveto.contact.add({ contactId: 'dan', contactLastName: 'Dow' });
+                  dan.contactFirstName = 'Dan';
+                  L('no email ' + dan.save());
                   var friends = velveto.list.add('friends');
                   L('to list ' + ann.addToList(friends) + ' again ' + ann.addToList(friends));
                   L('lists ' + names(ann.lists()));
@@ -40,6 +43,7 @@ namespace velveto.Tests.Data
                 Assert.Contains("get Robert null", lines);
                 Assert.Contains("entity save true", lines);
                 Assert.Contains("bad email false", lines);
+                Assert.Contains("no email true", lines);
                 Assert.Contains("to list true again false", lines);
                 Assert.Contains("lists friends", lines);
                 Assert.Contains("own user null", lines);
@@ -48,7 +52,8 @@ namespace velveto.Tests.Data
                 Assert.Contains("change Robert was Bob", lines);
 
                 var contacts = DataApp.Rows(host, "SELECT * FROM contact WHERE appNamespace = '" + Ns + "' ORDER BY contactId");
-                Assert.Equal(new[] { "ann", "bob" }, contacts.Select(c => c["contactId"]));
+                Assert.Equal(new[] { "ann", "bob", "dan" }, contacts.Select(c => c["contactId"]));
+                Assert.Equal("Dan", contacts[2]["contactFirstName"]);
                 Assert.Equal("Lee-Smith", contacts[0]["contactLastName"]);
                 Assert.Equal("ann@example.com", contacts[0]["contactEmail"]);
                 Assert.Equal("Robert", contacts[1]["contactFirstName"]);

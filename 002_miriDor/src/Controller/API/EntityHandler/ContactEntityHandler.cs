@@ -15,8 +15,8 @@ namespace miriDor.Controller.API.EntityHandler
         {
             Contact caller = GetCallerEntity();
 
-            // An invalid email makes save return false without writing.
-            if (!Contact.CheckEmail(caller.contactEmail))
+            // An invalid email makes save return false without writing; a contact may have none.
+            if (!string.IsNullOrWhiteSpace(caller.contactEmail) && !Contact.CheckEmail(caller.contactEmail))
             {
                 return false;
             }
