@@ -8,25 +8,15 @@ using miriDor.Settings;
 namespace velveto.Tests.AddIn
 {
     /// <summary>
-    /// The add-in's databases opened by its own classes in an AppDomain configured with
-    /// Tests.dll.config, which registers the SQLite provider. (Under Mono the test domain's own
-    /// configuration no longer holds it once a test has created a domain with another file.)
+    /// The add-in's databases opened by its own classes, in the test domain: its Tests.dll.config
+    /// registers the SQLite provider (read when the assembly loads, see SqliteProvider). Under Mono,
+    /// SQLite used from several AppDomains ends the test host, so no other domain opens them.
     /// </summary>
     public class AddInData : MarshalByRefObject
     {
         public static T Run<T>(Func<AddInData, T> use)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            var setup = new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "Tests.dll.config") };
-            AppDomain domain = AppDomain.CreateDomain("AddInData", null, setup);
-            try
-            {
-                return use((AddInData)domain.CreateInstanceAndUnwrap(typeof(AddInData).Assembly.FullName, typeof(AddInData).FullName));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            return use(new AddInData());
         }
 
         /// <summary>Stores user parameters as the add-in does (UserParameters over the main database).</summary>

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using miriDor.Controller.Outlook;
+using miriDor.Settings;
 using System.Xml.Linq;
 using Xunit;
 
@@ -61,6 +63,25 @@ namespace velveto.Tests.AddIn
 
         /// <summary>Variables set for the host process, e.g. HOME (the pickers' "Personal" folder).</summary>
         public IDictionary<string, string> Environment { get; } = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Stores what the setup stores for a registered user of the default store's POP3 account,
+        /// so that the next start boots.
+        /// </summary>
+        public void Register()
+        {
+            var profile = Redemption.RedemptionLoader.new_RDOSession();
+            profile.Logon();
+            string mainDatabase = Path.Combine(Folder, "data", "velvetoData.db3");
+            var values = new Dictionary<string, string>
+            {
+                { UserParameters.UserId, "7" },
+                { UserParameters.UserPassword, "secret" },
+                { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
+                { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
+            };
+            AddInData.Run(data => data.SetParameters(mainDatabase, values));
+        }
 
         public void Start()
         {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using miriDor.Controller.Outlook;
-using miriDor.Settings;
 using Xunit;
 
 namespace velveto.Tests.AddIn
@@ -32,17 +30,7 @@ namespace velveto.Tests.AddIn
                 Assert.Contains("start: shutdown", host.Log);
                 Assert.Contains("Add-in shut down", host.Log);
 
-                // The setup's result, as VelvetoConfiguration stores it for the POP3 account.
-                var profile = Redemption.RedemptionLoader.new_RDOSession();
-                profile.Logon();
-                string mainDatabase = Path.Combine(host.Folder, "data", "velvetoData.db3");
-                AddInData.Run(data => data.SetParameters(mainDatabase, new Dictionary<string, string>
-                {
-                    { UserParameters.UserId, "7" },
-                    { UserParameters.UserPassword, "secret" },
-                    { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
-                    { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
-                }));
+                host.Register();
 
                 host.Start();
                 host.WaitForLog("Lifecycle Event: Triggered by Boot");

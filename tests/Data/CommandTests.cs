@@ -44,16 +44,7 @@ namespace velveto.Tests.Data
                 host.WaitForLog("Log for " + Ns + ": T done");
                 host.Quit();
                 // A registered user: the add-in boots and starts the command manager.
-                var profile = Redemption.RedemptionLoader.new_RDOSession();
-                profile.Logon();
-                string mainDatabase = Path.Combine(host.Folder, "data", "velvetoData.db3");
-                AddInData.Run(data => data.SetParameters(mainDatabase, new Dictionary<string, string>
-                {
-                    { UserParameters.UserId, "7" },
-                    { UserParameters.UserPassword, "secret" },
-                    { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
-                    { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
-                }));
+                host.Register();
 
                 host.Start();
                 host.WaitForLog("T task ");

@@ -26,22 +26,18 @@ namespace velveto.Tests.Data
         public void PagesAreNumberedFromOneAndPagingGoesOnFromAPageReachedByPaging()
         {
             string path = Path.Combine(Path.GetTempPath(), "velveto-paging-" + Guid.NewGuid().ToString("N") + ".db3");
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            AppDomain domain = AppDomain.CreateDomain("Paging", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "Tests.dll.config") });
             try
             {
-                var paging = (Paging)domain.CreateInstanceAndUnwrap(typeof(Paging).Assembly.FullName, typeof(Paging).FullName);
                 Assert.Equal(new[] { "1 of 3, 5 items", "3: e", "back to 2", "next from last: ArgumentException", "previous from first: ArgumentException",
-                                     "page 4 of 3: ArgumentException", "page 0: ArgumentException", "b or z: 1" }, paging.Run(path));
+                                     "page 4 of 3: ArgumentException", "page 0: ArgumentException", "b or z: 1" }, new Paging().Run(path));
             }
             finally
             {
-                AppDomain.Unload(domain);
                 File.Delete(path);
             }
         }
 
-        /// <summary>Pages of a new main database, in a domain that has the SQLite provider.</summary>
+        /// <summary>Pages of a new main database.</summary>
         public class Paging : MarshalByRefObject
         {
             public string[] Run(string path)

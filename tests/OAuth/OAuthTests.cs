@@ -94,15 +94,7 @@ namespace velveto.Tests.OAuth
             host.Start();
             host.WaitForLog("App com.example.oauth1 loaded");
             host.Quit();
-            var profile = Redemption.RedemptionLoader.new_RDOSession();
-            profile.Logon();
-            AddInData.Run(data => data.SetParameters(Database, new Dictionary<string, string>
-            {
-                { UserParameters.UserId, "7" },
-                { UserParameters.UserPassword, "secret" },
-                { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
-                { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
-            }));
+            host.Register();
 
             host.Start();
             host.WaitForLog("oauth2: connected drive ok");

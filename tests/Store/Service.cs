@@ -47,20 +47,10 @@ namespace velveto.Tests.Store
 
         public string Url { get { return "http://127.0.0.1:" + server.Port; } }
 
-        /// <summary>
-        /// The add-in's classes over its databases run in a domain configured with Tests.dll.config
-        /// (see AddInData); one domain serves the whole run, as under Mono the test host ended when
-        /// a second such domain ran the app facade after the first was unloaded.
-        /// </summary>
-        private static readonly Lazy<AppDomain> dataDomain = new Lazy<AppDomain>(() => AppDomain.CreateDomain("StoreData", null, new AppDomainSetup
+        /// <summary>The add-in's classes over its databases, in the test domain (see AddInData).</summary>
+        public static T InDataDomain<T>() where T : MarshalByRefObject, new()
         {
-            ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
-            ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tests.dll.config")
-        }));
-
-        public static T InDataDomain<T>() where T : MarshalByRefObject
-        {
-            return (T)dataDomain.Value.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+            return new T();
         }
 
         /// <summary>A copy of the built add-in pointed at this server, shipping notes 1.0 (and pro 2.0 if asked).</summary>
