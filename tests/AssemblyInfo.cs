@@ -1,5 +1,5 @@
 using Xunit;
 
-// One test class at a time: the add-in's host runs are heavy, and Mono's configuration system,
-// first read by several test threads at once, can miss the SQLite provider registration.
+// One test class at a time: each host run starts Outlook's stand-in with the add-in, and the file
+// pickers are answered on the shared display.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
