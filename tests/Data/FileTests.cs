@@ -56,10 +56,10 @@ namespace velveto.Tests.Data
                     host.WaitForLog("Log for " + Ns + ": T done");
 
                     // The user picks "Personal" in the folder browser, then goes there in the file dialog and types the file's path.
-                    string browser = Xdotool("search --sync --name \"Browse For Folder\"").Split('\n')[0];
+                    string browser = Xdotool("search --sync --onlyvisible --name \"Browse For Folder\"").Split('\n')[0];
                     Xdotool("sleep 1 windowraise " + browser + " mousemove --window " + browser + " 85 86 mousedown 1 sleep 0.2 mouseup 1 sleep 0.3 mousemove --window " + browser + " 175 296 mousedown 1 sleep 0.2 mouseup 1");
-                    string picker = Xdotool("search --sync --name \"Which file\\?\"").Split('\n')[0];
-                    Xdotool("sleep 1 windowraise " + picker + " mousemove --window " + picker + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 1 type --delay 50 docs/report.txt");
+                    string picker = Xdotool("search --sync --onlyvisible --name \"Which file\\?\"").Split('\n')[0];
+                    Xdotool("sleep 2 windowraise " + picker + " mousemove --window " + picker + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 2 type --delay 50 docs/report.txt");
                     Xdotool("key Return");
                     host.WaitForLog("T saved again");
 

@@ -66,7 +66,7 @@ namespace miriDor.Properties
 
         [ApplicationScopedSetting()]
         [DebuggerNonUserCode()]
-        [DefaultSettingValue("https://store.example/api")]
+        [DefaultSettingValue("http://127.0.0.1:8765/api")]
         public string velvetoHostUrl
         {
             get
