@@ -52,16 +52,16 @@ namespace miriDor
                 kernel = new StandardKernel(new MainInjectModule(this.Application));
 
                 bool dbExists = File.Exists(Constants.MainDatabasePath);
+                UserParameters userParameters = kernel.Get<UserParameters>();
                 try
                 {
-                    RestUtil.NotifyLaunch(dbExists ? kernel.Get<UserParameters>() : null);
+                    RestUtil.NotifyLaunch(dbExists ? userParameters : null);
                 }
                 catch (Exception ex)
                 {
                     Logger.LogWithException("Launch notice could not be sent", ex, LogLevel.enduser, Severity.warning);
                 }
 
-                UserParameters userParameters = kernel.Get<UserParameters>();
                 AppFacade appFacade = kernel.Get<AppFacade>();
                 if (!dbExists)
                 {

@@ -71,7 +71,7 @@ namespace miriDor.Controller.Outlook
         /// <summary>
         /// The account delivering to the store, or null.
         /// </summary>
-        public static RDOAccount FindAccountOfStore(RDOSession session, string storeEntryId)
+        private static RDOAccount FindAccountOfStore(RDOSession session, string storeEntryId)
         {
             RDOAccounts accounts = session.Accounts;
             try
@@ -147,7 +147,7 @@ namespace miriDor.Controller.Outlook
         /// <summary>
         /// SMTP address of an account, read the same way as for the account list of the setup.
         /// </summary>
-        public static string GetAccountAddress(RDOAccount account)
+        private static string GetAccountAddress(RDOAccount account)
         {
             switch (account.AccountType)
             {

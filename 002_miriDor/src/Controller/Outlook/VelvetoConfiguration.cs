@@ -80,19 +80,11 @@ namespace miriDor.Controller.Outlook
                 string defaultStoreId = defaultStore.EntryID;
 
                 ReportStatus(statusCallback, 30, "Preparing the data file..");
-                string velvetoStoreId;
-                bool supportsFolders;
-                if (settings.store == Constants.StoreIdNew)
-                {
-                    velvetoStoreId = CreateVelvetoStore(stores);
-                    supportsFolders = true;
-                }
-                else
-                {
-                    velvetoStoreId = String.IsNullOrEmpty(settings.store) ? (accountStoreId ?? defaultStoreId) : settings.store;
-                    supportsFolders = OutlookInbox.GetAccountTypeFromStore(session, velvetoStoreId) != rdoAccountType.atEAS;
-                }
+                bool newStore = settings.store == Constants.StoreIdNew;
+                string velvetoStoreId = newStore ? CreateVelvetoStore(stores)
+                    : String.IsNullOrEmpty(settings.store) ? (accountStoreId ?? defaultStoreId) : settings.store;
                 rdoAccountType velvetoStoreType = OutlookInbox.GetAccountTypeFromStore(session, velvetoStoreId);
+                bool supportsFolders = newStore || velvetoStoreType != rdoAccountType.atEAS;
 
                 userParameters[UserParameters.UserEmail] = contact.contactEmail;
                 userParameters[UserParameters.UserName] = (contact.contactFirstName + " " + contact.contactLastName).Trim();

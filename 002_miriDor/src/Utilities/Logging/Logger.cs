@@ -79,26 +79,7 @@ namespace miriDor.Utilities.Logging
             }
 
             WriteToFile(message, level, severity, appNamespace);
-
-            if (inSecondaryLogger)
-                return;
-
-            inSecondaryLogger = true;
-            try
-            {
-                foreach (ISecondaryLogger logger in secondaryLoggers)
-                {
-                    try
-                    {
-                        logger.Log(message, severity, level, appNamespace);
-                    }
-                    catch { }
-                }
-            }
-            finally
-            {
-                inSecondaryLogger = false;
-            }
+            ToSecondaryLoggers(logger => logger.Log(message, severity, level, appNamespace));
         }
 
         /// <summary>
@@ -111,7 +92,20 @@ namespace miriDor.Utilities.Logging
                 return;
 
             WriteToFile(message + Environment.NewLine + "Exception occurred: " + ex, level, severity, appNamespace);
+            ToSecondaryLoggers(logger => logger.LogException(message, ex, severity, level, appNamespace));
+        }
 
+        /// <summary>
+        /// Logs an exception raised by an app (e.g. inside an API call of the app), so it is
+        /// filed under the app's namespace.
+        /// </summary>
+        public static void LogAppException(string message, Exception ex, string appNamespace)
+        {
+            LogWithException(message, ex, LogLevel.enduser, Severity.error, appNamespace ?? "velveto");
+        }
+
+        private static void ToSecondaryLoggers(Action<ISecondaryLogger> log)
+        {
             if (inSecondaryLogger)
                 return;
 
@@ -122,7 +116,7 @@ namespace miriDor.Utilities.Logging
                 {
                     try
                     {
-                        logger.LogException(message, ex, severity, level, appNamespace);
+                        log(logger);
                     }
                     catch { }
                 }
@@ -131,15 +125,6 @@ namespace miriDor.Utilities.Logging
             {
                 inSecondaryLogger = false;
             }
-        }
-
-        /// <summary>
-        /// Logs an exception raised by an app (e.g. inside an API call of the app), so it is
-        /// filed under the app's namespace.
-        /// </summary>
-        public static void LogAppException(string message, Exception ex, string appNamespace)
-        {
-            LogWithException(message, ex, LogLevel.enduser, Severity.error, appNamespace ?? "velveto");
         }
 
         private static bool IsLogged(LogLevel level)
