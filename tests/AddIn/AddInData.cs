@@ -12,13 +12,8 @@ namespace velveto.Tests.AddIn
     /// registers the SQLite provider (read when the assembly loads, see SqliteProvider). Under Mono,
     /// SQLite used from several AppDomains ends the test host, so no other domain opens them.
     /// </summary>
-    public class AddInData : MarshalByRefObject
+    public class AddInData
     {
-        public static T Run<T>(Func<AddInData, T> use)
-        {
-            return use(new AddInData());
-        }
-
         /// <summary>Stores user parameters as the add-in does (UserParameters over the main database).</summary>
         public bool SetParameters(string mainDatabase, Dictionary<string, string> values)
         {

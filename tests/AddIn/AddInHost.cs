@@ -72,7 +72,6 @@ namespace velveto.Tests.AddIn
         {
             var profile = Redemption.RedemptionLoader.new_RDOSession();
             profile.Logon();
-            string mainDatabase = Path.Combine(Folder, "data", "velvetoData.db3");
             var values = new Dictionary<string, string>
             {
                 { UserParameters.UserId, "7" },
@@ -80,7 +79,15 @@ namespace velveto.Tests.AddIn
                 { UserParameters.UserVelvetoStore, profile.Stores.DefaultStore.EntryID },
                 { UserParameters.UserAccountStoreType, ((int)YclAccountType.POP3).ToString() }
             };
-            AddInData.Run(data => data.SetParameters(mainDatabase, values));
+            new AddInData().SetParameters(MainDatabase, values);
+        }
+
+        public string MainDatabase { get { return Path.Combine(Folder, "data", "velvetoData.db3"); } }
+
+        /// <summary>Rows of the add-in's main database (see AddInData).</summary>
+        public List<Dictionary<string, string>> Rows(string sql)
+        {
+            return new AddInData().Query(MainDatabase, sql);
         }
 
         public void Start()

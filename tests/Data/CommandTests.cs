@@ -61,8 +61,8 @@ namespace velveto.Tests.Data
                 Assert.Matches("^change Water_the_cacti command \\d+ Change: Water_the_cacti pending [1-9]", deliveries[0]);
                 string id = Regex.Match(deliveries[0], "command (\\d+)").Groups[1].Value;
                 Assert.Contains(lines, l => l.StartsWith("completed " + id + " pending "));
-                Assert.Empty(DataApp.Rows(host, "SELECT commandId FROM command WHERE commandId = " + id));
-                Assert.Empty(DataApp.Rows(host, "SELECT commandId FROM outlookAPICommand WHERE commandId = " + id));
+                Assert.Empty(host.Rows("SELECT commandId FROM command WHERE commandId = " + id));
+                Assert.Empty(host.Rows("SELECT commandId FROM outlookAPICommand WHERE commandId = " + id));
             }
         }
     }

@@ -51,13 +51,13 @@ namespace velveto.Tests.Data
                 Assert.Contains("new bob", lines);
                 Assert.Contains("change Robert was Bob", lines);
 
-                var contacts = DataApp.Rows(host, "SELECT * FROM contact WHERE appNamespace = '" + Ns + "' ORDER BY contactId");
+                var contacts = host.Rows("SELECT * FROM contact WHERE appNamespace = '" + Ns + "' ORDER BY contactId");
                 Assert.Equal(new[] { "ann", "bob", "dan" }, contacts.Select(c => c["contactId"]));
                 Assert.Equal("Dan", contacts[2]["contactFirstName"]);
                 Assert.Equal("Lee-Smith", contacts[0]["contactLastName"]);
                 Assert.Equal("ann@example.com", contacts[0]["contactEmail"]);
                 Assert.Equal("Robert", contacts[1]["contactFirstName"]);
-                Assert.Equal("ann", DataApp.Rows(host, "SELECT contactId FROM listMember").Single()["contactId"]);
+                Assert.Equal("ann", host.Rows("SELECT contactId FROM listMember").Single()["contactId"]);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using velveto.Tests.AddIn;
 
@@ -35,13 +34,5 @@ namespace velveto.Tests.Data
         {
             string prefix = "Log for " + ns + ": T ";
             return host.Log.Split('\n').Where(l => l.Contains(prefix)).Select(l => l.Substring(l.IndexOf(prefix) + prefix.Length).TrimEnd('\r')).ToList();
-        }
-
-        /// <summary>Rows of the add-in's main database, read in a domain that has the SQLite provider.</summary>
-        public static List<Dictionary<string, string>> Rows(AddInHost host, string sql)
-        {
-            string database = Path.Combine(host.Folder, "data", "velvetoData.db3");
-            return AddInData.Run(data => data.Query(database, sql));
-        }
-    }
+        }    }
 }

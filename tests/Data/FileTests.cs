@@ -79,7 +79,7 @@ namespace velveto.Tests.Data
                     Assert.False(File.Exists(Path.Combine(host.Folder, "apps", "escape.txt")));
                     Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report.txt")));
                     Assert.Equal("quarterly report", File.ReadAllText(Path.Combine(home, "inbox", "report(1).txt")));
-                    var folders = DataApp.Rows(host, "SELECT filePath, permissionType FROM filePermission WHERE appNamespace = '" + Ns + "' ORDER BY filePath");
+                    var folders = host.Rows("SELECT filePath, permissionType FROM filePermission WHERE appNamespace = '" + Ns + "' ORDER BY filePath");
                     Assert.Equal(new[] { home, Path.Combine(home, "inbox") }, folders.Select(p => p["filePath"]));
                     Assert.All(folders, p => Assert.Equal("2", p["permissionType"]));   // ReadWrite
                 }

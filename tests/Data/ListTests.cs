@@ -36,11 +36,11 @@ namespace velveto.Tests.Data
                 Assert.Contains("page 0 null", lines);
                 Assert.Contains("remove true 32", lines);
 
-                var lists = DataApp.Rows(host, "SELECT listId, listName FROM list");
+                var lists = host.Rows("SELECT listId, listName FROM list");
                 Assert.Equal(32, lists.Count);
                 Assert.DoesNotContain(lists, l => l["listName"] == "office");
                 string family = lists.Single(l => l["listName"] == "family")["listId"];
-                Assert.Equal(new[] { "ann", "bob" }, DataApp.Rows(host, "SELECT contactId FROM listMember WHERE listId = " + family + " ORDER BY contactId").Select(m => m["contactId"]));
+                Assert.Equal(new[] { "ann", "bob" }, host.Rows("SELECT contactId FROM listMember WHERE listId = " + family + " ORDER BY contactId").Select(m => m["contactId"]));
             }
         }
     }

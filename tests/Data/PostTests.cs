@@ -37,7 +37,7 @@ namespace velveto.Tests.Data
                 host.WaitForLog("T own user true");
                 host.Quit();
                 // The post ids, as the velveto backend hands them out.
-                DataApp.Rows(host, "INSERT INTO idStore (uniqueId) VALUES ('7001'), ('7002'), ('7003')");
+                host.Rows("INSERT INTO idStore (uniqueId) VALUES ('7001'), ('7002'), ('7003')");
 
                 host.Start();
                 host.WaitForLog("T remove");
@@ -49,10 +49,10 @@ namespace velveto.Tests.Data
                 Assert.Contains("save true Hello again", lines);
                 Assert.Contains("remove true 1 unread 0", lines);
 
-                var post = DataApp.Rows(host, "SELECT * FROM post").Single();
+                var post = host.Rows("SELECT * FROM post").Single();
                 Assert.Equal("Hello again", post["content"]);
                 Assert.Equal("me", post["contactId"]);
-                Assert.Equal("7003", DataApp.Rows(host, "SELECT uniqueId FROM idStore").Single()["uniqueId"]);
+                Assert.Equal("7003", host.Rows("SELECT uniqueId FROM idStore").Single()["uniqueId"]);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace velveto.Tests.Data
         }
 
         /// <summary>Pages of a new main database.</summary>
-        public class Paging : MarshalByRefObject
+        public class Paging
         {
             public string[] Run(string path)
             {

@@ -110,13 +110,10 @@ namespace velveto.Tests.OAuth
             CefLog = File.ReadAllText(Path.Combine(host.Folder, "log", "CEF.log"));
         }
 
-        private string Database { get { return Path.Combine(host.Folder, "data", "velvetoData.db3"); } }
-
         /// <summary>The stored appOauth rows by service name.</summary>
         private Dictionary<string, Dictionary<string, string>> Services()
         {
-            string database = Database;
-            return AddInData.Run(data => data.Query(database, "SELECT * FROM appOauth")).ToDictionary(r => r["serviceName"]);
+            return host.Rows("SELECT * FROM appOauth").ToDictionary(r => r["serviceName"]);
         }
 
         public Dictionary<string, Dictionary<string, string>> Connected { get; private set; }

@@ -33,16 +33,9 @@ namespace velveto.Tests.Store
             Log = Host.Log;
         }
 
-        /// <summary>The first column of a query on the add-in's main database, rows joined by commas.</summary>
-        public string Value(string sql)
-        {
-            string db = Path.Combine(Host.Folder, "data", "velvetoData.db3");
-            return string.Join(",", Service.InDataDomain<AddInData>().Query(db, sql).Select(row => row.Values.First()));
-        }
-
         public string Parameter(string key, string ns = "velveto")
         {
-            return Value("SELECT value FROM parameter WHERE appNamespace = '" + ns + "' AND key = '" + key + "'");
+            return Service.Value(Host, "SELECT value FROM parameter WHERE appNamespace = '" + ns + "' AND key = '" + key + "'");
         }
 
         public void Dispose()
@@ -163,8 +156,8 @@ namespace velveto.Tests.Store
             string apps = Path.Combine(run.Host.Folder, "apps");
             Assert.Contains("version=\"1.1\"", File.ReadAllText(Path.Combine(apps, Service.Notes + ".xml")));
             Assert.True(File.Exists(Path.Combine(apps, Service.Pro, "main.js")));
-            Assert.Equal("1.1 1", run.Value("SELECT version || ' ' || active FROM app WHERE appNamespace = '" + Service.Notes + "'"));
-            Assert.Equal("2.0 0", run.Value("SELECT version || ' ' || active FROM app WHERE appNamespace = '" + Service.Pro + "'"));
+            Assert.Equal("1.1 1", Service.Value(run.Host, "SELECT version || ' ' || active FROM app WHERE appNamespace = '" + Service.Notes + "'"));
+            Assert.Equal("2.0 0", Service.Value(run.Host, "SELECT version || ' ' || active FROM app WHERE appNamespace = '" + Service.Pro + "'"));
 
             JObject user = run.Service.User(1);
             Assert.Equal(111, (int)user["Installs"][Service.NotesId.ToString()]["VersionId"]);

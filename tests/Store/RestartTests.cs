@@ -34,8 +34,7 @@ namespace velveto.Tests.Store
 
             var profile = Redemption.RedemptionLoader.new_RDOSession();
             profile.Logon();
-            string db = Path.Combine(Host.Folder, "data", "velvetoData.db3");
-            Service.InDataDomain<AddInData>().SetParameters(db, new Dictionary<string, string>
+            new AddInData().SetParameters(Host.MainDatabase, new Dictionary<string, string>
             {
                 { UserParameters.UserId, "1" },
                 { UserParameters.UserPassword, password },
@@ -52,13 +51,6 @@ namespace velveto.Tests.Store
             Host.WaitForLog("notes 1.0: first tick");
             Host.Quit();
             Log = Host.Log;
-        }
-
-        /// <summary>The first column of a query on the add-in's main database, rows joined by commas.</summary>
-        public string Value(string sql)
-        {
-            string db = Path.Combine(Host.Folder, "data", "velvetoData.db3");
-            return string.Join(",", Service.InDataDomain<AddInData>().Query(db, sql).Select(row => row.Values.First()));
         }
 
         public void Dispose()
@@ -84,8 +76,8 @@ namespace velveto.Tests.Store
             Assert.Contains("Lifecycle Event: Triggered by Boot", run.Log);
             Assert.Contains("notes 1.0: sync", run.Log);
             Assert.DoesNotContain("pro: sync", run.Log);
-            Assert.Equal("True", run.Value("SELECT active FROM app WHERE appNamespace = '" + Service.Notes + "'"));
-            Assert.Equal("False", run.Value("SELECT active FROM app WHERE appNamespace = '" + Service.Pro + "'"));
+            Assert.Equal("True", Service.Value(run.Host, "SELECT active FROM app WHERE appNamespace = '" + Service.Notes + "'"));
+            Assert.Equal("False", Service.Value(run.Host, "SELECT active FROM app WHERE appNamespace = '" + Service.Pro + "'"));
             JArray notices = run.Service.Notices(1);
             Assert.Contains(notices, n => (string)n["action"] == "velvetoLaunch");
             Assert.Contains(notices, n => (string)n["action"] == "log" && ((string)n["data"]).Contains("Lifecycle Event: Triggered by Boot"));
@@ -99,7 +91,7 @@ namespace velveto.Tests.Store
             JObject user = run.Service.User(1);
             Assert.True((bool)user["Migrated"]);   // MigrationFromBeta, bound for 0.4 -> 1.0
             Assert.Equal("1.0.0.0", (string)user["ClientVersion"]);
-            Assert.Equal("1.0.0.0", run.Value("SELECT value FROM parameter WHERE key = '" + UserParameters.ClientVersion + "'"));
+            Assert.Equal("1.0.0.0", Service.Value(run.Host, "SELECT value FROM parameter WHERE key = '" + UserParameters.ClientVersion + "'"));
         }
 
         [Fact]
@@ -111,7 +103,7 @@ namespace velveto.Tests.Store
             Assert.True(File.Exists(Path.Combine(run.Host.Folder, "updater.exe")));
             // updater.exe --pre-restart deletes the app packages it was given.
             Assert.False(File.Exists(Path.Combine(run.Host.Folder, "com.velveto.basecamp.zip")));
-            Assert.Equal("1", run.Value("SELECT value FROM parameter WHERE key = '" + UserParameters.ClientUpdateRequired + "'"));
+            Assert.Equal("1", Service.Value(run.Host, "SELECT value FROM parameter WHERE key = '" + UserParameters.ClientUpdateRequired + "'"));
         }
 
         [Fact]

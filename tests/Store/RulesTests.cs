@@ -73,7 +73,7 @@ namespace velveto.Tests.Store
         [Fact]
         public void TheStoresUsageActivatesAndDeactivatesLocalAppsAndRaisesTheirLoadEventsOnce()
         {
-            string[] result = Service.InDataDomain<AppRules>().CopyState(folder);
+            string[] result = new AppRules().CopyState(folder);
             // a stays active, b has no usage any more, c was bought elsewhere; a second copy changes nothing
             Assert.Equal("unload com.example.b,load com.example.c", result[0]);
             Assert.Equal("com.example.a=True,com.example.b=False,com.example.c=True", result[1]);
@@ -85,11 +85,11 @@ namespace velveto.Tests.Store
         public void AnAppRunsOnlyWithTheAuthorizationsItsManifestAsksAndNoneButTheCoreGetsTheCoreApi()
         {
             // installed, authorized, upgraded asking for Mails, the missing one, a custom app asking for CoreApi
-            Assert.Equal(new[] { "False", "True", "False", "Mails", "APIException" }, Service.InDataDomain<AppRules>().Authorize(folder));
+            Assert.Equal(new[] { "False", "True", "False", "Mails", "APIException" }, new AppRules().Authorize(folder));
         }
 
-        /// <summary>AppFacade over a database of its own, in a domain whose configuration has the SQLite provider.</summary>
-        public class AppRules : MarshalByRefObject
+        /// <summary>AppFacade over a database of its own.</summary>
+        public class AppRules
         {
             private readonly List<AbstractEvent> raised = new List<AbstractEvent>();
             private string folder;

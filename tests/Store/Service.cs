@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Ionic.Zip;
@@ -47,10 +48,10 @@ namespace velveto.Tests.Store
 
         public string Url { get { return "http://127.0.0.1:" + server.Port; } }
 
-        /// <summary>The add-in's classes over its databases, in the test domain (see AddInData).</summary>
-        public static T InDataDomain<T>() where T : MarshalByRefObject, new()
+        /// <summary>The first column of a query on the add-in's main database, rows joined by commas.</summary>
+        public static string Value(AddInHost host, string sql)
         {
-            return new T();
+            return string.Join(",", host.Rows(sql).Select(row => row.Values.First()));
         }
 
         /// <summary>A copy of the built add-in pointed at this server, shipping notes 1.0 (and pro 2.0 if asked).</summary>
