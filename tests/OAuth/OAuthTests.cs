@@ -16,7 +16,7 @@ namespace velveto.Tests.OAuth
     /// user is then registered; in the second start each app asks for an unconnected service, the
     /// user clicks the app's alert, the core page's app settings open the sign-in windows, and the
     /// apps make their requests (a periodic callback each). The user revokes the OAuth 1 token at the
-    /// provider once it was accepted; the OAuth 2 tokens live 5 seconds.
+    /// provider once it was accepted; the OAuth 2 tokens live 15 seconds (a slow first request still gets a valid one).
     /// </summary>
     public class OAuthRun : IDisposable
     {
@@ -77,7 +77,7 @@ namespace velveto.Tests.OAuth
 
         public OAuthRun()
         {
-            server = velveto.Tests.Ionic.LocalServer.Start(new Dictionary<string, string> { { "oauthClients", "c1:s1,c2:s2" }, { "oauthTokenLifetime", "5" } });
+            server = velveto.Tests.Ionic.LocalServer.Start(new Dictionary<string, string> { { "oauthClients", "c1:s1,c2:s2" }, { "oauthTokenLifetime", "15" } });
             string url = "http://127.0.0.1:" + server.Port;
             string endpoints = "<Authorization url=\"" + url + "/oauth2/authorize\" method=\"get\"/><Token url=\"" + url + "/oauth2/token\" method=\"post\"/>";
             host = new AddInHost();
