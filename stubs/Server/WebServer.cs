@@ -94,7 +94,14 @@ namespace Server
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
-                Reply(context, 500, "text/plain", ex.Message);
+                try
+                {
+                    Reply(context, 500, "text/plain", ex.Message);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The listener answered already (411 to a POST without a body); the handler did its work.
+                }
             }
             finally
             {

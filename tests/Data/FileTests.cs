@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using velveto.Tests.AddIn;
+using velveto.Tests.Store;
 using Xunit;
 
 namespace velveto.Tests.Data
@@ -88,6 +91,50 @@ namespace velveto.Tests.Data
             {
                 Directory.Delete(home, true);
             }
+        }
+
+        [Fact]
+        public void TheCoreAppSavesTheCertificateATlsServerPresents()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "velveto-home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Openssl(home, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -subj /CN=127.0.0.1 -days 1").WaitForExit();
+            Openssl(home, "x509 -in cert.pem -outform DER -out cert.der").WaitForExit();
+            using (var server = Openssl(home, "s_server -quiet -www -accept " + port + " -cert cert.pem -key key.pem"))
+            using (var host = new AddInHost())
+            {
+                try
+                {
+                    host.Environment["HOME"] = home;   // the Save As dialog's "Personal" folder
+                    Service.AddCoreScript(host, "certificate.js");
+                    host.Start();
+
+                    // The user completes the server's address, downloads, and saves the offered name in "Personal".
+                    string form = Xdotool("search --sync --onlyvisible --name \"^Download certificate$\"").Split('\n')[0];
+                    Xdotool("sleep 2 mousemove --window " + form + " 180 43 click 1 sleep 0.3 key End sleep 0.3 type 127.0.0.1:" + port);
+                    Xdotool("key Return");
+                    string save = Xdotool("search --sync --onlyvisible --name \"^Save As$\"").Split('\n')[0];
+                    Xdotool("sleep 2 windowraise " + save + " mousemove --window " + save + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 2 key Return");
+                    host.WaitForLog("Log for velveto: certificate: window closed");
+
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(home, "cert.der")), File.ReadAllBytes(Path.Combine(home, "127.0.0.1.cer")));
+                }
+                finally
+                {
+                    server.Kill();
+                    host.Dispose();
+                    Directory.Delete(home, true);
+                }
+            }
+        }
+
+        private static Process Openssl(string folder, string arguments)
+        {
+            return Process.Start(new ProcessStartInfo("openssl", arguments) { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardError = true });
         }
 
         private static string Xdotool(string arguments)

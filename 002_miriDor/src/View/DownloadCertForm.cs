@@ -29,14 +29,14 @@ namespace miriDor.View
             try
             {
                 Uri uri = new Uri(textUrl.Text.Trim());
-                X509Certificate certificate = FetchCertificate(uri);
+                byte[] certificate = FetchCertificate(uri);
 
                 SaveFileDialog saveDialog = new SaveFileDialog();
                 saveDialog.Filter = "Certificate (*.cer)|*.cer";
                 saveDialog.FileName = uri.Host + ".cer";
                 if (saveDialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    File.WriteAllBytes(saveDialog.FileName, certificate.Export(X509ContentType.Cert));
+                    File.WriteAllBytes(saveDialog.FileName, certificate);
                     Close();
                 }
             }
@@ -49,14 +49,15 @@ namespace miriDor.View
 
         /// <summary>
         /// The certificate is taken whether or not it is trusted; that is what it is downloaded for.
+        /// Its bytes are copied in the callback: the object handed to it is unusable afterwards.
         /// </summary>
-        private static X509Certificate FetchCertificate(Uri uri)
+        private static byte[] FetchCertificate(Uri uri)
         {
-            X509Certificate serverCertificate = null;
+            byte[] serverCertificate = null;
             using (TcpClient client = new TcpClient(uri.Host, uri.Port))
             using (SslStream ssl = new SslStream(client.GetStream(), false, (s, cert, chain, errors) =>
             {
-                serverCertificate = cert;
+                serverCertificate = cert.Export(X509ContentType.Cert);
                 return true;
             }))
             {
