@@ -99,7 +99,7 @@ namespace velveto.Tests.Store
             Logged("app: deactivated false");
             Logged("app: activated true");
             Logged("notes 1.0: lifecycle 1");
-            int ticks = run.Log.IndexOf("notes 1.0: first tick");
+            int ticks = run.Log.IndexOf(": first tick");   // of 1.0, or of 1.1 where the store updated it first
             Assert.True(ticks > run.Log.IndexOf("Lifecycle Event: Triggered by PostInstall"), "periodic callbacks run once the lifecycle started the triggers");
         }
 

@@ -13,7 +13,8 @@ namespace velveto.Tests.Store
     /// <summary>
     /// An add-in shipping notes and pro starts once; then its user is registered (IMAP account,
     /// so the synced lifecycle), only notes is active at the store and the stored version is the
-    /// beta 0.4; the second start upgrades, boots, copies the app state and updates itself.
+    /// beta 0.4; the second start logs a burst of lines (remote logging is on), upgrades, boots,
+    /// copies the app state and updates itself.
     /// </summary>
     public sealed class Restart : IDisposable
     {
@@ -46,6 +47,7 @@ namespace velveto.Tests.Store
             });
 
             File.Move(Host.LogFile, Host.LogFile + ".first");
+            Service.AddCoreScript(Host, "burst.js");   // remote logging must not hold up the add-in's own requests
             Host.Start();
             Host.WaitForLog("Updater: Update successfully installed", 90);
             Host.WaitForLog("notes 1.0: first tick");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Web;
 using miriDor.Settings;
@@ -9,16 +10,23 @@ namespace miriDor.Utilities.Logging
     /// <summary>
     /// Secondary logger that sends log messages to the log endpoint of the velveto server
     /// (/user/{id}/{hostName}/log). It only sends while the user parameter
-    /// "settings.remoteLogger" is set, and never blocks the caller: messages are posted on the
-    /// thread pool and failures are dropped (logging them would log them remotely again).
+    /// "settings.remoteLogger" is set, and never blocks the caller: messages are queued and posted
+    /// one at a time by a thread of its own, so they never take the thread pool the add-in's other
+    /// requests need, and failures are dropped (logging them would log them remotely again).
     /// </summary>
     internal class RemoteLogger : ISecondaryLogger
     {
         private UserParameters userParameters;
+        private readonly BlockingCollection<string> queue = new BlockingCollection<string>();
 
         public RemoteLogger(UserParameters userParameters)
         {
             this.userParameters = userParameters;
+            new Thread(() =>
+            {
+                foreach (string data in queue.GetConsumingEnumerable())
+                    Post(data);
+            }) { IsBackground = true, Name = "RemoteLogger" }.Start();
         }
 
         public bool Enabled
@@ -62,26 +70,28 @@ namespace miriDor.Utilities.Logging
                 time = DateTime.UtcNow
             });
 
-            ThreadPool.QueueUserWorkItem(state =>
-            {
-                try
-                {
-                    string userId = userParameters[UserParameters.UserId];
-                    string content = "hostName=" + HttpUtility.UrlEncode(Environment.MachineName)
-                                   + "&action=log"
-                                   + "&data=" + HttpUtility.UrlEncode(data);
+            queue.Add(data);
+        }
 
-                    var request = RestUtil.GetAuthWebServiceRequest(Constants.VelvetoHostUrl + "/user/" + userId + "/" + Environment.MachineName + "/log",
-                                                                    "POST", content, userParameters, "application/x-www-form-urlencoded");
-                    using (var response = request.GetResponse())
-                    {
-                    }
-                }
-                catch
+        private void Post(string data)
+        {
+            try
+            {
+                string userId = userParameters[UserParameters.UserId];
+                string content = "hostName=" + HttpUtility.UrlEncode(Environment.MachineName)
+                               + "&action=log"
+                               + "&data=" + HttpUtility.UrlEncode(data);
+
+                var request = RestUtil.GetAuthWebServiceRequest(Constants.VelvetoHostUrl + "/user/" + userId + "/" + Environment.MachineName + "/log",
+                                                                "POST", content, userParameters, "application/x-www-form-urlencoded");
+                using (var response = request.GetResponse())
                 {
-                    // Not registered yet, offline or server error: the message stays in the log file only
                 }
-            });
+            }
+            catch
+            {
+                // Not registered yet, offline or server error: the message stays in the log file only
+            }
         }
     }
 }
