@@ -1,17 +1,24 @@
+using System.Collections.Generic;
 using System.Linq;
+using velveto.Tests.AddIn;
 using Xunit;
 
 namespace velveto.Tests.Data
 {
     public class ListTests
     {
-        private const string Ns = "com.example.lists";
+        private const string Ns = "com.example.lists", Others = "com.example.others";
 
         [Fact]
         public void ListsHaveUniqueNamesMembersAndPages()
         {
             string script = DataApp.Script(Ns, "",
-                @"var family = velveto.list.add('family'), work = velveto.list.add('work');
+                @"if (velveto.list.count() > 0) {   // the second start: com.example.others has a contact ann too
+                      var listed = velveto.list.all(1).Items.filter(function (l) { return l.listName === 'family'; })[0];
+                      L('members again ' + names(listed.getMembers()) + ' | ' + names(velveto.list.getMembers(listed.listId)));
+                      return;
+                  }
+                  var family = velveto.list.add('family'), work = velveto.list.add('work');
                   L('same name ' + velveto.list.add('family') + ' blank ' + velveto.list.add(' '));
                   var ann = velveto.contact.add({ contactId: 'ann', contactLastName: 'Lee' }), bob = velveto.contact.add({ contactId: 'bob', contactLastName: 'Ray' });
                   L('members added ' + family.addContactToList(ann) + ' ' + family.addContactToList(bob) + ' ' + family.addContactToList(ann));
@@ -24,9 +31,19 @@ namespace velveto.Tests.Data
                   L('pages ' + first.TotalPages + ' ' + first.Items.length + ' ' + second.CurrentPage + ' ' + second.Items.length + ' ' + second.previousPage().CurrentPage);
                   L('page 0 ' + velveto.list.all(0));
                   L('remove ' + work.remove() + ' ' + velveto.list.count());");
-            using (var host = DataApp.Start(Ns, script, "Contacts"))
+            using (var host = new AddInHost())
             {
+                host.AddApp(Ns, AddInHost.Manifest(Ns, "1.0", "Contacts"), new Dictionary<string, string> { { "main.js", script } });
+                host.AddApp(Others, AddInHost.Manifest(Others, "1.0", "Contacts"), new Dictionary<string, string>
+                    { { "main.js", DataApp.Script(Others, "", "if (!velveto.contact.get('ann')) velveto.contact.add({ contactId: 'ann', contactLastName: 'Other' });") } });
+                host.Start();
+                host.WaitForLog("Log for " + Others + ": T done");
+                host.WaitForLog("Log for " + Ns + ": T done");
+                host.Quit();
+                host.Start();
+                host.WaitForLog("T members again");
                 var lines = DataApp.Lines(host, Ns);
+                Assert.Contains("members again ann,bob | ann,bob", lines);   // only the app's own contacts
                 Assert.Contains("same name null blank null", lines);
                 Assert.Contains("members added true true false", lines);
                 Assert.Contains("members ann,bob | ann,bob | null", lines);

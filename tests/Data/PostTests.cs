@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using velveto.Tests.AddIn;
+using velveto.Tests.Store;
 using Xunit;
 
 namespace velveto.Tests.Data
@@ -13,46 +14,47 @@ namespace velveto.Tests.Data
         public void TheOwnUserPostsAndCommentsAndTheFeedRendersThroughTheAppsHook()
         {
             string script = DataApp.Script(Ns, "",
-                @"if (!velveto.contact.getOwnUser()) {
-                      var me = velveto.contact.add({ contactId: 'me', contactFirstName: 'Me', contactLastName: 'Self', contactEmail: 'me@example.com' });
-                      me.status = 1;
-                      L('own user ' + me.save());
-                      return;
-                  }
-                  var post = velveto.post.add(null, 'Hello', 0), comment = velveto.post.add(post.postId, 'First comment', 0);
-                  L('post ' + post.postId + ' ' + post.contactId + ' ' + post.appNamespace);
-                  L('comment ' + comment.postId + ' of ' + comment.parentPostId);
+                @"if (velveto.post.count() > 0) return;   // the second start: the core page reads the feed
+                  var me = velveto.contact.add({ contactId: 'me', contactFirstName: 'Me', contactLastName: 'Self', contactEmail: 'me@example.com' });
+                  me.status = 1;
+                  L('own user ' + me.save());
+                  var post = velveto.post.add(null, 'Hello', 0), other = velveto.post.add(null, 'Other', 0);
+                  var comment = velveto.post.add(post.postId, 'First comment', 0), reply = velveto.post.add(comment.postId, 'Reply', 0);
+                  L('post ' + /^\d+$/.test(post.postId) + ' ' + (post.postId !== other.postId) + ' ' + post.contactId + ' ' + post.appNamespace);
+                  L('comment of ' + (comment.parentPostId === post.postId) + ' ' + (reply.parentPostId === comment.postId));
                   L('no text ' + velveto.post.add(null, ' ', 0));
                   var entry = velveto.feed.get(post.postId);
                   L('feed ' + entry.contentHtml + ' ' + entry.title);
                   post.content = 'Hello again';
                   L('save ' + post.save() + ' ' + velveto.post.get(post.postId).content);
-                  L('remove ' + comment.remove() + ' ' + velveto.post.count() + ' unread ' + velveto.feed.countUnread());",
+                  var extra = velveto.post.add(null, 'Extra', 0);
+                  L('remove ' + extra.remove() + ' ' + velveto.post.count() + ' unread ' + velveto.feed.countUnread());",
                 @",
   RenderNotification: function (entry) { return { contentHtml: '<b>' + entry.content + '</b>', title: 'Rendered' }; }");
             using (var host = new AddInHost())
             {
                 host.AddApp(Ns, AddInHost.Manifest(Ns, "1.0", "Contacts"), new Dictionary<string, string> { { "main.js", script } });
                 host.Start();
-                host.WaitForLog("T own user true");
-                host.Quit();
-                // The post ids, as the velveto backend hands them out.
-                host.Rows("INSERT INTO idStore (uniqueId) VALUES ('7001'), ('7002'), ('7003')");
-
-                host.Start();
                 host.WaitForLog("T remove");
+                host.Quit();
                 var lines = DataApp.Lines(host, Ns);
-                Assert.Contains("post 7001 me " + Ns, lines);
-                Assert.Contains("comment 7002 of 7001", lines);
+                Assert.Contains("own user true", lines);
+                Assert.Contains("post true true me " + Ns, lines);
+                Assert.Contains("comment of true true", lines);
                 Assert.Contains("no text null", lines);
                 Assert.Contains("feed <b>Hello</b> Rendered", lines);
                 Assert.Contains("save true Hello again", lines);
-                Assert.Contains("remove true 1 unread 0", lines);
+                Assert.Contains("remove true 4 unread 0", lines);
+                Assert.Empty(host.Rows("SELECT uniqueId FROM idStore"));   // the pool was empty: the ids were made
 
-                var post = host.Rows("SELECT * FROM post").Single();
-                Assert.Equal("Hello again", post["content"]);
+                // Replies hang under their root post, the comment's reply too.
+                Service.AddCoreScript(host, "feed.js");
+                host.Start();
+                host.WaitForLog("Log for velveto: feed:");
+                Assert.Contains("Log for velveto: feed: <b>Hello again</b> [<b>First comment</b>, <b>Reply</b>] | <b>Other</b> []", host.Log);
+                var post = host.Rows("SELECT * FROM post WHERE parentPostId IS NULL AND content = 'Hello again'").Single();
                 Assert.Equal("me", post["contactId"]);
-                Assert.Equal("7003", host.Rows("SELECT uniqueId FROM idStore").Single()["uniqueId"]);
+                Assert.Equal("0", post["rootPostId"]);
             }
         }
     }

@@ -605,12 +605,13 @@ namespace miriDor.Model.DataProvider
             if (prop != null)
             {
                 // here we drop the oldest UUID to avoid "wasting" every single 
-                // uuid on the velvetoUuid table
-                var uuid = First<UniqueId>();
-                prop.SetValue(poco, uuid.uniqueId, null);
+                // uuid on the velvetoUuid table; with none left a new 64-bit id is made
+                var uuid = FirstOrDefault<UniqueId>(SelectAllClause);
+                prop.SetValue(poco, uuid != null ? uuid.uniqueId : (BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue).ToString(), null);
                 // This goes through Delete, so removing the used id also raises a Delete change
                 // event.
-                Delete(uuid);
+                if (uuid != null)
+                    Delete(uuid);
             }
         }
 

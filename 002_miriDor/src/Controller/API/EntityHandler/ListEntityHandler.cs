@@ -43,7 +43,7 @@ namespace miriDor.Controller.API.EntityHandler
         public Contact[] GetListMembers()
         {
             ContactList caller = GetCallerEntity();
-            caller.members = DataContext.Fetch<Contact>("WHERE contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", caller.listId).ToArray();
+            caller.members = DataContext.Fetch<Contact>("WHERE appNamespace = @1 AND contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", caller.listId, Controller.CurrentAppNamespace).ToArray();
 
             return caller.members;
         }

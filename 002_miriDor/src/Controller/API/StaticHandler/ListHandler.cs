@@ -198,7 +198,7 @@ namespace miriDor.Controller.API.StaticHandler
             {
                 return null;
             }
-            contactList.members = DataContext.Fetch<Contact>("WHERE contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", listId).ToArray();
+            contactList.members = DataContext.Fetch<Contact>("WHERE appNamespace = @1 AND contactId IN (SELECT contactId FROM listMember WHERE listId = @0)", listId, Controller.CurrentAppNamespace).ToArray();
 
             return contactList.members;
         }

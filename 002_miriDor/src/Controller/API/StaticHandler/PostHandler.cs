@@ -33,6 +33,7 @@ namespace miriDor.Controller.API.StaticHandler
             post.isRead = true;
             post.lastActivity = post.createdAt;
             post.type = type;
+            post.rootPostId = "0";
 
             if (!string.IsNullOrWhiteSpace(parentPostId))
             {
@@ -57,6 +58,7 @@ namespace miriDor.Controller.API.StaticHandler
                         rootId = parentId;
                     }
                 } while (!string.IsNullOrWhiteSpace(parentId));
+                post.rootPostId = rootId;
 
                 if (parents.Count > 0)
                 {
