@@ -314,7 +314,8 @@ namespace OutlookHost
                 return "Contact \"" + contact.Subject + "\" " + contact.Email1Address;
             var mail = item as Outlook.MailItem;
             if (mail != null)
-                return "Mail \"" + mail.Subject + "\" from " + mail.SenderEmailAddress + (mail.Sent ? " " + mail.ReceivedTime.ToString("yyyy-MM-dd HH:mm") : " (unsent)");
+                return "Mail \"" + mail.Subject + "\" from " + mail.SenderEmailAddress + " to " + mail.To + (mail.Sent ? " " + mail.ReceivedTime.ToString("yyyy-MM-dd HH:mm") : " (unsent)")
+                    + " \"" + (mail.Body ?? "").Split('\n')[0].Trim() + "\"";
             return ((dynamic)item).Class + " \"" + ((dynamic)item).Subject + "\"";
         }
 

@@ -33,7 +33,7 @@ namespace velveto.Tests.Outlook
       L('added ' + c.subject + ' ' + !!c.entryId);
       L('end before start ' + cal.add({ externalId: 'e2', subject: 'Bad', startDate: at(2030, 5, 1, 10), endDate: at(2030, 5, 1, 9) }));
       L('no id ' + cal.add({ subject: 'No id', startDate: at(2030, 5, 1, 10) }));
-      L('added task ' + task.add({ externalId: 't1', subject: 'Report', dueDate: at(2030, 5, 2) }).subject);
+      L('added task ' + task.add({ externalId: 't1', subject: 'Report', dueDate: at(2030, 5, 2), importance: 3 }).subject + ' importance ' + task.get('t1').importance);
       L('task no id ' + task.add({ subject: 'No id' }));
       L('read ' + cal.get('e1').subject + ' ' + has(cal.all(), 'e1') + ' ' + task.get('t1').subject + ' ' + has(task.all(), 't1'));
     },
@@ -51,6 +51,8 @@ namespace velveto.Tests.Outlook
       L('calendar ' + cal.getCalendar('c1').folderName + ' ' + cal.add({ externalId: 'e3', subject: 'In team', startDate: at(2030, 6, 1, 9), endDate: at(2030, 6, 1, 10) }, 'c1').subject);
       L('feature ' + velveto.outlook.supportsFeature('customFolders') + ' ' + velveto.outlook.getVersion());
       L('send ' + velveto.outlook.mail.send('ann@example.net', 'Hello'));
+      velveto.outlook.mail.send('ann@acme.example', 'Hello Ann');
+      L('sent');
     },
     watch: function () {
       cal.add({ externalId: 'w1', subject: 'Planning', startDate: at(2030, 7, 1, 9), endDate: at(2030, 7, 1, 10) });
@@ -95,7 +97,7 @@ namespace velveto.Tests.Outlook
             Host.AddApp(Ns, "<Module><ModulePrefs namespace=\"" + Ns + "\" title=\"Example\" title_url=\"http://127.0.0.1/\" description=\"test app\" version=\"1.0\" id=\"7\" versionId=\"1\" />"
                 + "<Link rel=\"logo\" href=\"logo.png\" /><Link rel=\"notification-logo\" href=\"logo.png\" /><Link rel=\"script\" href=\"main.js\" />"
                 + "<Require feature=\"security-policy\"><Authorization name=\"Calendar\" mode=\"full\" /><Authorization name=\"Tasks\" mode=\"full\" />"
-                + "<Authorization name=\"Mails\" mode=\"full\">*</Authorization></Require></Module>", new Dictionary<string, string> { { "main.js", Script } });
+                + "<Authorization name=\"Mails\" mode=\"full\">*@acme.example;acme.example</Authorization></Require></Module>", new Dictionary<string, string> { { "main.js", Script } });
             // the service is down when Outlook starts; the mail test brings it up
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -178,7 +180,7 @@ namespace velveto.Tests.Outlook
         public string List(string folder)
         {
             int from = Host.Output.Length;
-            Host.Send("list " + folder);
+            Host.Send("list \"" + folder + "\"");
             WaitForOutput(folder.Split('/').Last() + ": ", from);
             Thread.Sleep(300);
             return Host.Output.Substring(from);
@@ -227,6 +229,7 @@ namespace velveto.Tests.Outlook
             Assert.Contains("T no id null", Host.Log);
             Assert.Contains("The externalId of the calendar item must not be null.", Host.Log);
             Assert.Contains("T task no id null", Host.Log);
+            Assert.Contains("T added task Report importance 3", Host.Log);   // High, as written
             Assert.Contains("T read Review true Report true", Host.Log);
             Assert.Contains("Appointment \"Review\" 2030-05-01 10:00 - 2030-05-01 11:00", outlook.List("Calendar"));
             Assert.Contains("Task \"Report\" olTaskNotStarted due 2030-05-02", outlook.List("Tasks"));
@@ -240,9 +243,14 @@ namespace velveto.Tests.Outlook
             Assert.Contains("\"Final report\"", outlook.List("Tasks"));
 
             Click("folders");
-            Host.WaitForLog("T send null");
+            Host.WaitForLog("T sent");
+            Assert.Contains("T send null", Host.Log);
             Assert.Contains("T feature true 16", Host.Log);
             Assert.Contains("To-Mail-Address is not allowed by permissions", Host.Log);
+            string sent = outlook.List("Sent Items");
+            Assert.Contains(" to ann@acme.example ", sent);
+            Assert.Contains("\"Hello Ann\"", sent);
+            Assert.DoesNotContain("ann@example.net", sent);
             Assert.Contains("T calendar Team In team", Host.Log);
             Assert.Contains("\"In team\"", outlook.List("Calendar/Team"));
 
@@ -268,10 +276,12 @@ namespace velveto.Tests.Outlook
         [Fact]
         public void AMailDeliveredWhileOfflineIsIndexedOnceOnlineAndReachesTheApp()
         {
-            outlook.Send("deliver subject=Offer \"from=Bob <bob@example.net>\" body=Hello", "Delivered ");
+            outlook.Send("deliver subject=Spam \"from=Eve <eve@evil.example.org>\" body=Hello", "Delivered ");
+            outlook.Send("deliver subject=Offer \"from=Bob <bob@acme.example>\" body=Hello", "Delivered ");
             outlook.StartServer();
             Host.WaitForLog("Lifecycle Event: Triggered by Connect", 60);
-            Host.WaitForLog("T mail Offer from bob@example.net", 60);
+            Host.WaitForLog("T mail Offer from bob@acme.example", 60);
+            Assert.DoesNotContain("T mail Spam", Host.Log);   // the app's Mails filter is *@acme.example
         }
 
         [Fact]

@@ -213,6 +213,12 @@ namespace Microsoft.Office.Interop.Outlook
             get { return recipients ?? (recipients = new Recipients(Rdo.Recipients)); }
         }
 
+        public string To
+        {
+            get { return Recipients.Names(1); }
+            set { Recipients.Replace(1, value); }
+        }
+
         public string BCC
         {
             get { return Recipients.Names(3); }

@@ -8,6 +8,10 @@ namespace miriDor.Controller.API.Authorizations
     {
         Attachments = 0,
 
+        /// <summary>
+        /// The filter "*" gives the events of every item, else those of the app's own items.
+        /// </summary>
+        [SupportsFilter]
         Calendar = 1,
 
         Categories = 2,
@@ -31,6 +35,10 @@ namespace miriDor.Controller.API.Authorizations
 
         Notifications = 8,
 
+        /// <summary>
+        /// The filter "*" gives the events of every item, else those of the app's own items.
+        /// </summary>
+        [SupportsFilter]
         Tasks = 9,
 
         UserProfile = 10

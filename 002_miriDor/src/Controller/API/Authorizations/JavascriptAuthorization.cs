@@ -23,7 +23,7 @@ namespace miriDor.Controller.API.Authorizations
             ja.Authorization = auth.authorization;
             ja.AuthorizationMode = auth.authorizationMode;
             ja.Filter = auth.filter;
-            ja.SupportsFilter = String.IsNullOrWhiteSpace(auth.filter);
+            ja.SupportsFilter = auth.authorization.SupportsFilter();
 
             return ja;
         }

@@ -23,6 +23,9 @@ namespace miriDor.Controller.API.StaticHandler
             High
         }
         
+        [Ninject.Inject]
+        public Microsoft.Office.Interop.Outlook.Application OutlookApplication { get; set; }
+
         [JavascriptMethod("send", MethodExecution.Synchronized)]
         [NeedsAuthorization(Authorization.Mails, AuthorizationMode.Write, false)]
         public void SendMail(string to, string content)
@@ -43,6 +46,11 @@ namespace miriDor.Controller.API.StaticHandler
                         throw new ArgumentException("To-Mail-Address is not allowed by permissions");
                 }
             }
+
+            Microsoft.Office.Interop.Outlook.MailItem mail = OutlookApplication.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem);
+            mail.To = to;
+            mail.Body = content;
+            mail.Send();
         }
     }
 }

@@ -66,15 +66,15 @@ namespace miriDor.Controller.Outlook.Mapper
             ComUtil.FinalReleaseObject(oUPs);
 
             task.completionPercent = outlookTask.PercentComplete;
-            // Status and importance are cast by numeric value, so both enums must keep matching
-            // numbering.
+            // Status is cast by numeric value, so both enums must keep matching numbering; the
+            // importance is the store's plus one, as it is written.
             task.completionState = (Task.TaskCompletionState)Enum.ToObject(
                 typeof(Task.TaskCompletionState),
                 (int)outlookTask.Status);
 
             task.importance = (Task.TaskImportance)Enum.ToObject(
                 typeof(Task.TaskImportance),
-                outlookTask.Importance
+                outlookTask.Importance + 1
             );
 
             task.entryId = outlookTask.EntryID;
