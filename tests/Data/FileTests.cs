@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using velveto.Tests.AddIn;
 using velveto.Tests.Store;
@@ -98,16 +96,13 @@ namespace velveto.Tests.Data
         {
             string home = Path.Combine(Path.GetTempPath(), "velveto-home-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = velveto.Tests.Ionic.LocalServer.FreePort();
             Openssl(home, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -subj /CN=127.0.0.1 -days 1").WaitForExit();
             Openssl(home, "x509 -in cert.pem -outform DER -out cert.der").WaitForExit();
             using (var server = Openssl(home, "s_server -quiet -www -accept " + port + " -cert cert.pem -key key.pem"))
-            using (var host = new AddInHost())
+            try
             {
-                try
+                using (var host = new AddInHost())
                 {
                     host.Environment["HOME"] = home;   // the Save As dialog's "Personal" folder
                     Service.AddCoreScript(host, "certificate.js");
@@ -123,12 +118,11 @@ namespace velveto.Tests.Data
 
                     Assert.Equal(File.ReadAllBytes(Path.Combine(home, "cert.der")), File.ReadAllBytes(Path.Combine(home, "127.0.0.1.cer")));
                 }
-                finally
-                {
-                    server.Kill();
-                    host.Dispose();
-                    Directory.Delete(home, true);
-                }
+            }
+            finally
+            {
+                server.Kill();
+                Directory.Delete(home, true);
             }
         }
 

@@ -38,13 +38,19 @@ namespace velveto.Tests.Ionic
         /// <summary>stubs/Server with the given command-line options, started on a free port of 127.0.0.1.</summary>
         public static WebServer Start(IDictionary<string, string> options)
         {
+            WebServer started = Program.Create(FreePort(), options);
+            started.Start();
+            return started;
+        }
+
+        /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            WebServer started = Program.Create(port, options);
-            started.Start();
-            return started;
+            return port;
         }
 
         /// <summary>Runs the project's posting code in the configured AppDomain.</summary>

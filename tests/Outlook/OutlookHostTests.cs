@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using miriDor.Model.DataProvider;
@@ -99,10 +97,7 @@ namespace velveto.Tests.Outlook
                 + "<Require feature=\"security-policy\"><Authorization name=\"Calendar\" mode=\"full\" /><Authorization name=\"Tasks\" mode=\"full\" />"
                 + "<Authorization name=\"Mails\" mode=\"full\">*@acme.example;acme.example</Authorization></Require></Module>", new Dictionary<string, string> { { "main.js", Script } });
             // the service is down when Outlook starts; the mail test brings it up
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = velveto.Tests.Ionic.LocalServer.FreePort();
             Host.UseServer("http://127.0.0.1:" + port + "/api");
 
             Host.Start();

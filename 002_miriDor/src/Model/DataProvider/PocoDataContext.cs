@@ -607,11 +607,15 @@ namespace miriDor.Model.DataProvider
                 // here we drop the oldest UUID to avoid "wasting" every single 
                 // uuid on the velvetoUuid table; with none left a new 64-bit id is made
                 var uuid = FirstOrDefault<UniqueId>(SelectAllClause);
-                prop.SetValue(poco, uuid != null ? uuid.uniqueId : (BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue).ToString(), null);
+                if (uuid == null)
+                {
+                    prop.SetValue(poco, (BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue).ToString(), null);
+                    return;
+                }
+                prop.SetValue(poco, uuid.uniqueId, null);
                 // This goes through Delete, so removing the used id also raises a Delete change
                 // event.
-                if (uuid != null)
-                    Delete(uuid);
+                Delete(uuid);
             }
         }
 
