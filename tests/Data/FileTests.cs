@@ -110,7 +110,7 @@ namespace velveto.Tests.Data
 
                     // The user completes the server's address, downloads, and saves the offered name in "Personal".
                     string form = Xdotool("search --sync --onlyvisible --name \"^Download certificate$\"").Split('\n')[0];
-                    Xdotool("sleep 2 mousemove --window " + form + " 180 43 click 1 sleep 0.3 key End sleep 0.3 type 127.0.0.1:" + port);
+                    Xdotool("sleep 2 mousemove --window " + form + " 180 43 click 1 sleep 0.5 key End sleep 0.5 type --delay 100 127.0.0.1:" + port);
                     Xdotool("key Return");
                     string save = Xdotool("search --sync --onlyvisible --name \"^Save As$\"").Split('\n')[0];
                     Xdotool("sleep 2 windowraise " + save + " mousemove --window " + save + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 2 key Return");
