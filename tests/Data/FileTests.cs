@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using velveto.Tests.AddIn;
 using velveto.Tests.Store;
 using Xunit;
@@ -57,9 +58,9 @@ namespace velveto.Tests.Data
                     host.WaitForLog("Log for " + Ns + ": T done");
 
                     // The user picks "Personal" in the folder browser, then goes there in the file dialog and types the file's path.
-                    string browser = Xdotool("search --sync --onlyvisible --name \"Browse For Folder\"").Split('\n')[0];
-                    Xdotool("sleep 1 windowraise " + browser + " mousemove --window " + browser + " 85 86 mousedown 1 sleep 0.2 mouseup 1 sleep 0.3 mousemove --window " + browser + " 175 296 mousedown 1 sleep 0.2 mouseup 1");
-                    string picker = Xdotool("search --sync --onlyvisible --name \"Which file\\?\"").Split('\n')[0];
+                    string browser = Window("Browse For Folder");
+                    Xdotool("sleep 3 windowraise " + browser + " mousemove --window " + browser + " 85 86 mousedown 1 sleep 0.2 mouseup 1 sleep 0.3 mousemove --window " + browser + " 175 296 mousedown 1 sleep 0.2 mouseup 1");
+                    string picker = Window("Which file\\?");
                     Xdotool("sleep 2 windowraise " + picker + " mousemove --window " + picker + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 2 type --delay 50 docs/report.txt");
                     Xdotool("key Return");
                     host.WaitForLog("T saved again");
@@ -109,10 +110,10 @@ namespace velveto.Tests.Data
                     host.Start();
 
                     // The user completes the server's address, downloads, and saves the offered name in "Personal".
-                    string form = Xdotool("search --sync --onlyvisible --name \"^Download certificate$\"").Split('\n')[0];
+                    string form = Window("^Download certificate$");
                     Xdotool("sleep 2 mousemove --window " + form + " 180 43 click 1 sleep 0.5 key End sleep 0.5 type --delay 100 127.0.0.1:" + port);
                     Xdotool("key Return");
-                    string save = Xdotool("search --sync --onlyvisible --name \"^Save As$\"").Split('\n')[0];
+                    string save = Window("^Save As$");
                     Xdotool("sleep 2 windowraise " + save + " mousemove --window " + save + " 50 190 mousedown 1 sleep 0.2 mouseup 1 sleep 2 key Return");
                     host.WaitForLog("Log for velveto: certificate: window closed");
 
@@ -129,6 +130,25 @@ namespace velveto.Tests.Data
         private static Process Openssl(string folder, string arguments)
         {
             return Process.Start(new ProcessStartInfo("openssl", arguments) { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardError = true });
+        }
+
+        /// <summary>The first visible window of that name. A search meets the closing windows of the last dialog now and
+        /// then and then dies of an X error (BadWindow) or hangs, so it is repeated until it answers.</summary>
+        private static string Window(string name)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until; Thread.Sleep(500))
+            {
+                using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    var output = search.StandardOutput.ReadToEndAsync();
+                    if (!search.WaitForExit(5000))
+                        search.Kill();
+                    else if (output.Result.Trim().Length > 0)
+                        return output.Result.Trim().Split('\n')[0];
+                }
+            }
+            Assert.Fail("No visible window " + name);
+            return null;
         }
 
         private static string Xdotool(string arguments)
