@@ -138,14 +138,9 @@ namespace velveto.Tests.Data
         {
             for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until; Thread.Sleep(500))
             {
-                using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-                {
-                    var output = search.StandardOutput.ReadToEndAsync();
-                    if (!search.WaitForExit(5000))
-                        search.Kill();
-                    else if (output.Result.Trim().Length > 0)
-                        return output.Result.Trim().Split('\n')[0];
-                }
+                string found = Run("search --onlyvisible --name \"" + name + "\"", 5);
+                if (!string.IsNullOrEmpty(found))
+                    return found.Split('\n')[0];
             }
             Assert.Fail("No visible window " + name);
             return null;
@@ -153,14 +148,23 @@ namespace velveto.Tests.Data
 
         private static string Xdotool(string arguments)
         {
+            string output = Run(arguments, 60);
+            if (output == null)
+                Assert.Fail("No answer from xdotool " + arguments);
+            return output;
+        }
+
+        /// <summary>What xdotool printed, or null when it had not ended within the seconds given (it is killed then).</summary>
+        private static string Run(string arguments, int seconds)
+        {
             var info = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var xdotool = Process.Start(info))
             {
                 var output = xdotool.StandardOutput.ReadToEndAsync();
-                if (!xdotool.WaitForExit(60000))
+                if (!xdotool.WaitForExit(seconds * 1000))
                 {
                     xdotool.Kill();
-                    Assert.Fail("No answer from xdotool " + arguments);
+                    return null;
                 }
                 return output.Result.Trim();
             }
