@@ -8,7 +8,7 @@ namespace velveto.Tests.Data
 {
     public class PostTests
     {
-        private const string Ns = "com.example.posts";
+        private const string Ns = "com.example.posts", Other = "com.example.posts.other";
 
         [Fact]
         public void TheOwnUserPostsAndCommentsAndTheFeedRendersThroughTheAppsHook()
@@ -34,6 +34,12 @@ namespace velveto.Tests.Data
             using (var host = new AddInHost())
             {
                 host.AddApp(Ns, AddInHost.Manifest(Ns, "1.0", "Contacts"), new Dictionary<string, string> { { "main.js", script } });
+                host.AddApp(Other, AddInHost.Manifest(Other, "1.0"), new Dictionary<string, string> { { "main.js", DataApp.Script(Other, "",
+                    @"if (velveto.post.all(1).Items.some(function (p) { return p.appNamespace === NS; })) return;
+                      var post = velveto.post.add(null, 'Second', 0);   // null until com.example.posts has made the own user
+                      if (post) velveto.post.add(post.postId, 'Answer', 0);",
+                    @",
+  RenderNotification: function (entry) { return { contentHtml: '<i>' + entry.content + '</i>' }; }") } });
                 host.Start();
                 host.WaitForLog("T remove");
                 host.Quit();
@@ -47,11 +53,14 @@ namespace velveto.Tests.Data
                 Assert.Contains("remove true 4 unread 0", lines);
                 Assert.Empty(host.Rows("SELECT uniqueId FROM idStore"));   // the pool was empty: the ids were made
 
-                // Replies hang under their root post, the comment's reply too.
+                // Replies hang under their root post, the comment's reply too; the entries of an app
+                // turned off are listed unrendered.
                 Service.AddCoreScript(host, "feed.js");
                 host.Start();
                 host.WaitForLog("Log for velveto: feed:");
-                Assert.Contains("Log for velveto: feed: <b>Hello again</b> [<b>First comment</b>, <b>Reply</b>] | <b>Other</b> []", host.Log);
+                Assert.Contains("Log for velveto: feed: <b>Hello again</b> [<b>First comment</b>, <b>Reply</b>] | <b>Other</b> [] | Second [Answer]", host.Log);
+                host.WaitForLog("Log for velveto: feed entry:");
+                Assert.Contains("Log for velveto: feed entry: Second", host.Log);
                 var post = host.Rows("SELECT * FROM post WHERE parentPostId IS NULL AND content = 'Hello again'").Single();
                 Assert.Equal("me", post["contactId"]);
                 Assert.Equal("0", post["rootPostId"]);

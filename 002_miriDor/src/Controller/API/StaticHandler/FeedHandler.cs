@@ -35,7 +35,7 @@ namespace miriDor.Controller.API.StaticHandler
             var feedEntry = result.Count > 0 ? result[0] : null;
             if (feedEntry != null)
             {
-                var app = Controller.GetJavascriptApp(feedEntry.appNamespace);
+                var app = Controller.CurrentContext.Apps.ContainsKey(feedEntry.appNamespace) ? Controller.GetJavascriptApp(feedEntry.appNamespace) : null;
                 // Apps using the async hook render through the "render" method instead, so the
                 // synchronous render is skipped for them.
                 if (app != null && !app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
@@ -59,9 +59,9 @@ namespace miriDor.Controller.API.StaticHandler
             foreach (var entry in result.Items)
             {
                 var feed = (FeedEntry)entry;
-                var app = Controller.GetJavascriptApp(feed.appNamespace);
-                // Entries of async-rendering apps get their replies attached unrendered, newest
-                // activity first; the app renders them itself.
+                var app = Controller.CurrentContext.Apps.ContainsKey(feed.appNamespace) ? Controller.GetJavascriptApp(feed.appNamespace) : null;
+                // Entries of async-rendering apps, and of apps not loaded, get their replies attached
+                // unrendered, newest activity first; an async-rendering app renders them itself.
                 if (app != null && !app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
                 {
                     EnrichFeedEntry(DataContext, Controller, feed);
@@ -133,7 +133,7 @@ namespace miriDor.Controller.API.StaticHandler
         [JavascriptMethod("render", MethodExecution.Synchronized), NeedsAuthorization(Authorization.CoreApi, false)]
         public void Render(string appNamespace, CefV8Value feed)
         {
-            var app = Controller.GetJavascriptApp(appNamespace);
+            var app = Controller.CurrentContext.Apps.ContainsKey(appNamespace) ? Controller.GetJavascriptApp(appNamespace) : null;
 
             if (app != null && app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
             {
