@@ -35,7 +35,7 @@ namespace miriDor.Controller.API.StaticHandler
             var feedEntry = result.Count > 0 ? result[0] : null;
             if (feedEntry != null)
             {
-                var app = Controller.CurrentContext.Apps.ContainsKey(feedEntry.appNamespace) ? Controller.GetJavascriptApp(feedEntry.appNamespace) : null;
+                var app = LoadedApp(feedEntry.appNamespace);
                 // Apps using the async hook render through the "render" method instead, so the
                 // synchronous render is skipped for them.
                 if (app != null && !app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
@@ -59,7 +59,7 @@ namespace miriDor.Controller.API.StaticHandler
             foreach (var entry in result.Items)
             {
                 var feed = (FeedEntry)entry;
-                var app = Controller.CurrentContext.Apps.ContainsKey(feed.appNamespace) ? Controller.GetJavascriptApp(feed.appNamespace) : null;
+                var app = LoadedApp(feed.appNamespace);
                 // Entries of async-rendering apps, and of apps not loaded, get their replies attached
                 // unrendered, newest activity first; an async-rendering app renders them itself.
                 if (app != null && !app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
@@ -133,7 +133,7 @@ namespace miriDor.Controller.API.StaticHandler
         [JavascriptMethod("render", MethodExecution.Synchronized), NeedsAuthorization(Authorization.CoreApi, false)]
         public void Render(string appNamespace, CefV8Value feed)
         {
-            var app = Controller.CurrentContext.Apps.ContainsKey(appNamespace) ? Controller.GetJavascriptApp(appNamespace) : null;
+            var app = LoadedApp(appNamespace);
 
             if (app != null && app.UsesJavascriptHook(JavascriptHook.RenderNotificationAsync))
             {
@@ -145,6 +145,15 @@ namespace miriDor.Controller.API.StaticHandler
         }
 
         #endregion
+
+        /// <summary>
+        /// The app of the namespace, or null when it is not loaded (GetJavascriptApp throws then).
+        /// </summary>
+        private IJavascriptApp LoadedApp(string appNamespace)
+        {
+            IJavascriptApp app;
+            return Controller.CurrentContext.Apps.TryGetValue(appNamespace, out app) ? app : null;
+        }
 
         /// <summary>
         /// Always leaves contentHtml set: it falls back to the raw content when the app has no
