@@ -68,19 +68,22 @@ namespace miriDor.Action
             AbstractAction actionFromQueue;
 
             //Trigger valid: Add to queue
-            if (!actionQueue.TryGetValue(action.Trigger.TriggerId, out actionFromQueue))
+            lock (actionQueue)
             {
-                actionQueue[action.Trigger.TriggerId] = action;
-                //Handle Change events of Trigger
-                action.Trigger.Triggered += HandleTriggerEvent;
-                
-                //Preserve Action
-                if( action is AbstractPersistedAction)
-                    ((AbstractPersistedAction) action).PersistAction();
-            }
-            else
-            {
-                Logger.Log("ActionManager: An action is added two times - shouldn't happen", LogLevel.enduser, true, Severity.error);
+                if (!actionQueue.TryGetValue(action.Trigger.TriggerId, out actionFromQueue))
+                {
+                    actionQueue[action.Trigger.TriggerId] = action;
+                    //Handle Change events of Trigger
+                    action.Trigger.Triggered += HandleTriggerEvent;
+                    
+                    //Preserve Action
+                    if( action is AbstractPersistedAction)
+                        ((AbstractPersistedAction) action).PersistAction();
+                }
+                else
+                {
+                    Logger.Log("ActionManager: An action is added two times - shouldn't happen", LogLevel.enduser, true, Severity.error);
+                }
             }
         }
         #endregion
@@ -105,13 +108,16 @@ namespace miriDor.Action
         {
             // Keys are copied first because RemoveAction changes the dictionary while this loop
             // runs.
-            var keysToRemove = actionQueue.Keys.ToArray();
-
-            foreach (var key in keysToRemove)
+            lock (actionQueue)
             {
-                if (actionQueue[key].ExecutingAppNamespace.Equals(appNamespace))
+                var keysToRemove = actionQueue.Keys.ToArray();
+
+                foreach (var key in keysToRemove)
                 {
-                    RemoveAction(actionQueue[key]);
+                    if (actionQueue[key].ExecutingAppNamespace.Equals(appNamespace))
+                    {
+                        RemoveAction(actionQueue[key]);
+                    }
                 }
             }
         }
@@ -124,7 +130,11 @@ namespace miriDor.Action
         {
             // Throws KeyNotFoundException if the trigger fires after its action was removed from
             // the queue.
-            AbstractAction action = actionQueue[triggerId];
+            AbstractAction action;
+            lock (actionQueue)
+            {
+                action = actionQueue[triggerId];
+            }
             // Skips a firing that arrives while the same action is still running, so an action
             // never runs twice at once.
             if (!action.IsExecuting)
@@ -225,8 +235,13 @@ namespace miriDor.Action
         /// <param name="action"></param>
         private void RemoveAction(AbstractAction action)
         {
-            // Uses action.Trigger, so it must not be called for an action without a trigger.
-            actionQueue.Remove(action.Trigger.TriggerId);
+            // An action without a trigger never entered the queue, so there is nothing to remove.
+            if (action.Trigger == null)
+                return;
+            lock (actionQueue)
+            {
+                actionQueue.Remove(action.Trigger.TriggerId);
+            }
             triggerManager.RemoveTrigger(action.Trigger.TriggerId);
 
             //Remove from store
