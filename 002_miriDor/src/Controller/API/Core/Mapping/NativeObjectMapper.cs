@@ -166,7 +166,7 @@ namespace miriDor.Controller.API.Core.Mapping
                            
                 // A primitive of null (function, non-date object) passes through ChangeType as
                 // null for reference types but throws for value types.
-                return Convert.ChangeType(primValue, expectedType);
+                return Convert.ChangeType(primValue, Nullable.GetUnderlyingType(expectedType) ?? expectedType);
             }
 		}
 
@@ -223,7 +223,7 @@ namespace miriDor.Controller.API.Core.Mapping
                             if (convertedValue is IJavascriptExecutable || convertedValue is Entity || convertedValue is PlainObject)
                                 finalValue = convertedValue;
                             else
-                                finalValue = Convert.ChangeType(convertedValue, property.PropertyType);
+                                finalValue = Convert.ChangeType(convertedValue, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                         }
                         property.SetValue(result, finalValue, null);
                     }
