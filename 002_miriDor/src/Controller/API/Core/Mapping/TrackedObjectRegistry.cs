@@ -57,8 +57,8 @@ namespace miriDor.Controller.API.Core.Mapping
         {
             if (!(sender is ITrackedObject))
                 throw new Exception("TrackedObjectRegistry: Tried to release object which is not ITrackedObject!");
-            // Throws KeyNotFoundException if the sender was never registered or was already
-            // released.
+            (sender as ITrackedObject).ReleaseObject -= TrackedObjectRegistry_ReleaseObject;
+            // Throws KeyNotFoundException if the sender was never registered.
             string key = trackedObjectsByValue[sender];
             trackedObjectsByValue.Remove(sender);
             trackedObjectsByKey.Remove(key);
