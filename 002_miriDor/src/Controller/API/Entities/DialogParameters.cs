@@ -43,9 +43,13 @@ namespace miriDor.Controller.API.Entities
         {
             this.width += w;
             this.height += h;
-            // OnResize is invoked without a null check, so calling this before any handler
-            // subscribes throws NullReferenceException.
-            OnResize(this, new ResizeEventArgs { Width = this.width, Height = this.height});
+            // OnResize is copied and null-checked, so calling this before any handler
+            // subscribes only updates the size.
+            var resizeHandler = OnResize;
+            if (resizeHandler != null)
+            {
+                resizeHandler(this, new ResizeEventArgs { Width = this.width, Height = this.height});
+            }
         }
 
         public int browserId { get; set; }
