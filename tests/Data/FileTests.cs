@@ -25,12 +25,17 @@ namespace velveto.Tests.Data
         [Fact]
         public void AnAppWithFilesAuthorizationReadsAndWritesItsCacheAndThePickedFolders()
         {
+            var server = velveto.Tests.Ionic.LocalServer.Start(new Dictionary<string, string>());
+            string url = "http://127.0.0.1:" + server.Port;
             string script = DataApp.Script(Ns, "",
                 @"velveto.io.save('notes/today.txt', 'aGVsbG8=', false);
                   L('exists ' + velveto.io.exists('notes/today.txt') + ' ' + velveto.io.exists('notes/other.txt'));
                   L('again ' + velveto.io.save('notes/today.txt', 'eA==', false) + ' ' + velveto.io.get('notes/today.txt'));
                   L('outside ' + velveto.io.save('../escape.txt', 'eA==', true) + ' missing ' + velveto.io.get('none.txt'));
                   L('link ' + velveto.io.getLinkPath('notes/today.txt'));
+                  velveto.io.download('dl/log.json', '" + url + @"/api/user/0/m/log', false);
+                  velveto.io.download('dl/none.json', '" + url + @"/none', false);
+                  L('downloaded ' + velveto.io.get('dl/log.json') + ' ' + velveto.io.exists('dl/none.json'));
                   velveto.io.showFolderPicker('Where to?', function (folder) {
                       var inbox = folder.createSubfolder('inbox');
                       L('picked ' + folder.path + ' sub ' + inbox.path + ' found ' + folder.getSubfolder('inbox').folderId.length + ' again ' + velveto.io.getFolder(folder.folderId).path);
@@ -71,6 +76,8 @@ namespace velveto.Tests.Data
                     Assert.Contains("The file notes/today.txt already exists.", host.Log);
                     Assert.Contains("outside null missing null", lines);
                     Assert.Contains("link ..\\..\\apps\\" + Ns + "/notes/today.txt", lines);
+                    Assert.Contains("downloaded W10= false", lines);   // "[]"
+                    Assert.Contains("Could not download file " + url + "/none", host.Log);
                     Assert.Contains("picked " + home + " sub " + Path.Combine(home, "inbox") + " found 13 again " + home, lines);
                     Assert.Contains("file 1 report.txt 16", lines);
                     Assert.Contains("saved report.txt", lines);
@@ -88,6 +95,7 @@ namespace velveto.Tests.Data
             }
             finally
             {
+                server.Stop();
                 Directory.Delete(home, true);
             }
         }

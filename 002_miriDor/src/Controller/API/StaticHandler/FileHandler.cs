@@ -363,14 +363,14 @@ namespace miriDor.Controller.API.StaticHandler
             {
                 using (var client = new WebClient())
                 {
-                    // DownloadFileAsync returns before the transfer finishes, so this method
-                    // returns before the file is complete.
-                    client.DownloadFileAsync(new Uri(url), path);
+                    // DownloadFile blocks until the transfer finishes, so the file is complete
+                    // when this method returns.
+                    client.DownloadFile(new Uri(url), path);
                 }
             }
             catch (WebException ex)
             {
-                // Only a WebException raised while the download is started is turned into an
+                // Only a WebException raised while the download runs is turned into an
                 // APIException.
                 throw new APIException(string.Format("Could not download file {0}. Error: {1}", url, ex.Message));
             }
