@@ -48,7 +48,7 @@ namespace velveto.Tests.Data
                 Assert.Contains("members added true true false", lines);
                 Assert.Contains("members ann,bob | ann,bob | null", lines);
                 Assert.Contains("rename true office", lines);
-                Assert.Contains("unchanged name false", lines);
+                Assert.Contains("unchanged name true", lines);
                 Assert.Contains("pages 2 30 2 3 1", lines);
                 Assert.Contains("page 0 null", lines);
                 Assert.Contains("remove true 32", lines);

@@ -146,9 +146,8 @@ namespace miriDor.Controller.API.StaticHandler
                 return false;
             }
 
-            // A list whose name is unchanged matches itself here, so saving it without a rename
-            // always returns false.
-            var validation = DataContext.Fetch<ContactList>(l => l.listName == list.listName);
+            // The list itself is excluded, so saving it without a rename is allowed.
+            var validation = DataContext.Fetch<ContactList>(l => l.listName == list.listName && l.listId != list.listId);
 
             if (validation.Count > 0)
             {
