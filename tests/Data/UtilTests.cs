@@ -16,6 +16,8 @@ namespace velveto.Tests.Data
                   velveto.setting.setAppParameter('name', 'Ann');
                   L('form ' + velveto.util.buildFormHtml([{ key: 'name', label: 'Name', type: velveto.util.formParameterType.Text },
                                                          { key: 'news', label: 'News', type: velveto.util.formParameterType.Checkbox, value: 'true' }]));
+                  velveto.setting.setAppParameter('quote', 'say ""hi""');
+                  L('quoted ' + velveto.util.buildFormHtml([{ key: 'quote', label: 'Quote', type: velveto.util.formParameterType.Text }]));
                   L('bad xml ' + velveto.util.xml2json('<a>'));");
             using (var host = DataApp.Start(Ns, script))
             {
@@ -24,6 +26,7 @@ namespace velveto.Tests.Data
                 Assert.Contains("escaped a%20b%26c a b&c", lines);
                 Assert.Contains("[warning] [enduser] [" + Ns + "]", host.Log);
                 Assert.Contains(lines, l => l.StartsWith("form ") && l.Contains("id=\"name\" name=\"name\" value =\"Ann\"") && l.Contains("checked=\"checked\""));
+                Assert.Contains(lines, l => l.StartsWith("quoted ") && l.Contains("value =\"say &quot;hi&quot;\""));
                 Assert.Contains("bad xml null", lines);
             }
         }

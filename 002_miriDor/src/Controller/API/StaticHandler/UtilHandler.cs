@@ -9,6 +9,7 @@ using System.Linq;
 using System;
 using miriDor.Settings;
 using System.Text;
+using System.Net;
 using System.Collections.Generic;
 using miriDor.Model.Entities;
 
@@ -62,15 +63,15 @@ namespace miriDor.Controller.API.StaticHandler
             switch (para.type)
             {
                 case FormParameterType.Text:
-                    builder.Append(@"<label class=""control-label col-sm-4"" for=""" + para.key + @"""> " + para.label + @"</label>");
+                    builder.Append(@"<label class=""control-label col-sm-4"" for=""" + para.key + @"""> " + WebUtility.HtmlEncode(para.label) + @"</label>");
                     builder.Append(@"<div class=""col-sm-8"">");
-                    builder.Append(@"<input class=""form-control formValue"" type=""text"" id=""" + para.key + @""" name=""" + para.key + @""" value =""" + para.value + @""" />");
+                    builder.Append(@"<input class=""form-control formValue"" type=""text"" id=""" + para.key + @""" name=""" + para.key + @""" value =""" + WebUtility.HtmlEncode(para.value) + @""" />");
                     builder.Append(@"</div>");
                     break;
                 case FormParameterType.TextArea:
-                    builder.Append(@"<label class=""control-label col-sm-4"" for=""" + para.key + @"""> " + para.label + @"</label>");
+                    builder.Append(@"<label class=""control-label col-sm-4"" for=""" + para.key + @"""> " + WebUtility.HtmlEncode(para.label) + @"</label>");
                     builder.Append(@"<div class=""col-sm-8"">");
-                    builder.Append(@"<textarea class=""span4 formValue"" id=""" + para.key + @""" name=""" + para.key + @""" rows=""3"">" + para.value + @"</textarea>");
+                    builder.Append(@"<textarea class=""span4 formValue"" id=""" + para.key + @""" name=""" + para.key + @""" rows=""3"">" + WebUtility.HtmlEncode(para.value) + @"</textarea>");
                     builder.Append(@"</div>");
                     break;
                 case FormParameterType.Checkbox:
@@ -79,7 +80,7 @@ namespace miriDor.Controller.API.StaticHandler
                     builder.Append(@"<div class=""col-sm-offset-4 col-sm-8"">");
                     builder.Append(@" <div class=""checkbox"">");
                     builder.Append(@"     <label>");
-                    builder.Append(@" <input class=""formValue"" type=""checkbox"" id=""" + para.key + @""" name=""" + para.key + @""" " + (checkB ? @"checked=""checked"" " : "") + " />" + para.label);
+                    builder.Append(@" <input class=""formValue"" type=""checkbox"" id=""" + para.key + @""" name=""" + para.key + @""" " + (checkB ? @"checked=""checked"" " : "") + " />" + WebUtility.HtmlEncode(para.label));
                     builder.Append(@"     </label>");
                     builder.Append(@" </div>");
                     builder.Append(@"</div>");
@@ -94,12 +95,12 @@ namespace miriDor.Controller.API.StaticHandler
                         {
                             if (ddVal == para.value)
                             {
-                                options.Append(string.Format(@"<option value=""{0}"" selected=""selected"">{1}</option>", ddVal, para.dropdownValues[ddVal]));
+                                options.Append(string.Format(@"<option value=""{0}"" selected=""selected"">{1}</option>", WebUtility.HtmlEncode(ddVal), WebUtility.HtmlEncode(para.dropdownValues[ddVal])));
                                 matched = true;
                             }
                             else
                             {
-                                options.Append(string.Format(@"<option value=""{0}"">{1}</option>", ddVal, para.dropdownValues[ddVal]));
+                                options.Append(string.Format(@"<option value=""{0}"">{1}</option>", WebUtility.HtmlEncode(ddVal), WebUtility.HtmlEncode(para.dropdownValues[ddVal])));
                             }
                         }
                     }
