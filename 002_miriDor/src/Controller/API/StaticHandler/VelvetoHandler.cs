@@ -239,7 +239,6 @@ namespace miriDor.Controller.API.StaticHandler
                                 {
                                     miriDor.Utilities.Logging.Logger.LogWithException("Error in exception handling of DoOAuthRequest" + request.url, webEx, LogLevel.enduser, Severity.error);
                                 }
-                                this.Controller.NotifyWebRequestFinish();
                             }
                         }
                     }
