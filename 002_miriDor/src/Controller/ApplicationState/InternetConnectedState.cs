@@ -42,7 +42,7 @@ namespace miriDor.Controller.ApplicationState
 
                 // Probes reachability by opening the service's TCP port (443 for its https URL) with
                 // a 5-second wait. Each call can block its caller for up to 5 s.
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Socket s = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 var sar = s.BeginConnect(ipAddress, new Uri(Constants.VelvetoHostUrl).Port,null,null);
                 sar.AsyncWaitHandle.WaitOne(5000, true);
                 bool isConnected = s.Connected;
