@@ -13,11 +13,11 @@ namespace miriDor.Controller.ApplicationState
 
         void Default_SettingChanging(object sender, System.Configuration.SettingChangingEventArgs e)
         {
-            // Only a switch to true is reported; a switch to false raises nothing.
-            if (e.SettingKey == "velvetoInternal" && e.NewValue is bool && (bool)e.NewValue == true)
+            // A switch to true or to false is reported with the new value.
+            if (e.SettingKey == "velvetoInternal" && e.NewValue is bool)
             {
                 if (OnChange != null)
-                    OnChange(this.State, true);
+                    OnChange(this.State, (bool)e.NewValue);
             }
         }
 
