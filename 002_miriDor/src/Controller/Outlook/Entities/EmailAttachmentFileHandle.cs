@@ -40,17 +40,21 @@ namespace miriDor.Controller.Outlook.Entities
         }
 
         /// <summary>
-        /// The first call saves the attachment to disk and replaces the stored size with the real
-        /// length of the saved file; later calls return the stored value.
+        /// The first call saves the attachment to disk unless a saved copy is present, and replaces
+        /// the stored size with the real length of the saved file; later calls return the stored value.
         /// </summary>
         public override long GetFileSizeExact()
         {
-            if (this.tempFilePath == null) {
-                SaveToDisk();
+            if (!this.exactSizeKnown) {
+                if (this.tempFilePath == null || !File.Exists(this.tempFilePath))
+                    SaveToDisk();
                 this.Attachment.fileSize = new System.IO.FileInfo(tempFilePath).Length;
+                this.exactSizeKnown = true;
             }
             return this.GetFileSize();
         }
+
+        private bool exactSizeKnown;
 
         public override string GetFileName()
         {
