@@ -68,6 +68,8 @@ namespace velveto.Tests.Outlook
             jobs = jobs ?? new OutlookIndexerJobQueue();
             if (typeof(T) == typeof(EmailIndexerAction))
                 return (T)(object)new EmailIndexerAction(messages, mapi, parameters, jobs, scheduler, factory, addresses, new Recorder { Events = raised });
+            if (typeof(T) == typeof(TaskIndexerAction))
+                return (T)(object)new TaskIndexerAction(messages, mapi, parameters, jobs, scheduler, factory);
             return (T)(object)new CalendarIndexerAction(messages, mapi, parameters, jobs, scheduler, factory);
         }
 
@@ -154,6 +156,29 @@ namespace velveto.Tests.Outlook
             appointment.Delete();
             Indexer<CalendarIndexerAction>(out scheduler).Execute();
             Assert.Equal(OutlookEventType.Delete, Assert.Single(Queued(scheduler, id)).EventType);
+        }
+
+        [Fact]
+        public void ADeltaRunQueuesADeleteForEachTaskGoneFromTheMailbox()
+        {
+            var tasks = new[] { "t0", "t1", "t2" }.Select(externalId =>
+            {
+                var item = (RDOTaskItem)session.GetDefaultFolder(rdoDefaultFolders.olFolderTasks).Items.Add();
+                new Task { externalId = externalId, subject = "Chore " + externalId }.CopyTaskAttributes(item, Ns);
+                item.Save();
+                return item;
+            }).ToList();
+            var jobs = new OutlookIndexerJobQueue();
+            jobs.AddJob(new IndexJob { IndexMode = IndexMode.Full, ItemType = rdoItemType.olTaskItem });
+            OutlookEventScheduler scheduler;
+            Indexer<TaskIndexerAction>(out scheduler, jobs).Execute();
+
+            string[] gone = { tasks[0].EntryID, tasks[1].EntryID };
+            tasks[0].Delete();
+            tasks[1].Delete();
+            Indexer<TaskIndexerAction>(out scheduler).Execute();
+            foreach (string id in gone)
+                Assert.Equal(OutlookEventType.Delete, Assert.Single(Queued(scheduler, id)).EventType);
         }
 
         [Fact]

@@ -159,9 +159,10 @@ namespace miriDor.Controller.Outlook.Indexing
                     ProcessDelete(entities[0]);
             }
 
-            // This runs after every record, so the candidate set is cleared after the first item
-            // of a table and later deletion records return at the check above.
-            possibleDeletions.Clear();
+            // A handled deletion record is taken out of the candidate set; RestrictTable builds a
+            // new set for each table.
+            if (entry.Modification == ModificationType.Deletion)
+                possibleDeletions.Remove(entry.EntryId);
         }
 
         /// <summary>
