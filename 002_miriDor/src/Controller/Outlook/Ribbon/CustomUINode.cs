@@ -62,7 +62,7 @@ namespace miriDor.Controller.Outlook.Ribbon
                     target = items.SingleOrDefault(n => n.Type == rootNode.Type);
                     if (target != null)
                     {//Merge nodes if node with that type already exists on this renderTo
-                        foreach (var itemNode in rootNode.ItemNodes)
+                        foreach (var itemNode in rootNode.ItemNodes ?? new List<RibbonNode>())
                         {
                             target.AddNode(itemNode);
                         }

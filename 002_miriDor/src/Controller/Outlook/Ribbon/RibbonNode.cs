@@ -153,8 +153,8 @@ namespace miriDor.Controller.Outlook.Ribbon
 
                 if (overlapping != null)
                 {
-                    // Assumes the merged node has a non-null child list.
-                    foreach (var itemNode in node.ItemNodes)
+                    // A merged node without a child list adds nothing.
+                    foreach (var itemNode in node.ItemNodes ?? new List<RibbonNode>())
                     {
                         overlapping.AddNode(itemNode);
                     }
@@ -360,17 +360,17 @@ namespace miriDor.Controller.Outlook.Ribbon
                         return true;
                     break;
                 case "getItemImage":
-                    // Only the first child is checked, and the check assumes ItemNodes is not
-                    // null.
-                    if (ItemNodes.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("image"))
+                    // Only the first child is checked, and a null ItemNodes counts as no
+                    // children.
+                    if (ItemNodes?.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("image"))
                         return true;
                     break;
                 case "getItemLabel":
-                    if (ItemNodes.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("label"))
+                    if (ItemNodes?.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("label"))
                         return true;
                     break;
                 case "getItemSupertip":
-                    if (ItemNodes.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("supertip"))
+                    if (ItemNodes?.Count > 0 && !ItemNodes[0].Attributes.ContainsKey("supertip"))
                         return true;
                     break;
                 case "getSelectedItemID":
