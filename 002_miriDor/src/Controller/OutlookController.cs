@@ -742,6 +742,8 @@ namespace miriDor.Controller
             using (IDataContext dataCtx = this.DataProvider.CreateDataContext())
             {
                 CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olTaskItem);
+                if (!SupportsCustomFolders())
+                    return;
 
                 string finalName = DetermineFolderName(name, rdoDefaultFolders.olFolderTasks);
                 CreateFolder(dataCtx, appNamespace, externalId, finalName, rdoDefaultFolders.olFolderTasks, rdoItemType.olTaskItem);
@@ -760,6 +762,8 @@ namespace miriDor.Controller
             using (var dataCtx = DataProvider.CreateDataContext())
             {
                 CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olAppointmentItem);
+                if (!SupportsCustomFolders())
+                    return;
 
                 string finalName = DetermineFolderName(name, rdoDefaultFolders.olFolderCalendar);
                 CreateFolder(dataCtx, appNamespace, externalId, finalName, rdoDefaultFolders.olFolderCalendar, rdoItemType.olAppointmentItem);
