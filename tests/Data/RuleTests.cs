@@ -123,6 +123,21 @@ namespace velveto.Tests.Data
                 Assert.Equal(new[] { EventType.EntityCreated }, listener.Received.ToArray());
         }
 
+        [Fact]
+        public void AnAppUnloadedWhileItsUnloadEventRunsLeavesTheOtherHandlersTheirTurn()
+        {
+            var publisher = new EventPublisher();
+            var unloaded = new Listener("com.example.a", Authorization.Tasks, AuthorizationMode.Full);
+            var other = new Listener("com.example.b", Authorization.Tasks, AuthorizationMode.Full);
+            publisher.RegisterEvent(EventType.AppUnload, new InlineEventHandler(evt => publisher.RemoveHandler(h => h == unloaded)));
+            publisher.RegisterEvent(EventType.AppUnload, unloaded);
+            publisher.RegisterEvent(EventType.AppUnload, other);
+
+            publisher.RaiseEvent(new miriDor.Controller.Events.AppUnloadedEvent("com.example.a"));
+
+            Assert.Equal(new[] { EventType.AppUnload }, other.Received.ToArray());
+        }
+
         private class Listener : Authorizable, IEventHandler
         {
             private readonly string ns;

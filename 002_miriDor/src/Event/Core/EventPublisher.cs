@@ -23,7 +23,7 @@ namespace miriDor.Event.Core
             var auth = evt.EventType.GetAuthorization();
             lock (eventHandlers[evt.EventType])
             {
-                foreach (var item in eventHandlers[evt.EventType])
+                foreach (var item in eventHandlers[evt.EventType].ToList())
                 {
                     if (needsAuthorization)
                     {
