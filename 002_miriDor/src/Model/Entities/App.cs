@@ -135,10 +135,10 @@ namespace miriDor.Model.Entities
             if (!this.description.Equals(a.description))
                 return false;
 
-            if (!this.iconFile.Equals(a.iconFile))
+            if (!String.Equals(this.iconFile, a.iconFile))
                 return false;
 
-            if (!this.notificationIconFile.Equals(a.notificationIconFile))
+            if (!String.Equals(this.notificationIconFile, a.notificationIconFile))
                 return false;
             
             return true;
