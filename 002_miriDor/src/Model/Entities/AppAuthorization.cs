@@ -86,6 +86,11 @@ namespace miriDor.Model.Entities
 
             foreach (XmlNode node in requireNode.ChildNodes)
             {
+                if (node.NodeType != XmlNodeType.Element)
+                {
+                    continue;
+                }
+
                 AppAuthorization auth = new AppAuthorization();
 
                 XmlAttribute attr = node.Attributes["name"];
@@ -93,8 +98,7 @@ namespace miriDor.Model.Entities
 
                 if (attr == null)
                 {
-                    // Any child lacking a name attribute aborts the whole load; comments and
-                    // whitespace nodes count as children too.
+                    // Any element lacking a name attribute aborts the whole load.
                     throw new XmlException(ns + ": Expected element 'name' of authorization parameter was not found");
                 }
 
