@@ -194,7 +194,7 @@ namespace miriDor.Model.Entities
 
 
         /// <summary>
-        /// Builds one service per child node of oauthNode, keyed by service name. A null node or
+        /// Builds one service per child element of oauthNode, keyed by service name. A null node or
         /// one with no children yields an empty dictionary. A missing version, name or
         /// signatureMethod attribute throws a NullReferenceException.
         /// </summary>
@@ -222,6 +222,9 @@ namespace miriDor.Model.Entities
 
             foreach (XmlNode node in oauthNode.ChildNodes)
             {
+                if (node.NodeType != XmlNodeType.Element)
+                    continue;
+
                 AppOauthService service = new AppOauthService();
                 service.oauthVersion = oVersion;
                 service.appNamespace = ns;
