@@ -29,6 +29,8 @@ namespace velveto.Tests.Data
                   var dan = velveto.contact.add({ contactId: 'dan', contactLastName: 'Dow' });
                   dan.contactFirstName = 'Dan';
                   L('no email ' + dan.save());
+                  dan.contactEmail = 'dan+news@mail.example.info';
+                  L('long domain email ' + dan.save());
                   var friends = velveto.list.add('friends');
                   L('to list ' + ann.addToList(friends) + ' again ' + ann.addToList(friends));
                   L('lists ' + names(ann.lists()));
@@ -44,6 +46,7 @@ namespace velveto.Tests.Data
                 Assert.Contains("entity save true", lines);
                 Assert.Contains("bad email false", lines);
                 Assert.Contains("no email true", lines);
+                Assert.Contains("long domain email true", lines);
                 Assert.Contains("to list true again false", lines);
                 Assert.Contains("lists friends", lines);
                 Assert.Contains("own user null", lines);
@@ -54,6 +57,7 @@ namespace velveto.Tests.Data
                 var contacts = host.Rows("SELECT * FROM contact WHERE appNamespace = '" + Ns + "' ORDER BY contactId");
                 Assert.Equal(new[] { "ann", "bob", "dan" }, contacts.Select(c => c["contactId"]));
                 Assert.Equal("Dan", contacts[2]["contactFirstName"]);
+                Assert.Equal("dan+news@mail.example.info", contacts[2]["contactEmail"]);
                 Assert.Equal("Lee-Smith", contacts[0]["contactLastName"]);
                 Assert.Equal("ann@example.com", contacts[0]["contactEmail"]);
                 Assert.Equal("Robert", contacts[1]["contactFirstName"]);

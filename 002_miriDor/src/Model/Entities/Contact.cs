@@ -94,7 +94,7 @@ namespace miriDor.Model.Entities
 
         public static bool CheckEmail(string emailAddress)
         {  
-            Regex regexEmail = new Regex(@"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$");
+            Regex regexEmail = new Regex(@"^([\w\.\-\+]+)@([\w\-]+)((\.(\w){2,})+)$");
             Match matchEmail = regexEmail.Match(emailAddress);
             return matchEmail.Success;
         }
