@@ -138,6 +138,12 @@ namespace velveto.Tests.Data
             Assert.Equal(new[] { EventType.AppUnload }, other.Received.ToArray());
         }
 
+        [Fact]
+        public void FileIdsMadeInARowDiffer()
+        {
+            Assert.Equal(100, Enumerable.Range(0, 100).Select(i => FilePermission.GetNewFileId()).Distinct().Count());
+        }
+
         private class Listener : Authorizable, IEventHandler
         {
             private readonly string ns;

@@ -42,14 +42,22 @@ namespace miriDor.Model.Entities
         [Column]
         public string filePath { get; set; }
 
+        private static readonly object fileIdLock = new object();
+        private static long lastFileId;
+
         /// <summary>
-        /// Hex count of 100 ns ticks since the start of 2014 by local clock; two calls within one
-        /// tick give the same id, and clock changes can repeat or reorder ids.
+        /// Hex count of 100 ns ticks since the start of 2014 by local clock, kept strictly increasing
+        /// within the process; clock changes between runs can repeat or reorder ids.
         /// </summary>
         public static string GetNewFileId()
         {
             long i;
-            i = DateTime.Now.Ticks - new DateTime(2014, 1, 1).Ticks;
+            lock (fileIdLock)
+            {
+                i = DateTime.Now.Ticks - new DateTime(2014, 1, 1).Ticks;
+                if (i <= lastFileId) i = lastFileId + 1;
+                lastFileId = i;
+            }
             return i.ToString("x");
         }
     }
