@@ -88,6 +88,14 @@ namespace velveto.Tests.Data
             Assert.Equal("WHERE ((appNamespace = @0) AND (status != @1))", own.SQLWhereStatement);
             Assert.Equal(new object[] { ns, 1 }, own.ParameterList);
 
+            var replies = Where<FeedEntry>(f => f.parentId != null);
+            Assert.Equal("WHERE (parentId IS NOT NULL)", replies.SQLWhereStatement);
+            Assert.Empty(replies.ParameterList);
+
+            var beforeLastDay = Where<FeedEntry>(f => f.lastActivity < DateTime.MaxValue.Date);
+            Assert.Equal("WHERE (lastActivity < @0)", beforeLastDay.SQLWhereStatement);
+            Assert.Equal(new object[] { DateTime.MaxValue.Date }, beforeLastDay.ParameterList);
+
             string missing = null;
             Assert.Throws<LinqException>(() => Where<Contact>(c => c.contactId == missing));
         }

@@ -100,8 +100,13 @@ namespace miriDor.Model.EntityCore
                 FieldInfo fieldInfo = memberExpression.Member as FieldInfo;
                 if (fieldInfo.IsStatic)
                 {
-                    ParameterList.Add(fieldInfo.GetValue(null));
-                    SQLWhereStatement += "@" + (ParamCounter++);
+                    var staticValue = fieldInfo.GetValue(null);
+                    if (CallFromMember == 0)
+                    {
+                        ParameterList.Add(staticValue);
+                        SQLWhereStatement += "@" + (ParamCounter++);
+                    }
+                    return Expression.Constant(staticValue);
                 }
             }
             else if (memberExpression.Member is PropertyInfo)
@@ -109,8 +114,13 @@ namespace miriDor.Model.EntityCore
                 var propInfo = memberExpression.Member as PropertyInfo;
                 if (propInfo.CanRead && propInfo.GetGetMethod().IsStatic)
                 {
-                    ParameterList.Add(propInfo.GetValue(null, null));
-                    SQLWhereStatement += "@" + (ParamCounter++);
+                    var staticValue = propInfo.GetValue(null, null);
+                    if (CallFromMember == 0)
+                    {
+                        ParameterList.Add(staticValue);
+                        SQLWhereStatement += "@" + (ParamCounter++);
+                    }
+                    return Expression.Constant(staticValue);
                 }
             }
 
@@ -144,10 +154,10 @@ namespace miriDor.Model.EntityCore
                 }
                 else if (node.Value == null)
                 {
-                    if (SQLWhereStatement.EndsWith("= "))
+                    if (!SQLWhereStatement.EndsWith("!= "))
                         SQLWhereStatement = SQLWhereStatement.Substring(0, SQLWhereStatement.Length - 2) + "IS ";
                     else
-                        SQLWhereStatement = SQLWhereStatement.Substring(0, SQLWhereStatement.Length - 2) + "IS NOT ";
+                        SQLWhereStatement = SQLWhereStatement.Substring(0, SQLWhereStatement.Length - 3) + "IS NOT ";
 
                     SQLWhereStatement += "NULL";
                 }
