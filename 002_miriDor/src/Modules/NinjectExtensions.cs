@@ -19,6 +19,8 @@ namespace miriDor.Modules
 				req =>
 				{
 					var par = req.Parameters.SingleOrDefault(p => p.Name == "upgrade");
+					if (par == null)
+						return false;
 					var pm = (UpgradeParameter)par.GetValue(req.ParentContext, req.Target);
 
 					switch (compare)
