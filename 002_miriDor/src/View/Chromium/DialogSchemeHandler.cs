@@ -112,7 +112,7 @@ namespace miriDor.View.Chromium
                     this.status = 200;
                     this.statusText = "OK";
                     this.stream = System.IO.File.OpenRead(resourceDict[requestedUrl.AbsolutePath]);
-                    this.mimeType = "text/html";
+                    this.mimeType = GetMimeType(resourceDict[requestedUrl.AbsolutePath]);
                     callback.HeadersAvailable();
                 }
                 else
@@ -138,7 +138,7 @@ namespace miriDor.View.Chromium
                         this.status = 200;
                         this.statusText = "OK";
                         this.stream = System.IO.File.OpenRead(filePath);
-                        this.mimeType = "text/html";
+                        this.mimeType = GetMimeType(filePath);
                         callback.HeadersAvailable();
                     }
                     catch (Exception e)
@@ -186,6 +186,12 @@ namespace miriDor.View.Chromium
             return Encoding.UTF8.GetBytes(html);
         }
 
+        private static string GetMimeType(string path)
+        {
+            string type = MimeTypes.GetMimeType(Path.GetExtension(path));
+            return type == MimeTypes.Default ? "text/html" : type;
+        }
+
         protected override bool ReadResponse(Stream stream, int bytesToRead, out int bytesRead, CefSchemeHandlerCallback callback)
         {
             try
@@ -199,7 +205,7 @@ namespace miriDor.View.Chromium
 
                 long length;
                 // Caps the copy at the stream's total length rather than the remaining bytes;
-                // reads happen in 1024-byte blocks and can exceed bytesToRead by up to one block.
+                // reads happen in blocks of at most 1024 bytes and stop at the capped length.
                 if (this.stream.Length < bytesToRead)
                     length = this.stream.Length;
                 else
@@ -208,7 +214,7 @@ namespace miriDor.View.Chromium
                 byte[] input = new byte[1024];
 
                 int len = -1, i = 0;
-                while (i < length && (len = this.stream.Read(input, 0, input.Length)) > 0)
+                while (i < length && (len = this.stream.Read(input, 0, (int)Math.Min(input.Length, length - i))) > 0)
                 {
                     stream.Write(input, 0, len);
                     i += len;
