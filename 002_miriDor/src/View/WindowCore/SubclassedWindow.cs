@@ -275,7 +275,7 @@ namespace miriDor.View.WindowCore
         /// </summary>
         String GetClipboardFormatName(uint ClipboardFormat)
         {
-            var blubb = new System.Text.StringBuilder();
+            var blubb = new System.Text.StringBuilder(1000);
             SafeNativeMethods.GetClipboardFormatName(ClipboardFormat, blubb, 1000);
             return blubb.ToString();
         }
