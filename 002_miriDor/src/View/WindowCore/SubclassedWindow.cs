@@ -56,8 +56,8 @@ namespace miriDor.View.WindowCore
                     // Registered window messages and clipboard formats share one name table, so
                     // this returns the registered name for such an ID. The comparison is exact and
                     // case-sensitive.
-                    String foo = GetClipboardFormatName((uint)m.Msg);
-                    if (foo != null && foo.Equals("AirSpace::Notification"))
+                    String messageName = GetClipboardFormatName((uint)m.Msg);
+                    if (messageName != null && messageName.Equals("AirSpace::Notification"))
                     {
                         airspaceMessageId = m.Msg;
                     }
@@ -154,9 +154,9 @@ namespace miriDor.View.WindowCore
                             // WM_MOVE packs x in the low word and y in the high word. The casts to
                             // short keep the sign, so positions left of or above the primary
                             // screen stay negative. For example, 0xFFF60014 gives x = 20, y = -10.
-                            int foo = (int)m.LParam.ToInt64();
-                            int x = (short)foo;
-                            int y = (short)(foo >> 16);
+                            int position = (int)m.LParam.ToInt64();
+                            int x = (short)position;
+                            int y = (short)(position >> 16);
                             var args = new WindowMoveEventArgs(x, y);
                             OnMove(args);
                         }
@@ -275,9 +275,9 @@ namespace miriDor.View.WindowCore
         /// </summary>
         String GetClipboardFormatName(uint ClipboardFormat)
         {
-            var blubb = new System.Text.StringBuilder(1000);
-            SafeNativeMethods.GetClipboardFormatName(ClipboardFormat, blubb, 1000);
-            return blubb.ToString();
+            var name = new System.Text.StringBuilder(1000);
+            SafeNativeMethods.GetClipboardFormatName(ClipboardFormat, name, 1000);
+            return name.ToString();
         }
 
         #region Event Raiser

@@ -182,7 +182,7 @@ namespace miriDor.Controller.API.Oauth
                     try
                     {
                         Logger.Log("Refreshing OAuth for " + service.appNamespace, LogLevel.verbose, false, Severity.info, "velveto");
-                        var refreshInfo = JsonConvert.SerializeObject(new co<string>
+                        var refreshInfo = JsonConvert.SerializeObject(new ValueContainer<string>
                         (
                             service.refreshToken
                         ));
@@ -667,7 +667,7 @@ namespace miriDor.Controller.API.Oauth
                 try
                 {
                     var service = context.Fetch<AppOauthService>(s => s.appNamespace == appNamespace && s.serviceName == serviceName).First();
-                    var refreshInfo = JsonConvert.SerializeObject(new co<string>
+                    var refreshInfo = JsonConvert.SerializeObject(new ValueContainer<string>
                     (
                         service.refreshToken
                     ));

@@ -4,11 +4,11 @@ namespace miriDor.Controller.API.OauthExtension
     /// Container of a single value sent as JSON body to the velveto server, e.g. the refresh
     /// token: {"value": "..."}.
     /// </summary>
-    internal class co<T>
+    internal class ValueContainer<T>
     {
         public T value { get; set; }
 
-        public co(T value)
+        public ValueContainer(T value)
         {
             this.value = value;
         }
