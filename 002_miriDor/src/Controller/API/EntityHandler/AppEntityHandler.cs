@@ -36,7 +36,7 @@ namespace miriDor.Controller.API.EntityHandler
         /// </summary>
         [NeedsAuthorization(Authorization.CoreApi, false)]
         [JavascriptMethod("getMissingAuthorizations", MethodExecution.Synchronized)]
-        public List<AppAuthorization> GetRequestedAuthorizations()
+        public List<AppAuthorization> GetMissingAuthorizations()
         {
             App caller = GetCallerEntity();
             return AppFacade.GetMissingAuthorization(caller.appNamespace);

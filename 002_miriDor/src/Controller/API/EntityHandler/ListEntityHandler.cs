@@ -49,7 +49,7 @@ namespace miriDor.Controller.API.EntityHandler
         }
 
         [JavascriptMethod("addContactToList", MethodExecution.Synchronized)]
-        public bool GetListMembers(Contact contact)
+        public bool AddContactToList(Contact contact)
         {
             if (!DataContext.Exists<Contact>(contact))
             {

@@ -47,7 +47,7 @@ namespace miriDor.Controller.API.EntityHandler
         }
 
         [JavascriptMethod("remove", MethodExecution.Synchronized)]
-        public void RemoveTask()
+        public void RemoveCalendarItem()
         {
             CalendarItem caller = GetCallerObject();
             string currentNamespace = Controller.CurrentAppNamespace;
@@ -65,7 +65,7 @@ namespace miriDor.Controller.API.EntityHandler
         }
 
         [JavascriptMethod("show", MethodExecution.Synchronized)]
-        public void ShowTask()
+        public void ShowCalendarItem()
         {
             CalendarItem caller = GetCallerObject();
             string currentNamespace = Controller.CurrentAppNamespace;

@@ -24,7 +24,7 @@ namespace miriDor.Controller.API.EntityHandler
         }
 
         [JavascriptMethod("remove", MethodExecution.Synchronized)]
-        public bool removeList()
+        public bool removePost()
         {
             Post caller = GetCallerEntity();
 

@@ -180,9 +180,7 @@ namespace miriDor.Controller.API.StaticHandler
             ]
         public ContactList[] QueryLists()
         {
-            ContactList[] contact = null;
-
-            return contact;
+            return null;
         }
 
         [

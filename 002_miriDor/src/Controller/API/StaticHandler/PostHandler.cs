@@ -89,7 +89,7 @@ namespace miriDor.Controller.API.StaticHandler
         }
 
         [JavascriptMethod("all", MethodExecution.Synchronized)]
-        public PageEntity GetListsByPage(int pageNo)
+        public PageEntity GetPostsByPage(int pageNo)
         {
             if (pageNo < 0)
                 return null;
@@ -97,7 +97,7 @@ namespace miriDor.Controller.API.StaticHandler
         }
 
         [JavascriptMethod("count", MethodExecution.Synchronized)]
-        public int CountListss()
+        public int CountPosts()
         {
             return (int)DataContext.Count<Post>();
         }
@@ -124,7 +124,7 @@ namespace miriDor.Controller.API.StaticHandler
         }
 
         [JavascriptMethod("save", MethodExecution.Synchronized)]
-        public bool saveList(Post post)
+        public bool savePost(Post post)
         {
             try
             {

@@ -236,7 +236,7 @@ namespace miriDor.Controller.API.StaticHandler
 
         [NeedsAuthorization(Authorization.CoreApi)]
         [JavascriptMethod("renderSidebarElement", MethodExecution.Synchronized)]
-        public void GetSidebarElements(string appNamespace, CefV8Value container)
+        public void RenderSidebarElement(string appNamespace, CefV8Value container)
         {
             IEnumerable<IJavascriptExecutable> funcs = Controller.GetHookRegistrations(SettingHandler.HookRenderSidebarElement)
                                                                  .Where(fct => fct.Namespace == appNamespace);
