@@ -153,12 +153,12 @@ namespace miriDor.Model.Entities
         {
             var app = new App();
 
-            var xmldocstr = new XmlDocument();
+            var xmlDocument = new XmlDocument();
             
-            xmldocstr.Load(xmlFile);
+            xmlDocument.Load(xmlFile);
 
-            var rootNode = xmldocstr.GetElementsByTagName("Module")[0];
-            var nodes = xmldocstr.GetElementsByTagName("ModulePrefs");
+            var rootNode = xmlDocument.GetElementsByTagName("Module")[0];
+            var nodes = xmlDocument.GetElementsByTagName("ModulePrefs");
             
             // Only the first ModulePrefs element is read.
             if (nodes == null || nodes.Count == 0)
@@ -210,7 +210,7 @@ namespace miriDor.Model.Entities
             
             #region Link elements
 
-            XmlNodeList nodesLink = xmldocstr.GetElementsByTagName("Link");
+            XmlNodeList nodesLink = xmlDocument.GetElementsByTagName("Link");
             List<string> scriptFiles = new List<string>();
             
             // Unknown rel values are ignored. A repeated logo or notification-logo overwrites the
@@ -252,7 +252,7 @@ namespace miriDor.Model.Entities
 
             #region Require elements
 
-            XmlNodeList requireNodes = xmldocstr.GetElementsByTagName("Require");
+            XmlNodeList requireNodes = xmlDocument.GetElementsByTagName("Require");
             foreach (XmlNode node in requireNodes)
             {
                 XmlAttribute feature = node.Attributes["feature"];
@@ -278,7 +278,7 @@ namespace miriDor.Model.Entities
 
             #region oAuth
 
-            XmlNodeList oauthNodes = xmldocstr.GetElementsByTagName("OAuth");
+            XmlNodeList oauthNodes = xmlDocument.GetElementsByTagName("OAuth");
             if (oauthNodes.Count > 0)
             {
                 // Extra OAuth elements are logged and skipped; only the first is loaded. With no

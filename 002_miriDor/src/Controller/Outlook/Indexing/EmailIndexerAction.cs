@@ -428,11 +428,11 @@ namespace miriDor.Controller.Outlook.Indexing
 
             transactionBuffer.Clear();
 
-            var storeDict = DataContext.Fetch<StoreEntry>();
+            var storeEntries = DataContext.Fetch<StoreEntry>();
 
             Dictionary<string, int> storeIdDict = new Dictionary<string, int>();
             {
-                foreach (var currStore in storeDict)
+                foreach (var currStore in storeEntries)
                 {
                     storeIdDict[currStore.nativeStoreId] = currStore.storeId;
                 }

@@ -14,55 +14,55 @@ namespace miriDor.Controller.Outlook.Mapper
     {
         public static CalendarItem AsCalendarItemEntity(this AppointmentItem outlookItem, string inspectorKey)
         {
-            CalendarItem yaCalendarItem = new CalendarItem();
+            CalendarItem calendarItem = new CalendarItem();
 
 
-            yaCalendarItem.subject = outlookItem.Subject;
+            calendarItem.subject = outlookItem.Subject;
 
-            yaCalendarItem.body = outlookItem.Body;
+            calendarItem.body = outlookItem.Body;
 
             // All-day events keep local dates, because their midnight boundaries are local. Timed
             // events keep UTC instants.
             if (outlookItem.AllDayEvent)
             {
-                yaCalendarItem.isAllDay = true;
-                yaCalendarItem.startDate = new DateTime(outlookItem.Start.Ticks, DateTimeKind.Local);
+                calendarItem.isAllDay = true;
+                calendarItem.startDate = new DateTime(outlookItem.Start.Ticks, DateTimeKind.Local);
                 // The stored end is exclusive, so one day is taken off to get the last included
                 // day. A single day from the 5th to the 6th becomes 5th to 5th.
-                yaCalendarItem.endDate = new DateTime(outlookItem.End.Subtract(TimeSpan.FromDays(1)).Ticks, DateTimeKind.Local);
+                calendarItem.endDate = new DateTime(outlookItem.End.Subtract(TimeSpan.FromDays(1)).Ticks, DateTimeKind.Local);
             }
             else
             {
-                yaCalendarItem.startDate = new DateTime(outlookItem.StartUTC.Ticks, DateTimeKind.Utc);
-                yaCalendarItem.endDate = new DateTime(outlookItem.EndUTC.Ticks, DateTimeKind.Utc);
+                calendarItem.startDate = new DateTime(outlookItem.StartUTC.Ticks, DateTimeKind.Utc);
+                calendarItem.endDate = new DateTime(outlookItem.EndUTC.Ticks, DateTimeKind.Utc);
             }
 
             // When no reminder is set, reminderMinutesBeforeStart keeps its default. The
             // write-back reads 0 as "no reminder".
             if (outlookItem.ReminderSet)
             {
-                yaCalendarItem.reminderMinutesBeforeStart = outlookItem.ReminderMinutesBeforeStart;
+                calendarItem.reminderMinutesBeforeStart = outlookItem.ReminderMinutesBeforeStart;
             }
 
-            yaCalendarItem.inspectorId = inspectorKey;
-            yaCalendarItem.location = outlookItem.Location;
-            yaCalendarItem.categoriesList = outlookItem.Categories;
-            yaCalendarItem.attendees = RDOMailItemExtensions.GetRecipients(outlookItem);
-            yaCalendarItem.attachments = inspectorKey.GetAttachments(outlookItem);
+            calendarItem.inspectorId = inspectorKey;
+            calendarItem.location = outlookItem.Location;
+            calendarItem.categoriesList = outlookItem.Categories;
+            calendarItem.attendees = RDOMailItemExtensions.GetRecipients(outlookItem);
+            calendarItem.attachments = inspectorKey.GetAttachments(outlookItem);
             
             // The record's importance enum sits one above the Outlook value: Outlook 0, 1, 2
             // becomes 1, 2, 3. The write-back at the end subtracts the same 1.
-            yaCalendarItem.importance = (CalendarItem.AppointmentImportance)(Enum.ToObject(typeof(CalendarItem.AppointmentImportance), (int)outlookItem.Importance + 1));
-            yaCalendarItem.responseStatus = (CalendarItem.AppointmentResponse)Enum.ToObject(typeof(CalendarItem.AppointmentResponse), (int)outlookItem.ResponseStatus);
+            calendarItem.importance = (CalendarItem.AppointmentImportance)(Enum.ToObject(typeof(CalendarItem.AppointmentImportance), (int)outlookItem.Importance + 1));
+            calendarItem.responseStatus = (CalendarItem.AppointmentResponse)Enum.ToObject(typeof(CalendarItem.AppointmentResponse), (int)outlookItem.ResponseStatus);
             // Any meeting status other than 0 (a non-meeting) means the user can respond.
             if ((int)outlookItem.MeetingStatus != 0)
             {
-                yaCalendarItem.isResponsePossible = true;
+                calendarItem.isResponsePossible = true;
             }
 
             if (outlookItem.Sensitivity == OlSensitivity.olPrivate)
             {
-                yaCalendarItem.isPrivate = true;
+                calendarItem.isPrivate = true;
             }
 
 
@@ -73,14 +73,14 @@ namespace miriDor.Controller.Outlook.Mapper
             // when both exist.
             if (nsProp != null && idProp != null)
             {
-                yaCalendarItem.appNamespace = nsProp.Value;
-                yaCalendarItem.externalId = idProp.Value;
+                calendarItem.appNamespace = nsProp.Value;
+                calendarItem.externalId = idProp.Value;
                 ComUtil.ReleaseObjects(idProp, nsProp);
 
                 UserProperty dataProp = userProps.Find("velvetoExternalData", Missing.Value);
                 if (dataProp != null)
                 {
-                    yaCalendarItem.externalData = dataProp.Value;
+                    calendarItem.externalData = dataProp.Value;
                     ComUtil.ReleaseObjects(dataProp);
                 }
             }
@@ -88,16 +88,16 @@ namespace miriDor.Controller.Outlook.Mapper
             // The properties collection is released only after every Find on it has finished.
             ComUtil.FinalReleaseObject(userProps);
             
-            yaCalendarItem.globalAppointmentId = outlookItem.GlobalAppointmentID;
-            yaCalendarItem.entryId = outlookItem.EntryID;
+            calendarItem.globalAppointmentId = outlookItem.GlobalAppointmentID;
+            calendarItem.entryId = outlookItem.EntryID;
             PropertyAccessor accessor = outlookItem.PropertyAccessor;
             // The parent folder and store entry ids are read as raw binary MAPI properties and
             // turned into strings.
-            yaCalendarItem.parentEntryId = (dynamic)StringUtil.ByteArrayToString(accessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E090102"));
-            yaCalendarItem.storeId = (dynamic)StringUtil.ObjectArrayToString(accessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FFB0102"));
+            calendarItem.parentEntryId = (dynamic)StringUtil.ByteArrayToString(accessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E090102"));
+            calendarItem.storeId = (dynamic)StringUtil.ObjectArrayToString(accessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FFB0102"));
             ComUtil.FinalReleaseObject(accessor);
 
-            return yaCalendarItem;
+            return calendarItem;
         }
 
 
@@ -107,51 +107,51 @@ namespace miriDor.Controller.Outlook.Mapper
         /// </summary>
         public static CalendarItem AsCalendarItemEntity(this Redemption.RDOAppointmentItem nativeAppointment, IEmailAddressRepository repo, Redemption.IRDOSession session)
         {
-            CalendarItem yaCalendarItem = new CalendarItem();
-            yaCalendarItem.subject = nativeAppointment.Subject;
+            CalendarItem calendarItem = new CalendarItem();
+            calendarItem.subject = nativeAppointment.Subject;
 
             if (nativeAppointment.BodyFormat == (int)Redemption.rdoBodyFormat.olFormatHTML)
             {
-                yaCalendarItem.isHtmlBody = true;
-                yaCalendarItem.body = nativeAppointment.HTMLBody;
+                calendarItem.isHtmlBody = true;
+                calendarItem.body = nativeAppointment.HTMLBody;
             }
             else
             {
-                yaCalendarItem.body = nativeAppointment.Body;
+                calendarItem.body = nativeAppointment.Body;
             }
 
             if (nativeAppointment.AllDayEvent)
             {
-                yaCalendarItem.isAllDay = true;
-                yaCalendarItem.startDate = new DateTime(nativeAppointment.Start.Ticks, DateTimeKind.Local);
-                yaCalendarItem.endDate = new DateTime(nativeAppointment.End.Subtract(TimeSpan.FromDays(1)).Ticks, DateTimeKind.Local);
+                calendarItem.isAllDay = true;
+                calendarItem.startDate = new DateTime(nativeAppointment.Start.Ticks, DateTimeKind.Local);
+                calendarItem.endDate = new DateTime(nativeAppointment.End.Subtract(TimeSpan.FromDays(1)).Ticks, DateTimeKind.Local);
             }
             else
             {
-                yaCalendarItem.startDate = new DateTime(nativeAppointment.StartUTC.Ticks, DateTimeKind.Utc);
-                yaCalendarItem.endDate = new DateTime(nativeAppointment.EndUTC.Ticks, DateTimeKind.Utc);
+                calendarItem.startDate = new DateTime(nativeAppointment.StartUTC.Ticks, DateTimeKind.Utc);
+                calendarItem.endDate = new DateTime(nativeAppointment.EndUTC.Ticks, DateTimeKind.Utc);
             }
 
             if (nativeAppointment.ReminderSet)
             {
-                yaCalendarItem.reminderMinutesBeforeStart = nativeAppointment.ReminderMinutesBeforeStart;
+                calendarItem.reminderMinutesBeforeStart = nativeAppointment.ReminderMinutesBeforeStart;
             }
 
-            yaCalendarItem.location = nativeAppointment.Location;
-            yaCalendarItem.categoriesList = nativeAppointment.Categories;
-            yaCalendarItem.attendees = repo.QueryEmailAddresses(nativeAppointment, session, false);
+            calendarItem.location = nativeAppointment.Location;
+            calendarItem.categoriesList = nativeAppointment.Categories;
+            calendarItem.attendees = repo.QueryEmailAddresses(nativeAppointment, session, false);
 
             // Importance is shifted by 1 here too, as in the Interop overload.
-            yaCalendarItem.importance = (CalendarItem.AppointmentImportance)(Enum.ToObject(typeof(CalendarItem.AppointmentImportance), nativeAppointment.Importance + 1));
-            yaCalendarItem.responseStatus = (CalendarItem.AppointmentResponse)Enum.ToObject(typeof(CalendarItem.AppointmentResponse), (int)nativeAppointment.ResponseStatus);
+            calendarItem.importance = (CalendarItem.AppointmentImportance)(Enum.ToObject(typeof(CalendarItem.AppointmentImportance), nativeAppointment.Importance + 1));
+            calendarItem.responseStatus = (CalendarItem.AppointmentResponse)Enum.ToObject(typeof(CalendarItem.AppointmentResponse), (int)nativeAppointment.ResponseStatus);
             if ((int)nativeAppointment.MeetingStatus != 0)
             {
-                yaCalendarItem.isResponsePossible = true;
+                calendarItem.isResponsePossible = true;
             }
 
             if (nativeAppointment.Sensitivity == (int)Redemption.rdoSensitivity.olPrivate)
             {
-                yaCalendarItem.isPrivate = true;
+                calendarItem.isPrivate = true;
             }
 
             var userProps = nativeAppointment.UserProperties;
@@ -160,14 +160,14 @@ namespace miriDor.Controller.Outlook.Mapper
             
             if (nsProp != null && idProp != null)
             {
-                yaCalendarItem.appNamespace = nsProp.Value;
-                yaCalendarItem.externalId = idProp.Value;
+                calendarItem.appNamespace = nsProp.Value;
+                calendarItem.externalId = idProp.Value;
                 ComUtil.ReleaseObjects(idProp, nsProp);
 
                 var dataProp = ((Redemption.IRDOUserProperties)userProps).Find("velvetoExternalData", Missing.Value);
                 if (dataProp != null)
                 {
-                    yaCalendarItem.externalData = dataProp.Value;
+                    calendarItem.externalData = dataProp.Value;
                     ComUtil.ReleaseObjects(dataProp);
                 }
             }
@@ -176,15 +176,15 @@ namespace miriDor.Controller.Outlook.Mapper
 
             var store = (Redemption.RDOStore)nativeAppointment.Store;
 
-            yaCalendarItem.entryId = nativeAppointment.EntryID;
-            yaCalendarItem.parentEntryId = (dynamic)StringUtil.ObjectArrayToString(nativeAppointment[Redemption.MAPITags.PR_PARENT_ENTRYID]);
-            yaCalendarItem.storeId = (dynamic)StringUtil.ObjectArrayToString(store[Redemption.MAPITags.PR_STORE_ENTRYID]);
-            yaCalendarItem.globalAppointmentId = nativeAppointment.GlobalAppointmentID;
+            calendarItem.entryId = nativeAppointment.EntryID;
+            calendarItem.parentEntryId = (dynamic)StringUtil.ObjectArrayToString(nativeAppointment[Redemption.MAPITags.PR_PARENT_ENTRYID]);
+            calendarItem.storeId = (dynamic)StringUtil.ObjectArrayToString(store[Redemption.MAPITags.PR_STORE_ENTRYID]);
+            calendarItem.globalAppointmentId = nativeAppointment.GlobalAppointmentID;
 
             // The store is released after its entry id has been read, not before.
             ComUtil.ReleaseObjects(store);
 
-            return yaCalendarItem;
+            return calendarItem;
         }
 
         /// <summary>
