@@ -686,7 +686,7 @@ namespace miriDor.Controller
         {
             CheckTaskParam(appNamespace, task, true);
             //Use general Delete*Item (custom entity type & folder type needed)
-            DeleteOutlookItem<Model.Entities.Task>(appNamespace, (OutlookEntity)task, rdoDefaultFolders.olFolderTasks);
+            DeleteOutlookItem<Model.Entities.Task>(appNamespace, task, rdoDefaultFolders.olFolderTasks);
         }
 
         /// <summary>

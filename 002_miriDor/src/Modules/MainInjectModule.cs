@@ -153,8 +153,8 @@ namespace miriDor.Modules
                 // The name must be the account type's integer value as a string, not the enum
                 // member name, to match the names bound below.
                 var factory = ctx.Kernel.Get<ILifecycleStrategyFactory>(accountType);
-                var stateManager = (IStateManager)ctx.Kernel.Get<IStateManager>();
-                var eventPublisher = (IEventPublisher)ctx.Kernel.Get<IEventPublisher>();
+                var stateManager = ctx.Kernel.Get<IStateManager>();
+                var eventPublisher = ctx.Kernel.Get<IEventPublisher>();
                 
                 return new LifecycleController(factory, stateManager, eventPublisher);
             }).InSingletonScope();

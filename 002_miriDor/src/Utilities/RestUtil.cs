@@ -242,36 +242,36 @@ namespace miriDor.Utilities
                 {
                     // Special header fields must be handled here
                     if (key.Equals("Accept"))
-                        httpReq.Accept = (string)request.headers[key];
+                        httpReq.Accept = request.headers[key];
                     else if (key.Equals("Connection"))
-                        httpReq.Connection = (string)request.headers[key];
+                        httpReq.Connection = request.headers[key];
                     else if (key.Equals("Content-Length"))
-                        httpReq.ContentLength = long.Parse((string)request.headers[key]);
+                        httpReq.ContentLength = long.Parse(request.headers[key]);
                     else if (key.Equals("Content-Type"))
-                        httpReq.ContentType = (string)request.headers[key];
+                        httpReq.ContentType = request.headers[key];
                     else if (key.Equals("Expect"))
-                        httpReq.Expect = (string)request.headers[key];
+                        httpReq.Expect = request.headers[key];
                     else if (key.Equals("Date"))
-                        httpReq.Date = new DateTime(long.Parse((string)request.headers[key]));
+                        httpReq.Date = new DateTime(long.Parse(request.headers[key]));
                     else if (key.Equals("Host"))
-                        httpReq.Host = (string)request.headers[key];
+                        httpReq.Host = request.headers[key];
                     else if (key.Equals("If-Modified-Since"))
-                        httpReq.IfModifiedSince = new DateTime(long.Parse((string)request.headers[key]));
+                        httpReq.IfModifiedSince = new DateTime(long.Parse(request.headers[key]));
                     else if (key.Equals("Range"))
-                        httpReq.AddRange(int.Parse(((string)request.headers[key])));
+                        httpReq.AddRange(int.Parse((request.headers[key])));
                     else if (key.Equals("Referer "))
-                        httpReq.Referer = (string)request.headers[key];
+                        httpReq.Referer = request.headers[key];
                     else if (key.Equals("Referer"))
-                        httpReq.Referer = (string)request.headers[key];
+                        httpReq.Referer = request.headers[key];
                     else if (key.Equals("Transfer-Encoding"))
                     {
-                        httpReq.TransferEncoding = (string)request.headers[key];
+                        httpReq.TransferEncoding = request.headers[key];
                         httpReq.SendChunked = true;
                     }
                     else if (key.Equals("User-Agent"))
-                        httpReq.UserAgent = (string)request.headers[key];
+                        httpReq.UserAgent = request.headers[key];
                     else
-                        httpReq.Headers[key] = (string)request.headers[key];
+                        httpReq.Headers[key] = request.headers[key];
                 }
             }
         }

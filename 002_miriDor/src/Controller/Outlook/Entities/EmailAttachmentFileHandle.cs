@@ -74,7 +74,7 @@ namespace miriDor.Controller.Outlook.Entities
             {
                 if (string.IsNullOrEmpty(Attachment.inspectorId))
                 {
-                    RDOSession session = (RDOSession)this.ApplicationContext.MapiProvider.CreateSession();
+                    RDOSession session = this.ApplicationContext.MapiProvider.CreateSession();
                     RDOMail mail = (RDOMail)session.GetMessageFromID(this.Attachment.parentEntryId, this.Attachment.parentStoreId);
                     RDOAttachments attachments = mail.Attachments;
                     // Attachment collections are 1-based.
@@ -188,27 +188,27 @@ namespace miriDor.Controller.Outlook.Entities
         {
             add
             {
-                var handler2 = this.releaseObject;
-                EventHandler handler3;
+                var current = this.releaseObject;
+                EventHandler expected;
                 do
                 {
-                    handler3 = handler2;
-                    EventHandler handler4 = (EventHandler)System.Delegate.Combine(handler3, value);
-                    handler2 = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.releaseObject, handler4, handler3);
+                    expected = current;
+                    EventHandler updated = (EventHandler)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.releaseObject, updated, expected);
                 }
-                while (handler2 != handler3);
+                while (current != expected);
             }
             remove
             {
-                var handler2 = this.releaseObject;
-                EventHandler handler3;
+                var current = this.releaseObject;
+                EventHandler expected;
                 do
                 {
-                    handler3 = handler2;
-                    EventHandler handler4 = (EventHandler)System.Delegate.Remove(handler3, value);
-                    handler2 = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.releaseObject, handler4, handler3);
+                    expected = current;
+                    EventHandler updated = (EventHandler)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref this.releaseObject, updated, expected);
                 }
-                while (handler2 != handler3);
+                while (current != expected);
             }
         }
 

@@ -187,7 +187,7 @@ namespace miriDor.Controller.API.Core.Handler
                 #endregion
 
                 //Creating a new IDataContext per JS-Call - must be disposed at the end, we can't ensure it otherwise
-                using (var ctx2 = DataContext = DataProvider.CreateDataContext(false, "velveto"))
+                using (DataContext = DataProvider.CreateDataContext(false, "velveto"))
                 {
                     #region Security checks
                     // Check if method is defined
@@ -462,18 +462,18 @@ namespace miriDor.Controller.API.Core.Handler
 
                 extensionCode.Append( ": function(" );
 
-                var sbAppendableVarsTyped = new StringBuilder();
+                var parameterNames = new StringBuilder();
                 foreach( var param in methodInfo.GetParameters() )
                 {
                     if( !firstParam )
-                        sbAppendableVarsTyped.Append( "," );
+                        parameterNames.Append( "," );
                     else
                         firstParam = false;
 
-                    sbAppendableVarsTyped.Append( param.Name );
+                    parameterNames.Append( param.Name );
                 }
 
-                extensionCode.Append( sbAppendableVarsTyped );
+                extensionCode.Append( parameterNames );
                 extensionCode.Append( ") {" );
                 extensionCode.Append( " native function " );
                 extensionCode.Append( info.MethodName );
@@ -481,7 +481,7 @@ namespace miriDor.Controller.API.Core.Handler
                 extensionCode.Append( "return " );
                 extensionCode.Append( info.MethodName );
                 extensionCode.Append( "(" );
-                extensionCode.Append( sbAppendableVarsTyped );
+                extensionCode.Append( parameterNames );
                 extensionCode.Append( ");" );
                 extensionCode.Append( "}" );
                 first = false;
