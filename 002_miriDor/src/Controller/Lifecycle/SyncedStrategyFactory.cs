@@ -276,7 +276,7 @@ namespace miriDor.Controller.Lifecycle
                 {
                     Utilities.Logging.Logger.LogWithException("Error while running indexer after setup", ex);
                 }
-            }).Start(3);
+            }).Start(Utilities.TaskPrio.App);
         }
 
         /// <summary>

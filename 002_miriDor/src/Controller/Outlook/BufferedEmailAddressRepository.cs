@@ -226,9 +226,9 @@ namespace miriDor.Controller.Outlook
 
         private string LookupMailFromAddressBook(string entryId, string type, IRDOSession session)
         {
-            // The first lookup passes flag 0x4000; if it yields no address, a second lookup is
+            // The first lookup passes MapiCacheOnly; if it yields no address, a second lookup is
             // made without flags.
-            RDOAddressEntry res = session.GetAddressEntryFromID(entryId, 0x4000);
+            RDOAddressEntry res = session.GetAddressEntryFromID(entryId, Constants.MapiCacheOnly);
             string emailAddress = null;
 
             if (res.DisplayType != 0)

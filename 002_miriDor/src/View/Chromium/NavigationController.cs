@@ -117,7 +117,7 @@ namespace miriDor.View.Chromium
                 }
             });
             // ShowForm runs on its own thread so Initialize returns without waiting for the form.
-            thread.Start(3);
+            thread.Start(TaskPrio.App);
         }
 
         #region EventHandlers

@@ -60,7 +60,7 @@ namespace miriDor.Controller.API.Commands
             LoadQueue();
             IsCommandThreadActive = true;
             this.thread = new SecureThread(ExecuteQueues);
-            this.thread.Start(1);
+            this.thread.Start(TaskPrio.CoreAndUI);
         }
 
         public void ShutDown()

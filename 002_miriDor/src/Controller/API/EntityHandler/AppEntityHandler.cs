@@ -98,7 +98,7 @@ namespace miriDor.Controller.API.EntityHandler
                 System.Diagnostics.Process.Start(homepageUrl);
             });
 
-            thread.Start(1);
+            thread.Start(TaskPrio.CoreAndUI);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace miriDor.Controller.API.EntityHandler
                 {
                     Logger.LogWithException("App: " + currentNamespace + " - Error while updating task..", exc, LogLevel.enduser, Severity.error);
                 }
-            }).Start(3);
+            }).Start(TaskPrio.App);
            
         }
 
@@ -61,7 +61,7 @@ namespace miriDor.Controller.API.EntityHandler
                 {
                     Logger.LogWithException("App: " + currentNamespace + " - Error while deleting task..", exc, LogLevel.enduser, Severity.error);
                 }
-            }).Start(3);
+            }).Start(TaskPrio.App);
         }
 
         [JavascriptMethod("show", MethodExecution.Synchronized)]

@@ -149,7 +149,7 @@ namespace miriDor.Controller.API.StaticHandler
                     {
                         Logger.LogWithException("Error while downloading contact image..", ex, LogLevel.enduser, Severity.error);
                     }
-                }).Start(3);
+                }).Start(TaskPrio.App);
             }
         }
     }

@@ -140,7 +140,7 @@ namespace miriDor.Controller.API.StaticHandler
                 IJavascriptExecutable renderMethod = Controller.GetLifecycleMethod(appNamespace, JavascriptHook.RenderNotificationAsync.ToString());
                 // Runs off the calling thread and returns at once; the script receives no render
                 // result.
-                new SecureThread(delegate { renderMethod.Execute(feed); }).Start(3);
+                new SecureThread(delegate { renderMethod.Execute(feed); }).Start(TaskPrio.App);
             }
         }
 

@@ -151,7 +151,7 @@ namespace miriDor.Controller.API.StaticHandler
                        // read-write permission.
                        jsCallback.Execute(new FolderHandle { folderId = permission.fileId, path = permission.filePath, permissions = permission.permissionType });
                    }
-               }, ApartmentState.STA).Start(3);
+               }, ApartmentState.STA).Start(TaskPrio.App);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace miriDor.Controller.API.StaticHandler
                        // as a single argument, not spread into one argument per file.
                        jsCallback.Execute(new object[] { fileHandles });
                    }
-               }, ApartmentState.STA).Start(3);
+               }, ApartmentState.STA).Start(TaskPrio.App);
         }
 
         /// <summary>

@@ -149,7 +149,7 @@ namespace miriDor.Controller.API.StaticHandler
                 {
                     Logger.LogWithException("Error during Setup Execution", ex, LogLevel.enduser, Severity.error);
                 }
-            })).Start(3);
+            })).Start(TaskPrio.App);
         }
 
         [JavascriptMethod("notifyWizardLaunch", MethodExecution.Synchronized)]
@@ -212,7 +212,7 @@ namespace miriDor.Controller.API.StaticHandler
             new SecureThread(new System.Threading.ThreadStart(() =>
             {
                 ApplicationContext.ContinueWithToken(token, func);
-            })).Start(3);
+            })).Start(TaskPrio.App);
         }
     }
 }

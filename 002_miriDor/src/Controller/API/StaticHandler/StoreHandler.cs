@@ -46,7 +46,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
         #endregion
 
@@ -73,7 +73,7 @@ namespace miriDor.Controller.API.StaticHandler
 
                 }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         #endregion
@@ -102,7 +102,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [NeedsAuthorization(Authorizations.Authorization.CoreApi, false)]
@@ -134,7 +134,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
         #endregion
 
@@ -160,7 +160,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
 
@@ -189,7 +189,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("updateAppVersion", MethodExecution.Synchronized)]
@@ -210,7 +210,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("deactivateApp", MethodExecution.Synchronized)]
@@ -235,7 +235,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         #endregion
@@ -269,7 +269,7 @@ namespace miriDor.Controller.API.StaticHandler
                         
                     }));
 
-                    tstarter.Start(1);
+                    tstarter.Start(TaskPrio.CoreAndUI);
                 }
             }
         }
@@ -296,7 +296,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("getLatestVersions", MethodExecution.Synchronized)]
@@ -322,7 +322,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("updatePayment", MethodExecution.Synchronized)]
@@ -347,7 +347,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("updatePlan", MethodExecution.Synchronized)]
@@ -372,7 +372,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("getPlans", MethodExecution.Synchronized)]
@@ -397,7 +397,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("getOwnPlan", MethodExecution.Synchronized)]
@@ -422,7 +422,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         [JavascriptMethod("getPaymentDetails", MethodExecution.Synchronized)]
@@ -447,7 +447,7 @@ namespace miriDor.Controller.API.StaticHandler
 
             }));
 
-            tstarter.Start(1);
+            tstarter.Start(TaskPrio.CoreAndUI);
         }
 
         #endregion

@@ -126,7 +126,7 @@ namespace miriDor.Controller.API.StaticHandler
                 // IOutlookEventScheduler implementation.
                 QueueMonitor monitor = new QueueMonitor(this.EventScheduler as OutlookEventScheduler);
                 monitor.ShowDialog();
-            }), ApartmentState.STA).Start(3);
+            }), ApartmentState.STA).Start(TaskPrio.App);
         }
 
         [NeedsAuthorization(Authorization.CoreApi, false)]

@@ -171,7 +171,7 @@ namespace miriDor.Controller.Outlook.Events
 				this.IsSchedulerThreadActive = true;
 				this.eventProcessingHalted = false;
 				this.SchedulerMainLoop();
-			}).Start(3);
+			}).Start(TaskPrio.App);
 		}
 	}
 }

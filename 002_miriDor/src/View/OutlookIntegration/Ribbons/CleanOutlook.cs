@@ -42,7 +42,7 @@ namespace miriDor.View.OutlookIntegration.Ribbons
 
             var thread = new SecureThread(() => applicationContext.CleanOutlookItems(ns));
             thread.OnFinish += thread_OnFinish;
-            thread.Start(3);
+            thread.Start(TaskPrio.App);
 
             // Disabling the button keeps a second cleanup from starting while one runs; it is
             // never re-enabled because the form closes when done.

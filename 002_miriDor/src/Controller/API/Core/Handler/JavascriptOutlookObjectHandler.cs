@@ -273,7 +273,7 @@ namespace miriDor.Controller.API.Core.Handler
                 // Blocks this thread until closeHandler calls ExitThread.
                 System.Windows.Forms.Application.Run(context);
             }, ApartmentState.STA);
-            t.Start(1);
+            t.Start(TaskPrio.CoreAndUI);
 
             // The handler is returned only when the script drives progress itself; with providers,
             // progress comes from them.
