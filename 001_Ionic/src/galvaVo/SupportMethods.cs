@@ -18,7 +18,6 @@ namespace galvaVo
         {
 
             String basePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\velveto";
-            String targetPath = archiveName;
 
             try
             {
@@ -102,7 +101,7 @@ namespace galvaVo
                     zip.AddDirectory(basePath + @"\fusion", "fusion");
                 }
 
-                zip.Save(targetPath);
+                zip.Save(archiveName);
             }
         }
 

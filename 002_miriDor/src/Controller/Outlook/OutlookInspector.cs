@@ -111,7 +111,7 @@ namespace miriDor.Controller.Outlook
             if(hwndHandle != IntPtr.Zero)
                 return hwndHandle;
             // IID of the COM IOleWindow interface, used to ask the window object for its HWND.
-            var iidIOLEWindow = new Guid("00000114-0000-0000-C000-000000000046");
+            var iidIOLEWindow = new Guid(Settings.Constants.IOleWindowGuid);
             var hwnd = IntPtr.Zero;
             var itemPtr = IntPtr.Zero;
             if (InspectorInstance != null)

@@ -174,8 +174,8 @@ namespace miriDor.Controller.Outlook.Indexing
             restrictionProp.relop = Redemption.PropsRelop.RELOP_EQ;
             restrictionProp.lpProp = messageClassRestriction;
 
-            var restrictionExixs = (Redemption.RestrictionExist) restrictionAnd.Add(Redemption.RestrictionKind.RES_EXIST);
-            restrictionExixs.ulPropTag = userPropertiesTag;
+            var restrictionExists = (Redemption.RestrictionExist) restrictionAnd.Add(Redemption.RestrictionKind.RES_EXIST);
+            restrictionExists.ulPropTag = userPropertiesTag;
 
             //Apply the filter
             tableFilter.Restrict();

@@ -360,14 +360,14 @@ namespace miriDor.Controller.Outlook.Ribbon
                 // An inspector always yields exactly one item, even when none of the branches
                 // above set a target; ribbonTarget then stays Default.
                 context.items = new OutlookEntity[1];
-                string insppectorId = outlookController.RegisterInspector(inspector);
+                string inspectorId = outlookController.RegisterInspector(inspector);
                 // Unsaved items are built through the registered inspector so pending edits are
                 // included. Saved items are read through the MAPI session.
                 if (!item.Saved)
-                    context.items[0] = outlookController.GetOutlookEntityFromInspector(insppectorId, item);
+                    context.items[0] = outlookController.GetOutlookEntityFromInspector(inspectorId, item);
                 else
                     context.items[0] = outlookController.GetOutlookEntityFromNative(item, session);
-                (context.items[0] as OutlookEntity).inspectorId = insppectorId;
+                (context.items[0] as OutlookEntity).inspectorId = inspectorId;
                 ComUtil.FinalReleaseObjects(item);
             }
 
