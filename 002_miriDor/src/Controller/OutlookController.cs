@@ -741,8 +741,7 @@ namespace miriDor.Controller
         {
             using (IDataContext dataCtx = this.DataProvider.CreateDataContext())
             {
-                CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olTaskItem);
-                if (!SupportsCustomFolders())
+                if (!CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olTaskItem))
                     return;
 
                 string finalName = DetermineFolderName(name, rdoDefaultFolders.olFolderTasks);
@@ -761,8 +760,7 @@ namespace miriDor.Controller
         {
             using (var dataCtx = DataProvider.CreateDataContext())
             {
-                CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olAppointmentItem);
-                if (!SupportsCustomFolders())
+                if (!CheckFolderCreation(dataCtx, appNamespace, externalId, rdoItemType.olAppointmentItem))
                     return;
 
                 string finalName = DetermineFolderName(name, rdoDefaultFolders.olFolderCalendar);
@@ -964,13 +962,14 @@ namespace miriDor.Controller
         /// <param name="appNamespace">Namespace of the app, which called this method.</param>
         /// <param name="externalId">External id of the new folder.</param>
         /// <param name="itemType">Type of items, which will be contained in the new folder.</param>
-        private void CheckFolderCreation(IDataContext dataCtx, string appNamespace, string externalId, rdoItemType itemType)
+        /// <returns>False when the account does not support custom folders and creation is skipped.</returns>
+        private bool CheckFolderCreation(IDataContext dataCtx, string appNamespace, string externalId, rdoItemType itemType)
         {
             //Check email account, if custom folders are supported
             if (!SupportsCustomFolders())
             {
                 Logger.Log("OutlookController - CreateFolder - Custom folders are not supported by Outlook for this email account! Skipping creation..", LogLevel.enduser, false, Severity.warning, "velveto");
-                return;
+                return false;
             }
 
             //Check if folder already exists
@@ -980,6 +979,7 @@ namespace miriDor.Controller
             // calendar folder may share the same id.
             if (existing != null)
                 throw new OutlookControllerException("Folder with externalId " + externalId + " already exists!");
+            return true;
         }
 
         /// <summary>
