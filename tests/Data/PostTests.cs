@@ -30,7 +30,7 @@ namespace velveto.Tests.Data
                   var extra = velveto.post.add(null, 'Extra', 0);
                   L('remove ' + extra.remove() + ' ' + velveto.post.count() + ' unread ' + velveto.feed.countUnread());",
                 @",
-  RenderNotification: function (entry) { return { contentHtml: '<b>' + entry.content + '</b>', title: 'Rendered' }; }");
+  RenderNotification: function (entry) { return entry.content === 'Reply' ? { title: {} } : { contentHtml: '<b>' + entry.content + '</b>', title: 'Rendered' }; }");
             using (var host = new AddInHost())
             {
                 host.AddApp(Ns, AddInHost.Manifest(Ns, "1.0", "Contacts"), new Dictionary<string, string> { { "main.js", script } });
@@ -54,11 +54,12 @@ namespace velveto.Tests.Data
                 Assert.Empty(host.Rows("SELECT uniqueId FROM idStore"));   // the pool was empty: the ids were made
 
                 // Replies hang under their root post, the comment's reply too; the entries of an app
-                // turned off are listed unrendered.
+                // turned off are listed unrendered, and so is one whose hook answers what does not map
+                // (Reply), after which the page's own calls are still its own.
                 Service.AddCoreScript(host, "feed.js");
                 host.Start();
                 host.WaitForLog("Log for velveto: feed:");
-                Assert.Contains("Log for velveto: feed: <b>Hello again</b> [<b>First comment</b>, <b>Reply</b>] | <b>Other</b> [] | Second [Answer]", host.Log);
+                Assert.Contains("Log for velveto: feed: <b>Hello again</b> [<b>First comment</b>, Reply] | <b>Other</b> [] | Second [Answer]", host.Log);
                 host.WaitForLog("Log for velveto: feed entry:");
                 Assert.Contains("Log for velveto: feed entry: Second", host.Log);
                 var post = host.Rows("SELECT * FROM post WHERE parentPostId IS NULL AND content = 'Hello again'").Single();

@@ -108,20 +108,26 @@ namespace miriDor.Controller.API.Core
                 throw new Exception("Error in Context - LeaveApp - Current Ns " + this.CurrentAppNamespace + " != leaving context " + appNamespace);
             }
 
-            // REQUIRE CALLBACK
-            if (this.ContainsObjectInStackContext(ContextStackStorageKey.RequireContainerList))
+            try
             {
-                var list = this.GetObjectFromStackContext(ContextStackStorageKey.RequireContainerList) as List<RequireContainer>;
-                if (list != null)
+                // REQUIRE CALLBACK
+                if (this.ContainsObjectInStackContext(ContextStackStorageKey.RequireContainerList))
                 {
-                    foreach (var obj in list)
+                    var list = this.GetObjectFromStackContext(ContextStackStorageKey.RequireContainerList) as List<RequireContainer>;
+                    if (list != null)
                     {
-                        obj.Execute();
+                        foreach (var obj in list)
+                        {
+                            obj.Execute();
+                        }
                     }
                 }
             }
-
-            contextStack.Pop();
+            finally
+            {
+                // The app is left even when a require callback throws.
+                contextStack.Pop();
+            }
         }
         #endregion
 

@@ -93,43 +93,50 @@ namespace miriDor.Controller.API.Core.Mapping
                 bool entered = functionContext.Enter();
                 if (entered)
                 {
-                    //Javascript API security
-                    this.javascriptContext.EnterApp(Namespace);
-
-                    CefV8Value resultObject;
-                    //Create Parameter Array
-                    CefV8Value[] parameterArray = new CefV8Value[parameter.Length];
-                    for (int i = 0; i < parameterArray.Length; i++)
+                    try
                     {
-                        parameterArray[i] = objectMapper.GetCefV8Value(parameter[i]);
+                        //Javascript API security
+                        this.javascriptContext.EnterApp(Namespace);
+                        try
+                        {
+                            CefV8Value resultObject;
+                            //Create Parameter Array
+                            CefV8Value[] parameterArray = new CefV8Value[parameter.Length];
+                            for (int i = 0; i < parameterArray.Length; i++)
+                            {
+                                parameterArray[i] = objectMapper.GetCefV8Value(parameter[i]);
+                            }
+
+                            // The receiver is null, so the function runs with no bound 'this'.
+                            resultObject = function.ExecuteFunctionWithContext(functionContext, CefV8Value.CreateNull(), parameterArray);
+
+                            // A null result means the script threw. The finally blocks below leave the
+                            // app and exit the context on every throw, which keeps the namespace stack
+                            // and V8 context balanced.
+                            if (resultObject == null)
+                            {
+                                var cefException = function.GetException();
+                                if (cefException != null)
+                                {
+                                    throw new APIException("Error while executing function for " + Namespace + ": " + cefException.GetMessage());
+                                }
+                                else
+                                {
+                                    throw new APIException("Error while executing function for " + Namespace);
+                                }
+                            }
+
+                            result = objectMapper.GetNativeObject(resultObject, typeof(T), null, javascriptContext);
+                        }
+                        finally
+                        {
+                            javascriptContext.LeaveApp(Namespace);
+                        }
                     }
-
-                    // The receiver is null, so the function runs with no bound 'this'.
-                    resultObject = function.ExecuteFunctionWithContext(functionContext, CefV8Value.CreateNull(), parameterArray);
-
-                    // A null result means the script threw. The app is left and the context exited
-                    // before the throw, which keeps the namespace stack and V8 context balanced.
-                    if (resultObject == null)
+                    finally
                     {
-                        var cefException = function.GetException();
-                        javascriptContext.LeaveApp(Namespace);
                         functionContext.Exit();
-                        if (cefException != null)
-                        {
-                            throw new APIException("Error while executing function for " + Namespace + ": " + cefException.GetMessage());
-                        }
-                        else
-                        {
-                            throw new APIException("Error while executing function for " + Namespace);
-                        }
                     }
-
-                    // If mapping throws here, the LeaveApp/Exit below are skipped, leaving the app
-                    // and context entered.
-                    result = objectMapper.GetNativeObject(resultObject, typeof(T), null, javascriptContext);
-
-                    javascriptContext.LeaveApp(Namespace);
-                    functionContext.Exit();
                 }
                 else
                 {
@@ -174,37 +181,45 @@ namespace miriDor.Controller.API.Core.Mapping
                 bool entered = functionContext.Enter();
                 if (entered)
                 {
-                    //Javascript API security
-                    this.javascriptContext.EnterApp(Namespace);
-                    CefV8Value resultObject;
-
-                    //Create Parameter Array
-                    CefV8Value[] parameterArray = new CefV8Value[parameter.Length];
-                    for (int i = 0; i < parameterArray.Length; i++)
+                    try
                     {
-                        parameterArray[i] = objectMapper.GetCefV8Value(parameter[i]);
+                        //Javascript API security
+                        this.javascriptContext.EnterApp(Namespace);
+                        try
+                        {
+                            CefV8Value resultObject;
+
+                            //Create Parameter Array
+                            CefV8Value[] parameterArray = new CefV8Value[parameter.Length];
+                            for (int i = 0; i < parameterArray.Length; i++)
+                            {
+                                parameterArray[i] = objectMapper.GetCefV8Value(parameter[i]);
+                            }
+
+                            resultObject = function.ExecuteFunctionWithContext(functionContext, CefV8Value.CreateNull(), parameterArray);
+
+                            if (resultObject == null)
+                            {
+                                var cefException = function.GetException();
+                                if (cefException != null)
+                                {
+                                    throw new APIException("Error while synchroniously executing function for " + Namespace + ": " + cefException.GetMessage());
+                                }
+                                else
+                                {
+                                    throw new APIException("Error while synchroniously executing function for " + Namespace);
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            javascriptContext.LeaveApp(Namespace);
+                        }
                     }
-
-                    resultObject = function.ExecuteFunctionWithContext(functionContext, CefV8Value.CreateNull(), parameterArray);
-
-                    if (resultObject == null)
+                    finally
                     {
-                        var cefException = function.GetException();
-                        javascriptContext.LeaveApp(Namespace);
                         functionContext.Exit();
-                        if (cefException != null)
-                        {
-                            throw new APIException("Error while synchroniously executing function for " + Namespace + ": " + cefException.GetMessage());
-                        }
-                        else
-                        {
-                            throw new APIException("Error while synchroniously executing function for " + Namespace);
-                        }
                     }
-
-
-                    javascriptContext.LeaveApp(Namespace);
-                    functionContext.Exit();
                 }
                 else
                 {
@@ -240,15 +255,17 @@ namespace miriDor.Controller.API.Core.Mapping
 
             protected override void Execute(CefThreadId threadId)
             {                   
-                
+                bool contextEntered = false, appEntered = false;
                 try
                 {
                     if(callback.functionContext.IsValid && callback.function.IsValid)
                     {
                         if (callback.functionContext.Enter())
                         {
+                            contextEntered = true;
                             //Javascript API security
                             ctx.EnterApp(callback.Namespace);
+                            appEntered = true;
                             
                             CefV8Value resultObject;
 
@@ -279,7 +296,9 @@ namespace miriDor.Controller.API.Core.Mapping
                                 
                             }                            
                             
+                            appEntered = false;
                             ctx.LeaveApp(callback.Namespace);
+                            contextEntered = false;
                             callback.functionContext.Exit();
                         }
                         else
@@ -296,17 +315,24 @@ namespace miriDor.Controller.API.Core.Mapping
                 catch (Exception ex)
                 {
                     Logger.LogWithException("Error while executing CefTask on UI thread for " + callback.Namespace + "_" + callback.FunctionName, ex, LogLevel.enduser, Severity.error);
-                    // After any exception the leave/exit is tried again, guarded so that a second
-                    // failure is only logged. This can unbalance the stack if the exception
-                    // happened before EnterApp.
+                    // After an exception only what was entered and not yet left is undone: the app
+                    // when EnterApp and LeaveApp were not what failed, so no other app's entry is
+                    // popped and no require callback runs twice, and the context in any case. A
+                    // failure while leaving is only logged.
                     try
                     {
-                        ctx.LeaveApp(callback.Namespace);
-                        callback.functionContext.Exit();
+                        if (appEntered)
+                        {
+                            ctx.LeaveApp(callback.Namespace);
+                        }
                     }
                     catch (Exception e)
                     {
                         Logger.LogWithException("Error while leaving Context while executing " + callback.Namespace + "_" + callback.FunctionName, e, LogLevel.enduser, Severity.error);
+                    }
+                    if (contextEntered)
+                    {
+                        callback.functionContext.Exit();
                     }
                     
                 }
