@@ -1,14 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using DotNetOpenAuth.Messaging;
 using DotNetOpenAuth.OAuth.ChannelElements;
 using miriDor.Controller.API.Entities;
 using miriDor.Controller.API.Oauth;
+using miriDor.Model.DataProvider;
 using miriDor.Model.Entities;
 using miriDor.Settings;
 using Xunit;
@@ -72,11 +75,11 @@ namespace velveto.Tests.OAuth
             Assert.Throws<Exception>(() => Load(xml));
         }
 
-        private static HttpWebRequest Prepare(AppOauthService service, string url, WebRequestMethod method)
+        private static HttpWebRequest Prepare(AppOauthService service, string url, WebRequestMethod method, OAuthFacade facade = null)
         {
             var app = new App { appNamespace = "com.example.x", oauthServices = new Dictionary<string, AppOauthService> { { service.serviceName, service } } };
             var request = new AppOAuthRequest { url = url, oauthServiceName = service.serviceName, type = method };
-            return new OAuthFacade(null, null).PrepareOAuthRequest(app, request, null, null, null, null);
+            return (facade ?? new OAuthFacade(null, null)).PrepareOAuthRequest(app, request, null, null, null, null);
         }
 
         [Fact]
@@ -91,6 +94,57 @@ namespace velveto.Tests.OAuth
             HttpWebRequest request = Prepare(service, "http://127.0.0.1:9/files", WebRequestMethod.Put);
             Assert.Equal("Bearer t1", request.Headers[HttpRequestHeader.Authorization]);
             Assert.Equal("PUT", request.Method);
+        }
+
+        [Fact]
+        public void AnExpiredOAuth2TokenIsRefreshedOnceThroughTheBackendEvenWhenItsAnswerNamesNoExpiry()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "velveto-oauth-" + Guid.NewGuid().ToString("N")), database = Path.Combine(folder, "main.db3");
+            Directory.CreateDirectory(folder);
+            new DatabaseGenerator().CreateDatabase(Constants.MainDatabaseName, database);
+            var provider = new PocoDataProvider(new SQLiteFileConnectionProvider(database));
+            var parameters = new UserParameters(provider);
+            parameters[UserParameters.UserId] = "7";
+            parameters[UserParameters.UserPassword] = "secret";
+            int port = velveto.Tests.Ionic.LocalServer.FreePort(), refreshes = 0;
+            var backend = new HttpListener();
+            backend.Prefixes.Add("http://127.0.0.1:" + port + "/api/");
+            backend.Start();
+            new Thread(() =>
+            {
+                while (backend.IsListening)
+                    try
+                    {
+                        var context = backend.GetContext();
+                        Interlocked.Increment(ref refreshes);
+                        byte[] answer = Encoding.ASCII.GetBytes("access_token=t2");
+                        context.Response.OutputStream.Write(answer, 0, answer.Length);
+                        context.Response.Close();
+                    }
+                    catch (HttpListenerException) { }
+            }) { IsBackground = true }.Start();
+            var settings = miriDor.Properties.Settings.Default;
+            string hostUrl = settings.velvetoHostUrl;
+            settings["velvetoHostUrl"] = "http://127.0.0.1:" + port + "/api";
+            try
+            {
+                var service = new AppOauthService
+                {
+                    appNamespace = "com.example.x", serviceName = "drive", oauthVersion = AppOauthService.OauthVersion.V2,
+                    authorizationUrl = "http://127.0.0.1:9/auth", tokenUrl = "http://127.0.0.1:9/token",
+                    accessToken = "t1", refreshToken = "r1", accessTokenExpirationDate = DateTime.UtcNow.AddMinutes(-1)
+                };
+                var facade = new OAuthFacade(null, parameters) { DataProvider = provider };
+                foreach (int request in new[] { 1, 2 })
+                    Assert.Equal("Bearer t2", Prepare(service, "http://127.0.0.1:9/files", WebRequestMethod.Get, facade).Headers[HttpRequestHeader.Authorization]);
+                Assert.Equal(1, refreshes);
+            }
+            finally
+            {
+                settings["velvetoHostUrl"] = hostUrl;
+                backend.Close();
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -81,6 +81,7 @@ namespace velveto.Tests.OAuth
             string url = "http://127.0.0.1:" + server.Port;
             string endpoints = "<Authorization url=\"" + url + "/oauth2/authorize\" method=\"get\"/><Token url=\"" + url + "/oauth2/token\" method=\"post\"/>";
             host = new AddInHost();
+            host.Environment["TZ"] = "America/New_York";   // west of UTC, in which token expiries are kept
             host.UseServer(url + "/api");
             host.AddApp("com.example.oauth2", AddInHost.Manifest("com.example.oauth2", "1.0").Replace("</Module>", "<OAuth version=\"2.0\">"
                 + "<Service name=\"drive\" clientIdentifier=\"c2\" clientSecret=\"s2\" signatureMethod=\"plain\">" + endpoints + "<Scope>files.read</Scope></Service>"

@@ -117,10 +117,9 @@ namespace miriDor.Controller.API.Oauth
                 var accessTokenBefore = oauthService.accessToken;
                 var authState = new AuthorizationState();
 
-                // The expiry is compared with local DateTime.Now, while refreshes store UTC-based
-                // times; a refresh only happens when a refresh token exists, otherwise the expired
-                // token is sent as is.
-                if (oauthService.accessTokenExpirationDate < DateTime.Now && !string.IsNullOrEmpty(oauthService.refreshToken))
+                // The expiry is stored in UTC; a refresh only happens when a refresh token exists,
+                // otherwise the expired token is sent as is.
+                if (oauthService.accessTokenExpirationDate < DateTime.UtcNow && !string.IsNullOrEmpty(oauthService.refreshToken))
                 {
                     RefreshTokenAuthState(oauthService, authState, alert);
                 }
@@ -211,7 +210,8 @@ namespace miriDor.Controller.API.Oauth
                                 authState.AccessTokenIssueDateUtc = DateTime.UtcNow;
                             }
                             service.accessToken = authState.AccessToken;
-                            service.accessTokenExpirationDate = authState.AccessTokenExpirationUtc.Value;
+                            // A refresh that names no expiry gives a token that does not expire.
+                            service.accessTokenExpirationDate = authState.AccessTokenExpirationUtc ?? DateTime.MaxValue;
                             // Recorded so InvalidateOAuthToken can ignore invalidation for one
                             // minute after a successful refresh.
                             lastRefreshDict[service.appNamespace] = DateTime.Now;
@@ -584,7 +584,7 @@ namespace miriDor.Controller.API.Oauth
                 if (response.AccessTokenExpirationUtc != null)
                     service.accessTokenExpirationDate = response.AccessTokenExpirationUtc.Value;
                 else if (oauthUrl.Service.accessTokenExpirationDuration > 0)
-                    service.accessTokenExpirationDate = DateTime.Now.AddSeconds(oauthUrl.Service.accessTokenExpirationDuration);
+                    service.accessTokenExpirationDate = DateTime.UtcNow.AddSeconds(oauthUrl.Service.accessTokenExpirationDuration);
             }
             else
             {

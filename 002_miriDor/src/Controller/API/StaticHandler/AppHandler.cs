@@ -249,8 +249,8 @@ namespace miriDor.Controller.API.StaticHandler
                 {
                     return false;
                 }
-                // A token expiring exactly now already counts as expired.
-                if(service.accessTokenExpirationDate <= SystemTime.Now())
+                // A token expiring exactly now already counts as expired. The expiry is kept in UTC.
+                if(service.accessTokenExpirationDate <= SystemTime.Now().ToUniversalTime())
                 {
                     return false;
                 }
