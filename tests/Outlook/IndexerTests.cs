@@ -132,6 +132,17 @@ namespace velveto.Tests.Outlook
                 appointment.Save();
             }
             string id = appointment.EntryID;
+            // and one two subfolders below a subfolder, with no items on the way
+            RDOFolder empty = session.GetDefaultFolder(rdoDefaultFolders.olFolderCalendar).Folders.Add("Empty" + Guid.NewGuid().ToString("N")),
+                deep = empty.Folders.Add("Nested").Folders.Add("Deep");
+            Func<string, string> addDeep = externalId =>
+            {
+                var item = (RDOAppointmentItem)deep.Items.Add();
+                new CalendarItem { externalId = externalId, subject = "Deep", startDate = start, endDate = start.AddHours(1), attendees = new string[0] }.CopyCalendarItemAttributes(item, Ns);
+                item.Save();
+                return item.EntryID;
+            };
+            string deepId = addDeep("i2");
 
             OutlookEventScheduler scheduler;
             Indexer<CalendarIndexerAction>(out scheduler).Execute();
@@ -141,10 +152,22 @@ namespace velveto.Tests.Outlook
 
             var jobs = new OutlookIndexerJobQueue();
             jobs.AddJob(new IndexJob { IndexMode = IndexMode.Full, ItemType = rdoItemType.olAppointmentItem });
-            Indexer<CalendarIndexerAction>(out scheduler, jobs).Execute();
+            var full = Indexer<CalendarIndexerAction>(out scheduler, jobs);
+            int updates = 0;
+            full.ActionStatusUpdate += (sender, e) => updates++;
+            full.Execute();
+            Assert.True(updates > 1);   // progress is told as the run starts, not only when it ends
             Assert.Empty(Queued(scheduler, id));
             using (IDataContext db = messages.CreateDataContext())
+            {
                 Assert.Equal("Indexed", Assert.Single(db.Fetch<CalendarItem>(c => c.appNamespace == Ns && c.entryId == id)).subject);
+                Assert.Single(db.Fetch<CalendarItem>(c => c.appNamespace == Ns && c.entryId == deepId));
+            }
+            // a folder's job reaches what is new in its subfolders
+            string newId = addDeep("i3");
+            jobs.AddJob(new IndexJob { IndexMode = IndexMode.Single, ItemType = rdoItemType.olAppointmentItem, Id = empty.EntryID });
+            Indexer<CalendarIndexerAction>(out scheduler, jobs).Execute();
+            Assert.Equal(OutlookEventType.Create, Assert.Single(Queued(scheduler, newId)).EventType);
             Assert.Equal("1", (string)parameters[UserParameters.IndexerScanDoneCalendar]);
 
             // changed, then gone from the mailbox: delta runs queue an update, then a delete

@@ -37,10 +37,10 @@ namespace miriDor.Controller.Outlook.Indexing
         private string messageClassRestriction;
         private long lastStatusUpdate;
         /// <summary>
-        /// One tick here is 100 ns, so 30,000,000 ticks are 3 seconds as a TimeSpan. It is compared
-        /// with Environment.TickCount, which counts milliseconds.
+        /// 3 seconds in milliseconds, as it is compared with Environment.TickCount, which counts
+        /// milliseconds.
         /// </summary>
-        private long ticksFor3Secs = 30000000;
+        private long ticksFor3Secs = 3000;
         private int processedItems;
         private DateTime lastScanDateTime;
 

@@ -28,10 +28,10 @@ namespace miriDor.Controller.Outlook.Indexing
         public abstract string ActionStatusMessage { get; }
 
         /// <summary>
-        /// 10,000,000 ticks per second times 3; compared with Environment.TickCount, which counts
-        /// milliseconds, so the real interval is 30,000,000 ms, not 3 seconds.
+        /// 1,000 ms per second times 3, as it is compared with Environment.TickCount, which counts
+        /// milliseconds.
         /// </summary>
-        private long ticksFor3Secs = 10000000 * 3;
+        private long ticksFor3Secs = 1000 * 3;
         private long lastStatusUpdate;
         public event ActionStatusEvent ActionStatusUpdate;
         protected const int FlushLimit = 200;
@@ -122,7 +122,9 @@ namespace miriDor.Controller.Outlook.Indexing
                     ComUtil.ReleaseObjects(userStore);
                 }
 
-                if (ScanSubfolders())
+                // Only a single folder's job walks its subfolders here: the other jobs' folders
+                // already hold every subfolder, which would else be indexed twice.
+                if (ScanSubfolders() && job.IndexMode == IndexMode.Single)
                 {
                     for (var i = 0; i < foldersToScan.Length; i++)
                     {
@@ -269,8 +271,6 @@ namespace miriDor.Controller.Outlook.Indexing
             var folders = folder.Folders;
             
             CurrentScanFolder = folder;
-            // Subfolders of a folder with no items are never visited, so their items are never
-            // indexed.
             if (items.Count > 0)
             {
                 int tagsToInclude = 0x0102; // PT_BINARY
@@ -280,17 +280,16 @@ namespace miriDor.Controller.Outlook.Indexing
                 ProcessMapiTable(store, table, userPropertiesTag | tagsToInclude);
                 
                 ComUtil.FinalReleaseObjects(table, items);
-                
-                for (var i = 1; i <= folders.Count; i++)
-                {
-                    var folder1 = folders[i];
-                    IndexSubfolder(store, folder1);
-                    ComUtil.FinalReleaseObjects(folder1);
-                }
             }
             else
             {
                 ComUtil.FinalReleaseObjects(table, items);
+            }
+            for (var i = 1; i <= folders.Count; i++)
+            {
+                var folder1 = folders[i];
+                IndexSubfolder(store, folder1);
+                ComUtil.FinalReleaseObjects(folder1);
             }
             ComUtil.FinalReleaseObjects(folders);
         }
