@@ -29,7 +29,7 @@ namespace velveto.Tests.Data
             try
             {
                 Assert.Equal(new[] { "1 of 3, 5 items", "3: e", "back to 2", "next from last: ArgumentException", "previous from first: ArgumentException",
-                                     "page 4 of 3: ArgumentException", "page 0: ArgumentException", "b or z: 1" }, new Paging().Run(path));
+                                     "page 4 of 3: ArgumentException", "page 0: ArgumentException", "b or z: 1", "queried in this context: 5" }, new Paging().Run(path));
             }
             finally
             {
@@ -58,7 +58,8 @@ namespace velveto.Tests.Data
                         "previous from first: " + Error(() => db.PreviousPage<ContactList>(first)),
                         "page 4 of 3: " + Error(() => db.Page<ContactList>(first, 4)),
                         "page 0: " + Error(() => db.Page<ContactList>(0, 2)),
-                        "b or z: " + db.Page<ContactList>(l => l.listName == "b" || l.listName == "z", 1, 30).TotalItems
+                        "b or z: " + db.Page<ContactList>(l => l.listName == "b" || l.listName == "z", 1, 30).TotalItems,
+                        "queried in this context: " + db.Query<ContactList>().Count(l => l.DataContext == db)
                     };
                 }
             }

@@ -119,7 +119,7 @@ namespace miriDor.Model.DataProvider
             {
                 sql += GetOrderByClauseForEntity<T>();
             }
-            var list = database.Query<T>(sql, args);
+            var list = database.Query<T>(sql, args).ToList();
             FillContext<T>(list);
             return list;
         }
@@ -570,17 +570,17 @@ namespace miriDor.Model.DataProvider
             TypeBuilder tb = mb.DefineType(type.Name + "PrimaryKey", TypeAttributes.Public);
             foreach (var primaryKeyField in primaryKeyFields)
             {
-                FieldBuilder fb = tb.DefineField("_" + primaryKeyField, typeof(String), FieldAttributes.Private);
+                FieldBuilder fb = tb.DefineField("_" + primaryKeyField, typeof(object), FieldAttributes.Private);
                 // Each property is typed object so key values of any column type can be stored.
-                PropertyBuilder pb = tb.DefineProperty(primaryKeyField, System.Reflection.PropertyAttributes.None, typeof(object), new Type[] { typeof(object) });
+                PropertyBuilder pb = tb.DefineProperty(primaryKeyField, System.Reflection.PropertyAttributes.None, typeof(object), Type.EmptyTypes);
                 MethodAttributes ga = MethodAttributes.Public | MethodAttributes.HideBySig;
-                MethodBuilder mbGet = tb.DefineMethod("get_value", ga, typeof(object), Type.EmptyTypes);
+                MethodBuilder mbGet = tb.DefineMethod("get_" + primaryKeyField, ga, typeof(object), Type.EmptyTypes);
                 ILGenerator getIl = mbGet.GetILGenerator();
                 getIl.Emit(OpCodes.Ldarg_0);
                 getIl.Emit(OpCodes.Ldfld, fb);
                 getIl.Emit(OpCodes.Ret);
 
-                MethodBuilder mbSet = tb.DefineMethod("set_value", ga, null, new Type[] { typeof(object) });
+                MethodBuilder mbSet = tb.DefineMethod("set_" + primaryKeyField, ga, null, new Type[] { typeof(object) });
                 ILGenerator setIl = mbSet.GetILGenerator();
                 setIl.Emit(OpCodes.Ldarg_0);
                 setIl.Emit(OpCodes.Ldarg_1);
