@@ -73,7 +73,8 @@ namespace velveto.Tests.Outlook
     },
     CreateRibbons: function (container) {
       container.create({ type: 'ribbon', renderTo: ['Microsoft.Outlook.Explorer'], items: [{ type: 'tabs', items: [{ type: 'tab', idMso: 'TabMail',
-        items: [{ type: 'group', id: 'g', label: 'Example', items: ['add', 'change', 'remove', 'folders', 'watch', 'context'].map(button) }] }] }] });
+        items: [{ type: 'group', id: 'g', label: 'Example', items: ['add', 'change', 'remove', 'folders', 'watch', 'context'].map(button)
+          .concat([{ type: 'dropDown', id: 'show', items: [{ type: 'item', id: 'both', label: 'Mail & Calendar' }] }]) }] }] }] });
       container.create({ type: 'ribbon', renderTo: ['Microsoft.Outlook.Appointment'], items: [{ type: 'tabs', items: [{ type: 'tab', id: 't', label: 'Example',
         items: [{ type: 'group', id: 'ig', label: 'Example', items: [{ type: 'button', id: 'inspect', label: 'Inspect', onAction: function (control, ctx) {
           var item = ctx.items[0];

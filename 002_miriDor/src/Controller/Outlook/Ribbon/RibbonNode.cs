@@ -206,8 +206,7 @@ namespace miriDor.Controller.Outlook.Ribbon
                     result.Append(" ");
                     result.Append(key);
                     result.Append("=\"");
-                    // Values are written as they are, without XML escaping.
-                    result.Append(attributes[key]);
+                    result.Append(System.Security.SecurityElement.Escape(Convert.ToString(attributes[key])));
                     result.Append("\"");
                 }
                 result.Append(">");
@@ -264,7 +263,7 @@ namespace miriDor.Controller.Outlook.Ribbon
                         result.Append(" ");
                         result.Append(key);
                         result.Append("=\"");
-                        result.Append(attributes[key]);
+                        result.Append(System.Security.SecurityElement.Escape(Convert.ToString(attributes[key])));
                         result.Append("\"");
                     }
                 }
