@@ -23,7 +23,7 @@ namespace miriDor.Controller.Strategies
 
         private string GetBaseAddress()
         {
-            return "http://service.example:8090/velveto/resources/";   
+            return "https://service.example:8090/velveto/resources/";   
         }
 
         
