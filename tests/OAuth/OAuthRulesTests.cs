@@ -14,6 +14,7 @@ using miriDor.Controller.API.Oauth;
 using miriDor.Model.DataProvider;
 using miriDor.Model.Entities;
 using miriDor.Settings;
+using Server;
 using Xunit;
 
 namespace velveto.Tests.OAuth
@@ -106,26 +107,17 @@ namespace velveto.Tests.OAuth
             var parameters = new UserParameters(provider);
             parameters[UserParameters.UserId] = "7";
             parameters[UserParameters.UserPassword] = "secret";
-            int port = velveto.Tests.Ionic.LocalServer.FreePort(), refreshes = 0;
-            var backend = new HttpListener();
-            backend.Prefixes.Add("http://127.0.0.1:" + port + "/api/");
-            backend.Start();
-            new Thread(() =>
+            int refreshes = 0;
+            var backend = new WebServer(velveto.Tests.Ionic.LocalServer.FreePort(), new Dictionary<string, string>());
+            backend.Map("POST", "/api/oauth2/com.example.x/drive/refreshToken", (context, route) =>
             {
-                while (backend.IsListening)
-                    try
-                    {
-                        var context = backend.GetContext();
-                        Interlocked.Increment(ref refreshes);
-                        byte[] answer = Encoding.ASCII.GetBytes("access_token=t2");
-                        context.Response.OutputStream.Write(answer, 0, answer.Length);
-                        context.Response.Close();
-                    }
-                    catch (HttpListenerException) { }
-            }) { IsBackground = true }.Start();
+                Interlocked.Increment(ref refreshes);
+                WebServer.Reply(context, 200, "application/x-www-form-urlencoded", "access_token=t2");
+            });
+            backend.Start();
             var settings = miriDor.Properties.Settings.Default;
             string hostUrl = settings.velvetoHostUrl;
-            settings["velvetoHostUrl"] = "http://127.0.0.1:" + port + "/api";
+            settings["velvetoHostUrl"] = "http://127.0.0.1:" + backend.Port + "/api";
             try
             {
                 var service = new AppOauthService
@@ -142,7 +134,7 @@ namespace velveto.Tests.OAuth
             finally
             {
                 settings["velvetoHostUrl"] = hostUrl;
-                backend.Close();
+                backend.Stop();
                 Directory.Delete(folder, true);
             }
         }

@@ -278,13 +278,8 @@ namespace miriDor.Controller.Outlook.Indexing
                 int userPropertiesTag = (int)CurrentScanFolder.GetIDsFromNames("{00062008-0000-0000-C000-000000000046}", 0x8540);
 
                 ProcessMapiTable(store, table, userPropertiesTag | tagsToInclude);
-                
-                ComUtil.FinalReleaseObjects(table, items);
             }
-            else
-            {
-                ComUtil.FinalReleaseObjects(table, items);
-            }
+            ComUtil.FinalReleaseObjects(table, items);
             for (var i = 1; i <= folders.Count; i++)
             {
                 var folder1 = folders[i];
